@@ -7,13 +7,18 @@ namespace TorlaTec.Http
 {
 	public class HttpUnity
 	{
+		/// <summary>
+		/// The server's address, set by the host program; each call's path is joined to it.
+		/// </summary>
+		public static string ServerUrl = "http://127.0.0.1/";
+
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal string PostWithRetry(string url, string body)
 		{
 			string text = string.Empty;
 			for (int i = 0; i < 3; i++)
 			{
-				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(ServerUrl), url));
 				httpWebRequest.Method = Resources.StringTable.kCefgyOXDu(190);
 				httpWebRequest.ContentType = Resources.StringTable.kCefgyOXDu(202);
 				httpWebRequest.KeepAlive = false;
@@ -79,7 +84,7 @@ namespace TorlaTec.Http
 				{
 					try
 					{
-						string text2 = webClient.DownloadString(url);
+						string text2 = webClient.DownloadString(new Uri(new Uri(ServerUrl), url));
 						text = text2;
 						bool flag = !string.IsNullOrEmpty(text2);
 						if (flag)

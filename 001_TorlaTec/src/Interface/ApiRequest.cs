@@ -20,6 +20,16 @@ namespace TorlaTec.Interface
         private static ApiRequest _apiRequestInstance;
 
         /// <summary>
+        /// Settings the host program sets before the first call.
+        /// </summary>
+        public static string AppKey = "YOUR_APP_KEY";
+        public static string AppSecret = "YOUR_APP_SECRET";
+        public static string RawQueryUrl = "http://www.baidu.com/jq";
+        public static string AppVersion;
+        public static string SDKVersion;
+        public static string Lang;
+
+        /// <summary>
         /// Created lazily on first access and reused after that.
         /// </summary>
         public static ApiRequest Instance
@@ -52,7 +62,7 @@ namespace TorlaTec.Interface
                     bundleId
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry("/app/appinfowithbundleid.json", appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -102,7 +112,7 @@ namespace TorlaTec.Interface
             };
             // The object variant of the payload builder is used because the value is a list of
             // dictionaries, not a string.
-            var sigParams = SecurityCore.CreateObjectPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateObjectPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry("/vapp/getAppsInfoByBundleids.json", appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -173,7 +183,7 @@ namespace TorlaTec.Interface
                     Lang
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry("/feed/feedback.json", appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -209,7 +219,7 @@ namespace TorlaTec.Interface
                     bundleId
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry("/app/revoke.json", appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -249,7 +259,7 @@ namespace TorlaTec.Interface
                     bundleId
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry("/app/checkexpire.json", appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -296,7 +306,7 @@ namespace TorlaTec.Interface
                     appversion
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry("/stats/start.json", appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -330,7 +340,7 @@ namespace TorlaTec.Interface
                     version
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = DownloadStringWithRetry($"/app/update.json?{appParam}");
             if (!string.IsNullOrEmpty(respText))
@@ -407,7 +417,7 @@ namespace TorlaTec.Interface
                     sn
                 }
             };
-            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, "YOUR_APP_KEY", "YOUR_APP_SECRET");
+            var sigParams = SecurityCore.CreateStringPayload(keyValuePairs, AppKey, AppSecret);
             var appParam = $"appParams={sigParams}";
             var respText = PostWithRetry(findAppleURL, appParam);
             if (!string.IsNullOrEmpty(respText))
@@ -466,7 +476,7 @@ namespace TorlaTec.Interface
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)] public string QueryRawBySerial(string sn)
         {
-            var queryurl = "http://www.baidu.com/jq";
+            var queryurl = RawQueryUrl;
             var getParam = $"b={sn}";
             var respText = PostWithRetry(queryurl, getParam);
             return respText;

@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds everything (the native stand-ins in stubs/ and the solution) and runs all tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build iPhoneTool.sln
+dotnet test iPhoneTool.sln --no-build

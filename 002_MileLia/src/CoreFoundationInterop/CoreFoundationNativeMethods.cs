@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using CoreFoundationTypes;
 using MileLia;
+using MileLia.CFLib;
 
 namespace CoreFoundationInterop;
 internal class CoreFoundationNativeMethods
@@ -15,7 +16,7 @@ internal class CoreFoundationNativeMethods
     /// written by the callee.
     /// </summary>
     [DllImport("CoreFoundation.dll", EntryPoint = "CFPropertyListCreateWithData", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern IntPtr CreatePropertyListWithData(IntPtr allocator, IntPtr data, CFPropertyListEnums.CFPropertyListMutabilityOptions options, ref CFLib.CFPropertyListFormat format, ref IntPtr error);
+    internal static extern IntPtr CreatePropertyListWithData(IntPtr allocator, IntPtr data, CFPropertyListMutabilityOptions options, ref CFPropertyListFormat format, ref IntPtr error);
 
     [DllImport("CoreFoundation.dll", EntryPoint = "CFPropertyListCreateXMLData", CallingConvention = CallingConvention.Cdecl)]
     [Obsolete("该函式已经过时,请使用CFPropertyListCreateData 来替代")]
@@ -25,7 +26,7 @@ internal class CoreFoundationNativeMethods
     /// Error is passed by value, so this binding cannot receive an error object back.
     /// </summary>
     [DllImport("CoreFoundation.dll", EntryPoint = "CFPropertyListCreateData", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern IntPtr CreatePropertyListData(IntPtr allocator, IntPtr propertyList, CFLib.CFPropertyListFormat format, uint options, IntPtr error);
+    internal static extern IntPtr CreatePropertyListData(IntPtr allocator, IntPtr propertyList, CFPropertyListFormat format, uint options, IntPtr error);
 
     [DllImport("CoreFoundation.dll", EntryPoint = "CFDataGetBytePtr", CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr GetDataBytePointer(IntPtr data);

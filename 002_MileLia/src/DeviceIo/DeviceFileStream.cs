@@ -212,6 +212,10 @@ namespace DeviceIo {
    return result == 0;
   }
 
+  public static DeviceFileStream Open(MileLia.IDeviceFileSystem fileSystem, string filePath) {
+   return Open(fileSystem, filePath, AccessMode.ReadOnly);
+  }
+
   [MethodImpl(MethodImplOptions.NoInlining)]
   public static DeviceFileStream Open(MileLia.IDeviceFileSystem fileSystem, string filePath, AccessMode mode) {
    bool retried = false;

@@ -264,6 +264,11 @@ namespace MileLia
             return CopyToPhone(sourceOnComputer, destinationOniPhone, null, null, ref FileList);
         }
 
+        public bool CopyToPhone(string sourceOnComputer, String destinationOniPhone, DataTransferDelegate progressCallback)
+        {
+            return CopyToPhone(sourceOnComputer, destinationOniPhone, progressCallback, null);
+        }
+
         public bool CopyToPhone(string sourceOnComputer, String destinationOniPhone,
                                 DataTransferDelegate progressCallback,
                                 DataTransferCompletedDelegate completedCallback)

@@ -6,9 +6,7 @@ using System.Runtime.CompilerServices;
 using ICSharpCode.SharpZipLib.Zip;
 using CoreFoundationInterop;
 using DeviceSessionServices;
-using MileLia.Data;
 using MileLia.EventHandler;
-using MileLia.Utility;
 
 namespace MileLia
 {

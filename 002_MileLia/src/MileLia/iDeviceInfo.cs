@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using ICSharpCode.SharpZipLib.Zip;
-using MileLia.ArrayRecord;
 using MileLia.EventHandler;
 namespace MileLia
 {
@@ -294,6 +293,15 @@ namespace MileLia
         {
             return -1;
         }
+        /// <summary>
+        /// The region part of a model code such as "MG4F2CH/A" ("CH/A"); empty when it has none.
+        /// </summary>
+        internal static string RegionInfoGet(string model)
+        {
+            int slash = string.IsNullOrEmpty(model) ? -1 : model.LastIndexOf('/');
+            return slash < 2 ? string.Empty : model.Substring(slash - 2);
+        }
+
         /// <summary>
         /// 格式化设备类型为方便阅读的格式
         /// </summary>

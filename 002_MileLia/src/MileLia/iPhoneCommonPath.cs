@@ -381,6 +381,22 @@ namespace MileLia
             }
         }
 
+        /// <summary>
+        /// The preferences file that holds the device's language, on the root file system.
+        /// </summary>
+        public string CustomInfoPListPath
+        {
+            get { return "/private/var/mobile/Library/Preferences/.GlobalPreferences.plist"; }
+        }
+
+        /// <summary>
+        /// The system configuration file that holds the device's name under System/System.
+        /// </summary>
+        public string SystemSettingPListPath
+        {
+            get { return "/private/var/preferences/SystemConfiguration/preferences.plist"; }
+        }
+
         //Spoof文件夹,允许通过Safari访问文件系统
         public string SafariDataFilePath
         {

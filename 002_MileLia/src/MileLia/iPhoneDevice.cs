@@ -14,6 +14,7 @@ namespace MileLia
     using DeviceIo;
     using DeviceArchiveServices;
     using Packaging;
+    using rF4e5YfSGcjusJAXOy;
 
     /// <summary>
     /// 设备类
@@ -3256,7 +3257,7 @@ namespace MileLia
                         }
 
                         //打开wifi功能.
-                        iRet = MobileDeviceNative.AMDeviceSetWirelessFlags(GetNativeHandle(), 2);
+                        iRet = MobileDeviceNative.AMDeviceSetWirelessBuddyFlags(GetNativeHandle(), 2);
                         if (iRet == 0)
                         {
                             iRet = CFSetValue(CoreDeviceConstants.NP_LD_DOMAIN_userintereface_device_name, "EnableWifiConnections", true);

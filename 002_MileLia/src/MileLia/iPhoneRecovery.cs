@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using MobileDeviceInterop;
 using MileLia.CFLib;
-using MileLia.FileSystem;
-using MileLia.HelperRunner;
 
 namespace MileLia
 {

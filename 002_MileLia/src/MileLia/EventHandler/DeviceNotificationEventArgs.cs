@@ -1,3 +1,4 @@
+using MobileDevice = MileLia.iDeviceInfo;
 using System;
 
 namespace MileLia.EventHandler {

@@ -2,5 +2,6 @@
 # Builds everything (the native stand-ins in stubs/ and the solution) and runs all tests.
 set -euo pipefail
 cd "$(dirname "$0")"
+make -C stubs
 dotnet build iPhoneTool.sln
 dotnet test iPhoneTool.sln --no-build

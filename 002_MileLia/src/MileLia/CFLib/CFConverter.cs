@@ -951,9 +951,9 @@ namespace MileLia.CFLib
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object FromUri(Uri uriResource)
         {
-            // Only the path part of the URI is used, unescaped, as a local file path. A missing
+            // The URI's local path, unescaped, names the file (a Unix path keeps its leading slash). A missing
             // file gives null without opening anything.
-            FileInfo fileInfo = new FileInfo(uriResource.GetComponents(UriComponents.Path, UriFormat.SafeUnescaped));
+            FileInfo fileInfo = new FileInfo(uriResource.LocalPath);
             if (!fileInfo.Exists)
             {
                 return null;
@@ -988,7 +988,7 @@ namespace MileLia.CFLib
         internal static IntPtr LoadCFDataFromFilePath(string szFilePath)
         {
             Uri uriResource = new Uri(szFilePath);
-            FileInfo fileInfo = new FileInfo(uriResource.GetComponents(UriComponents.Path, UriFormat.SafeUnescaped));
+            FileInfo fileInfo = new FileInfo(uriResource.LocalPath);
             if (!fileInfo.Exists)
             {
                 return IntPtr.Zero;

@@ -12,7 +12,10 @@
 
 #define MAC_EPOCH 978307200.0
 
+#define CF_MAGIC 0x43464f42
+
 typedef struct CFObject {
+	int magic;
 	int typeId;
 	int refCount;
 	void (*finalize)(struct CFObject *);
@@ -29,25 +32,26 @@ typedef struct CFObject {
 	} u;
 } CFObject;
 
-static CFObject trueObject = { kCFBooleanTypeID, 1, NULL, { .boolean = { 1 } } };
-static CFObject falseObject = { kCFBooleanTypeID, 1, NULL, { .boolean = { 0 } } };
+static CFObject trueObject = { CF_MAGIC, kCFBooleanTypeID, 1, NULL, { .boolean = { 1 } } };
+static CFObject falseObject = { CF_MAGIC, kCFBooleanTypeID, 1, NULL, { .boolean = { 0 } } };
 CFTypeRef kCFBooleanTrue = &trueObject;
 CFTypeRef kCFBooleanFalse = &falseObject;
 
 static CFObject *newObject(int typeId, void (*finalize)(CFObject *))
 {
 	CFObject *o = calloc(1, sizeof(CFObject));
+	o->magic = CF_MAGIC;
 	o->typeId = typeId;
 	o->refCount = 1;
 	o->finalize = finalize;
 	return o;
 }
 
-static int isType(CFTypeRef cf, int typeId) { return cf != NULL && ((const CFObject *)cf)->typeId == typeId; }
+static int isType(CFTypeRef cf, int typeId) { return cf != NULL && ((const CFObject *)cf)->magic == CF_MAGIC && ((const CFObject *)cf)->typeId == typeId; }
 
 CFTypeRef CFRetain(CFTypeRef cf)
 {
-	if (cf != NULL && cf != kCFBooleanTrue && cf != kCFBooleanFalse)
+	if (cf != NULL && cf != kCFBooleanTrue && cf != kCFBooleanFalse && ((CFObject *)cf)->magic == CF_MAGIC)
 		((CFObject *)cf)->refCount++;
 	return cf;
 }
@@ -55,14 +59,16 @@ CFTypeRef CFRetain(CFTypeRef cf)
 void CFRelease(CFTypeRef cf)
 {
 	CFObject *o = (CFObject *)cf;
-	if (o == NULL || cf == kCFBooleanTrue || cf == kCFBooleanFalse || --o->refCount > 0)
+	/* Memory this library did not make (an AFC info buffer, say) is left alone. */
+	if (o == NULL || cf == kCFBooleanTrue || cf == kCFBooleanFalse || o->magic != CF_MAGIC || --o->refCount > 0)
 		return;
 	if (o->finalize != NULL)
 		o->finalize(o);
+	o->magic = 0;
 	free(o);
 }
 
-int CFGetTypeID(CFTypeRef cf) { return cf == NULL ? 0 : ((const CFObject *)cf)->typeId; }
+int CFGetTypeID(CFTypeRef cf) { return cf == NULL || ((const CFObject *)cf)->magic != CF_MAGIC ? 0 : ((const CFObject *)cf)->typeId; }
 uint32_t CFStringGetTypeID(void) { return kCFStringTypeID; }
 uint32_t CFNumberGetTypeID(void) { return kCFNumberTypeID; }
 uint32_t CFBooleanGetTypeID(void) { return kCFBooleanTypeID; }
@@ -83,7 +89,7 @@ CFTypeRef CFStandInCreate(int typeId, void *payload, void (*finalize)(void *))
 	return o;
 }
 
-void *CFStandInPayload(CFTypeRef cf) { return cf == NULL ? NULL : ((CFObject *)cf)->u.custom.payload; }
+void *CFStandInPayload(CFTypeRef cf) { return CFGetTypeID(cf) >= 100 ? ((CFObject *)cf)->u.custom.payload : NULL; }
 
 /* ---- strings: UTF-16 code units ---- */
 static void finalizeString(CFObject *o) { free(o->u.string.chars); }
@@ -463,11 +469,11 @@ CFTypeRef CFStandInDictionaryGet(CFTypeRef dict, const char *key)
 }
 
 /* ---- property lists through libplist ---- */
-static plist_t toPlist(CFTypeRef cf)
+plist_t CFStandInToPlist(CFTypeRef cf)
 {
 	const CFObject *o = cf;
 	plist_t node = NULL;
-	if (cf == NULL)
+	if (cf == NULL || o->magic != CF_MAGIC)
 		return NULL;
 	switch (o->typeId) {
 	case kCFStringTypeID: {
@@ -493,7 +499,7 @@ static plist_t toPlist(CFTypeRef cf)
 	case kCFArrayTypeID:
 		node = plist_new_array();
 		for (CFIndex i = 0; i < o->u.array.count; i++) {
-			plist_t item = toPlist(o->u.array.items[i]);
+			plist_t item = CFStandInToPlist(o->u.array.items[i]);
 			if (item != NULL)
 				plist_array_append_item(node, item);
 		}
@@ -502,7 +508,7 @@ static plist_t toPlist(CFTypeRef cf)
 		node = plist_new_dict();
 		for (CFIndex i = 0; i < o->u.dict.count; i++) {
 			char *key = CFStandInStringUTF8(o->u.dict.keys[i]);
-			plist_t value = key != NULL ? toPlist(o->u.dict.values[i]) : NULL;
+			plist_t value = key != NULL ? CFStandInToPlist(o->u.dict.values[i]) : NULL;
 			if (value != NULL)
 				plist_dict_set_item(node, key, value);
 			free(key);
@@ -512,7 +518,7 @@ static plist_t toPlist(CFTypeRef cf)
 	return node;
 }
 
-static CFTypeRef fromPlist(plist_t node)
+CFTypeRef CFStandInFromPlist(plist_t node)
 {
 	switch (plist_get_node_type(node)) {
 	case PLIST_STRING:
@@ -559,7 +565,7 @@ static CFTypeRef fromPlist(plist_t node)
 	case PLIST_ARRAY: {
 		CFObject *array = newArray(1);
 		for (uint32_t i = 0; i < plist_array_get_size(node); i++) {
-			CFTypeRef item = fromPlist(plist_array_get_item(node, i));
+			CFTypeRef item = CFStandInFromPlist(plist_array_get_item(node, i));
 			CFArrayAppendValue(array, item);
 			CFRelease(item);
 		}
@@ -572,7 +578,7 @@ static CFTypeRef fromPlist(plist_t node)
 		plist_t value = NULL;
 		plist_dict_new_iter(node, &it);
 		for (plist_dict_next_item(node, it, &key, &value); key != NULL; plist_dict_next_item(node, it, &key, &value)) {
-			CFTypeRef k = stringFromUTF8(key), v = fromPlist(value);
+			CFTypeRef k = stringFromUTF8(key), v = CFStandInFromPlist(value);
 			CFDictionaryAddValue(dict, k, v);
 			CFRelease(k);
 			CFRelease(v);
@@ -603,14 +609,14 @@ CFTypeRef CFPropertyListCreateWithData(CFTypeRef allocator, CFTypeRef data, int 
 		return NULL;
 	if (format != NULL)
 		*format = plist_is_binary(bytes, length) ? 200 : 100;
-	CFTypeRef result = fromPlist(root);
+	CFTypeRef result = CFStandInFromPlist(root);
 	plist_free(root);
 	return result;
 }
 
 CFTypeRef CFPropertyListCreateData(CFTypeRef allocator, CFTypeRef plist, int format, uint32_t options, CFTypeRef error)
 {
-	plist_t root = toPlist(plist);
+	plist_t root = CFStandInToPlist(plist);
 	char *bytes = NULL;
 	uint32_t length = 0;
 	if (root == NULL)

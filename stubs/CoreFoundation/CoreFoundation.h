@@ -17,7 +17,7 @@ enum { kCFStringTypeID = 7, kCFNumberTypeID = 22, kCFBooleanTypeID = 21, kCFDate
 #define kCFStringEncodingUnicode 0x100u
 #define kCFStringEncodingUTF8 0x08000100u
 
-/* An object of a type the device stand-in defines: finalize frees its payload. */
+/* An object of a type the device stand-in defines (type ids from 100 on): finalize frees its payload. */
 CFTypeRef CFStandInCreate(int typeId, void *payload, void (*finalize)(void *));
 void *CFStandInPayload(CFTypeRef cf);
 
@@ -44,4 +44,7 @@ CFTypeRef CFStandInArrayGet(CFTypeRef array, CFIndex index);
 CFTypeRef CFPropertyListCreateWithData(CFTypeRef allocator, CFTypeRef data, int options, int *format, CFTypeRef *error);
 CFTypeRef CFPropertyListCreateData(CFTypeRef allocator, CFTypeRef plist, int format, uint32_t options, CFTypeRef error);
 extern CFTypeRef kCFBooleanTrue, kCFBooleanFalse;
+/* Conversions to and from libplist nodes (plist_t); the caller owns the result. */
+void *CFStandInToPlist(CFTypeRef cf);
+CFTypeRef CFStandInFromPlist(void *node);
 #endif

@@ -22,7 +22,8 @@ namespace MileLia
 		internal const string NP_LD_BLUETOOTHADDR_KEY = "BluetoothAddress";
 		internal const string NP_LD_WIFIADDR_KEY = "WiFiAddress";
 		internal const string NP_LD_CPU_ARCHITECTURE_KEY = "CPUArchitecture";
-		internal const string NP_LD_DEVICE_CLASS_KEY = "DeviceClass";
+		// DeviceType holds the product-type code ("iPhone7,2"), as iDeviceInfo documents it.
+		internal const string NP_LD_DEVICE_CLASS_KEY = "ProductType";
 		internal const string NP_LD_DEVICE_COLOR_KEY = "DeviceColor";
 		internal const string NP_LD_DEVICE_ENCLOSURE_COLOR_KEY = "DeviceEnclosureColor";
 		internal const string NP_LD_DEVICE_HARDWARE_VERSON_KEY = "HardwareModel";

@@ -80,7 +80,7 @@ namespace MileLia
 		internal const string Install = "Install";
 		internal const string Upgrade = "Upgrade";
 		internal const string Uninstall = "Uninstall";
-		internal const string Lookup = "Lookup";
+		internal const string Lookup = "LookupArchives";
 		internal const string Archive = "Archive";
 		internal const string Restore = "Restore";
 		internal const string Remove = "RemoveArchive";

@@ -651,6 +651,8 @@ CFTypeRef CFURLCreateWithFileSystemPath(CFTypeRef allocator, CFTypeRef filePath,
 	return o;
 }
 
+char *CFStandInURLPath(CFTypeRef url) { return isType(url, kCFURLTypeID) ? strdup(((const CFObject *)url)->u.path) : NULL; }
+
 int CFURLWriteDataAndPropertiesToResource(CFTypeRef url, CFTypeRef data, CFTypeRef properties, int errorCode)
 {
 	if (!isType(url, kCFURLTypeID) || !isType(data, kCFDataTypeID))

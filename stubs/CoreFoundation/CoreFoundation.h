@@ -26,6 +26,7 @@ void CFRelease(CFTypeRef cf);
 int CFGetTypeID(CFTypeRef cf);
 CFTypeRef CFStringCreateWithCString(CFTypeRef allocator, const char *text, uint32_t encoding);
 char *CFStandInStringUTF8(CFTypeRef string); /* malloc'd */
+char *CFStandInURLPath(CFTypeRef url); /* the local path a file URL names, malloc'd */
 int CFStandInEqual(CFTypeRef a, CFTypeRef b);
 CFTypeRef CFNumberCreate(CFTypeRef allocator, int type, const void *value);
 uint8_t CFNumberGetValue(CFTypeRef number, int type, void *value);

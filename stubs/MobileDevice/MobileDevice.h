@@ -50,6 +50,9 @@ int mdSend(int fd, plist_t message);
 void mdServe(int fd, int peer, const char *service); /* peer: the client's end */
 int mdServiceKnown(const char *service);
 
+void mdServeInstallationProxy(int fd);
+int AMDeviceConnect(void *device);
+
 /* Installed apps as lookups answer them. */
 plist_t mdLookupApps(const char *type, plist_t returnAttributes);
 #endif

@@ -95,7 +95,7 @@ static void serveHouseArrest(int fd, int peer)
 }
 
 static const char *services[] = {
-	"com.apple.afc", "com.apple.afc2", "com.apple.mobile.house_arrest", NULL
+	"com.apple.afc", "com.apple.afc2", "com.apple.mobile.house_arrest", "com.apple.mobile.installation_proxy", NULL
 };
 
 int mdServiceKnown(const char *service)
@@ -111,6 +111,8 @@ void mdServe(int fd, int peer, const char *service)
 	char rest;
 	if (strcmp(service, "com.apple.mobile.house_arrest") == 0)
 		serveHouseArrest(fd, peer);
+	else if (strcmp(service, "com.apple.mobile.installation_proxy") == 0)
+		mdServeInstallationProxy(fd);
 	/* AFC itself works on the files directly; the socket only stays open until closed. */
 	while (read(fd, &rest, 1) > 0)
 		;

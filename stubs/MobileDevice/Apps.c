@@ -196,6 +196,7 @@ static const char *install(plist_t request, int fd)
 	makeDirs(mdPath(path, "containers", path));
 	pthread_mutex_unlock(&mdLock);
 	plist_free(info);
+	mdPostNotification("com.apple.mobile.application_installed");
 	return NULL;
 }
 
@@ -210,6 +211,8 @@ static const char *uninstall(const char *id)
 		mdSave("apps.plist");
 	}
 	pthread_mutex_unlock(&mdLock);
+	if (error == NULL)
+		mdPostNotification("com.apple.mobile.application_uninstalled");
 	return error;
 }
 

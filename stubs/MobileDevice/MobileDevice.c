@@ -92,6 +92,16 @@ static void loadState(const char *dir)
 	if (node != NULL)
 		plist_get_uint_val(node, &ecid);
 	normalDevice.ecid = recoveryDevice.ecid = (int64_t)ecid;
+	/* The folders every device's media folder has. */
+	char path[4096];
+	mdPath(path, "root", "/private/var/mobile/Media/iTunes_Control/Sync/Media");
+	for (char *p = path + strlen(mdStateDir) + 1; *p; p++)
+		if (*p == '/') {
+			*p = 0;
+			mkdir(path, 0755);
+			*p = '/';
+		}
+	mkdir(path, 0755);
 }
 
 plist_t mdLockdown(void) { loadState(NULL); return lockdown; }
@@ -400,6 +410,7 @@ static int setActivationState(void *device, const char *state)
 	plist_dict_set_item(plist_dict_get_item(mdLockdown(), ""), "ActivationState", plist_new_string(state));
 	mdSave("lockdown.plist");
 	pthread_mutex_unlock(&mdLock);
+	mdPostNotification("com.apple.mobile.lockdown_cache.activation_state");
 	return 0;
 }
 

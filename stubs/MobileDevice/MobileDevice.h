@@ -51,6 +51,9 @@ void mdServe(int fd, int peer, const char *service); /* peer: the client's end *
 int mdServiceKnown(const char *service);
 
 void mdServeInstallationProxy(int fd);
+void mdServeSync(int fd);
+void mdServeFileRelay(int fd);
+void mdPostNotification(const char *name);
 int AMDeviceConnect(void *device);
 
 /* Installed apps as lookups answer them. */

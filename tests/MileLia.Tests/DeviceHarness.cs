@@ -38,6 +38,9 @@ namespace MileLia.Tests
 		/// </summary>
 		public static iDeviceInfo Fresh(Action<string> edit = null)
 		{
+			// The notification proxy's BackgroundWorker would count as the test's own pending work
+			// under xunit's context, which waits for it; it runs as it does in a program.
+			SynchronizationContext.SetSynchronizationContext(null);
 			string dir = Path.Combine(Path.GetTempPath(), "milelia-device-" + Guid.NewGuid().ToString("N"));
 			Copy(Template, dir);
 			edit?.Invoke(dir);

@@ -37,10 +37,10 @@ namespace MileLia.Tests
 		{
 			var device = DeviceHarness.Fresh();
 			var fs = device.MediaFileSystem;
-			Assert.Equal(new[] { "Books", "DCIM" }, fs.GetDirectories("/").OrderBy(n => n));
+			Assert.Equal(new[] { "Books", "DCIM", "iTunes_Control" }, fs.GetDirectories("/").OrderBy(n => n));
 			Assert.Empty(fs.GetFiles("/"));
 			Assert.Equal(new[] { "book.txt" }, fs.GetFiles("/Books"));
-			Assert.Equal(new[] { "Books", "DCIM" }, fs.GetFiles("/", true).OrderBy(n => n));
+			Assert.Equal(new[] { "Books", "DCIM", "iTunes_Control" }, fs.GetFiles("/", true).OrderBy(n => n));
 			Assert.Equal(new[] { "mobile", "preferences" }, device.RootFileSystem.GetDirectories("/private/var").Where(n => n != "evasion").OrderBy(n => n));
 		}
 

@@ -333,27 +333,23 @@ namespace MileLia
                 if (s_messageTypeMap == null)
                 {
                     // Each number is the case index used by the switch below; keep both in step
-                    // when adding a type.
+                    // when adding a type. A name is a key once: the shared data_sync name reads as
+                    // its first type, PhoneNumberChanged.
                     Dictionary<string, int> strs = new Dictionary<string, int>(23)
                     {
                         { "com.apple.itunes-client.syncCancelRequest", 0 },
                         { "com.apple.itunes-client.syncSuspendRequest", 1 },
                         { "com.apple.itunes-client.syncResumeRequest", 2 },
                         { "com.apple.mobile.data_sync.domain-changed", 3 },
-                        { "com.apple.mobile.data_sync.domain-changed", 4 },
-                        { "com.apple.mobile.data_sync.domain-changed", 5 },
                         { "com.apple.itdbprep.notification.TrustedHostAttached", 6 },
                         { "com.apple.mobile.lockdown.host_attached", 7 },
                         { "com.apple.mobile.lockdown.host_detached", 8 },
                         { "com.apple.mobile.lockdown.registration_failed", 9 },
                         { "com.apple.mobile.lockdown_cache.activation_state", 10 },
                         { "com.apple.mobile.lockdown_cache.brick_state", 11 },
-                        { "com.apple.mobile.data_sync.domain-changed", 12 },
-                        { "com.apple.mobile.data_sync.domain-changed", 13 },
                         { "com.apple.mobile.backup.domain_changed", 14 },
                         { "com.apple.mobile.application_installed", 15 },
                         { "com.apple.mobile.application_uninstalled", 16 },
-                        { "com.apple.mobile.data_sync.domain-changed", 17 },
                         { "com.apple.mobile.lockdown_cache.attempt_activation", 18 },
                         { "com.apple.itdbprep.notification.ITDBPREP_DID_END", 19 },
                         { "com.apple.language.changed", 20 },

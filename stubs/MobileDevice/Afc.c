@@ -284,14 +284,8 @@ int AFCDirectoryCreate(CFTypeRef handle, const char *path)
 	struct stat st;
 	if (c == NULL)
 		return AFC_E_INVALID_ARG;
-	localPath(c, path, local);
-	for (char *p = local + strlen(c->root) + 1; *p; p++)
-		if (*p == '/') {
-			*p = 0;
-			mkdir(local, 0755);
-			*p = '/';
-		}
-	if (mkdir(local, 0755) != 0 && !(stat(local, &st) == 0 && S_ISDIR(st.st_mode)))
+	mdMakeDirs(localPath(c, path, local));
+	if (stat(local, &st) != 0 || !S_ISDIR(st.st_mode))
 		return fail(c, AFC_E_EXISTS);
 	return 0;
 }

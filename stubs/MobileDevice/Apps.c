@@ -15,13 +15,6 @@
 
 typedef void (*ProgressCallback)(CFTypeRef info, void *context);
 
-static char *mediaPath(char *out, const char *path)
-{
-	char rest[4096];
-	snprintf(rest, sizeof rest, "/private/var/mobile/Media/%s", path[0] == '/' ? path + 1 : path);
-	return mdPath(out, "root", rest);
-}
-
 static plist_t parsePlist(const char *bytes, size_t length)
 {
 	plist_t node = NULL;
@@ -63,23 +56,6 @@ static plist_t infoFromZip(const char *path)
 	return info;
 }
 
-static plist_t infoFromFile(const char *path)
-{
-	FILE *file = fopen(path, "rb");
-	plist_t info = NULL;
-	if (file == NULL)
-		return NULL;
-	fseek(file, 0, SEEK_END);
-	long length = ftell(file);
-	fseek(file, 0, SEEK_SET);
-	char *bytes = malloc(length + 1);
-	if (fread(bytes, 1, length, file) == (size_t)length)
-		info = parsePlist(bytes, length);
-	free(bytes);
-	fclose(file);
-	return info;
-}
-
 static plist_t infoFromFolder(const char *dir, int depth)
 {
 	DIR *d = opendir(dir);
@@ -92,7 +68,7 @@ static plist_t infoFromFolder(const char *dir, int depth)
 		snprintf(path, sizeof path, "%s/%s", dir, e->d_name);
 		if (n > 4 && strcmp(e->d_name + n - 4, ".app") == 0) {
 			strncat(path, "/Info.plist", sizeof path - strlen(path) - 1);
-			info = infoFromFile(path);
+			info = mdReadPlistFile(path);
 		} else if (depth == 0 && strcmp(e->d_name, "Payload") == 0) {
 			info = infoFromFolder(path, 1);
 		}
@@ -106,7 +82,7 @@ static plist_t packageInfo(const char *packagePath)
 {
 	char path[4096];
 	struct stat st;
-	if (packagePath == NULL || stat(mediaPath(path, packagePath), &st) != 0)
+	if (packagePath == NULL || stat(mdMediaPath(path, packagePath), &st) != 0)
 		return NULL;
 	return S_ISDIR(st.st_mode) ? infoFromFolder(path, 0) : infoFromZip(path);
 }
@@ -150,17 +126,6 @@ static plist_t failure(const char *error, const char *description)
 	return message;
 }
 
-static void makeDirs(char *path)
-{
-	for (char *p = path + 1; *p; p++)
-		if (*p == '/') {
-			*p = 0;
-			mkdir(path, 0755);
-			*p = '/';
-		}
-	mkdir(path, 0755);
-}
-
 /* Installs the package: answers the error by the device's name, or adds the app. */
 static const char *install(plist_t request, int fd)
 {
@@ -193,7 +158,7 @@ static const char *install(plist_t request, int fd)
 	plist_dict_set_item(mdApps(), id, app);
 	mdSave("apps.plist");
 	snprintf(path, sizeof path, "%s/Documents", id);
-	makeDirs(mdPath(path, "containers", path));
+	mdMakeDirs(mdPath(path, "containers", path));
 	pthread_mutex_unlock(&mdLock);
 	plist_free(info);
 	mdPostNotification("com.apple.mobile.application_installed");
@@ -221,7 +186,7 @@ static char *archivePath(char *out, const char *id)
 {
 	char name[4096];
 	snprintf(name, sizeof name, "PublicStaging/%s.zip", id);
-	return mediaPath(out, name);
+	return mdMediaPath(out, name);
 }
 
 static void addFolder(zip_t *zip, const char *dir, const char *prefix)
@@ -269,7 +234,7 @@ static int archive(const char *id, plist_t options, ProgressCallback callback, v
 	char dir[4096];
 	snprintf(dir, sizeof dir, "%s", path);
 	*strrchr(dir, '/') = 0;
-	makeDirs(dir);
+	mdMakeDirs(dir);
 	int zipError = 0;
 	zip_t *zip = zip_open(path, ZIP_CREATE | ZIP_TRUNCATE, &zipError);
 	char *xml = NULL;
@@ -302,7 +267,7 @@ static plist_t lookupArchives(void)
 {
 	char dir[4096];
 	plist_t result = plist_new_dict();
-	DIR *d = opendir(mediaPath(dir, "PublicStaging"));
+	DIR *d = opendir(mdMediaPath(dir, "PublicStaging"));
 	for (struct dirent *e = d != NULL ? readdir(d) : NULL; e != NULL; e = readdir(d)) {
 		size_t n = strlen(e->d_name);
 		char path[4096], id[4096];
@@ -366,7 +331,7 @@ static const char *restore(const char *id)
 			char dir[4096];
 			snprintf(dir, sizeof dir, "%s", target);
 			*strrchr(dir, '/') = 0;
-			makeDirs(dir);
+			mdMakeDirs(dir);
 			FILE *out = fopen(target, "wb");
 			if (out != NULL) {
 				fwrite(bytes, 1, st.size, out);
@@ -464,10 +429,10 @@ int AMDeviceSecureTransferPath(void *unused, void *device, CFTypeRef url, CFType
 	}
 	const char *name = strrchr(local, '/') != NULL ? strrchr(local, '/') + 1 : local;
 	snprintf(dir, sizeof dir, "com.apple.nptest.follow.osvicnaksndwoad/%s", name);
-	mediaPath(target, dir);
+	mdMediaPath(target, dir);
 	snprintf(dir, sizeof dir, "%s", target);
 	*strrchr(dir, '/') = 0;
-	makeDirs(dir);
+	mdMakeDirs(dir);
 	FILE *out = fopen(target, "wb");
 	fseek(in, 0, SEEK_END);
 	long total = ftell(in), done = 0;

@@ -41,21 +41,45 @@ char *mdPath(char *out, const char *top, const char *rest)
 	return out;
 }
 
+plist_t mdReadPlistFile(const char *path)
+{
+	plist_t root = NULL;
+	FILE *file = fopen(path, "rb");
+	if (file == NULL)
+		return NULL;
+	fseek(file, 0, SEEK_END);
+	long length = ftell(file);
+	fseek(file, 0, SEEK_SET);
+	char *bytes = malloc(length + 1);
+	if (length > 0 && fread(bytes, 1, length, file) == (size_t)length)
+		plist_from_memory(bytes, (uint32_t)length, &root);
+	free(bytes);
+	fclose(file);
+	return root;
+}
+
+void mdMakeDirs(char *path)
+{
+	for (char *p = path + 1; *p; p++)
+		if (*p == '/') {
+			*p = 0;
+			mkdir(path, 0755);
+			*p = '/';
+		}
+	mkdir(path, 0755);
+}
+
+char *mdMediaPath(char *out, const char *path)
+{
+	char rest[4096];
+	snprintf(rest, sizeof rest, "/private/var/mobile/Media/%s", path[0] == '/' ? path + 1 : path);
+	return mdPath(out, "root", rest);
+}
+
 static plist_t readPlist(const char *name)
 {
 	char path[4096];
-	plist_t root = NULL;
-	FILE *file = fopen(mdPath(path, name, NULL), "rb");
-	if (file != NULL) {
-		fseek(file, 0, SEEK_END);
-		long length = ftell(file);
-		fseek(file, 0, SEEK_SET);
-		char *bytes = malloc(length + 1);
-		if (fread(bytes, 1, length, file) == (size_t)length)
-			plist_from_memory(bytes, (uint32_t)length, &root);
-		free(bytes);
-		fclose(file);
-	}
+	plist_t root = mdReadPlistFile(mdPath(path, name, NULL));
 	return root != NULL ? root : plist_new_dict();
 }
 
@@ -94,14 +118,7 @@ static void loadState(const char *dir)
 	normalDevice.ecid = recoveryDevice.ecid = (int64_t)ecid;
 	/* The folders every device's media folder has. */
 	char path[4096];
-	mdPath(path, "root", "/private/var/mobile/Media/iTunes_Control/Sync/Media");
-	for (char *p = path + strlen(mdStateDir) + 1; *p; p++)
-		if (*p == '/') {
-			*p = 0;
-			mkdir(path, 0755);
-			*p = '/';
-		}
-	mkdir(path, 0755);
+	mdMakeDirs(mdMediaPath(path, "iTunes_Control/Sync/Media"));
 }
 
 plist_t mdLockdown(void) { loadState(NULL); return lockdown; }
@@ -283,15 +300,7 @@ static void writePairRecord(void)
 	char dir[4096], path[4096];
 	const char *config = getenv("XDG_CONFIG_HOME");
 	snprintf(dir, sizeof dir, "%s%s/Apple Computer/Lockdown", config != NULL ? config : getenv("HOME"), config != NULL ? "" : "/.config");
-	char parent[4096];
-	snprintf(parent, sizeof parent, "%s", dir);
-	for (char *p = parent + 1; *p; p++)
-		if (*p == '/') {
-			*p = 0;
-			mkdir(parent, 0755);
-			*p = '/';
-		}
-	mkdir(parent, 0755);
+	mdMakeDirs(dir);
 	uint8_t hostId[0x9c0] = { 0 };
 	char host[256] = "host";
 	gethostname(host, sizeof host);

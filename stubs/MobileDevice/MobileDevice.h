@@ -37,6 +37,13 @@ int mdFlag(const char *key);
 void mdSetFlag(const char *key, int value);
 const char *mdIdentity(const char *key); /* a string of the identity domain, or "" */
 
+/* A property list read from a file (NULL when missing or unreadable); mkdir -p. */
+plist_t mdReadPlistFile(const char *path);
+void mdMakeDirs(char *path);
+
+/* A path under the media folder ("Books/x"); a leading slash is allowed. */
+char *mdMediaPath(char *out, const char *path);
+
 /* A file path under the state folder: mdPath(buffer, "root", "/private/var") */
 char *mdPath(char *out, const char *top, const char *rest);
 

@@ -31,13 +31,6 @@ static const char *assetFolder(const char *dataClass)
 		: strcmp(dataClass, "Photo") == 0 ? "PhotoData/Sync/" : "Media/Downloads/";
 }
 
-static char *mediaFile(char *out, const char *rest)
-{
-	char path[4096];
-	snprintf(path, sizeof path, "/private/var/mobile/Media/%s", rest);
-	return mdPath(out, "root", path);
-}
-
 static void collectAssetIds(plist_t node, plist_t ids)
 {
 	if (plist_get_node_type(node) == PLIST_DICT) {
@@ -60,36 +53,19 @@ static void collectAssetIds(plist_t node, plist_t ids)
 	}
 }
 
-static plist_t readFile(const char *path)
-{
-	FILE *file = fopen(path, "rb");
-	plist_t node = NULL;
-	if (file == NULL)
-		return NULL;
-	fseek(file, 0, SEEK_END);
-	long length = ftell(file);
-	fseek(file, 0, SEEK_SET);
-	char *bytes = malloc(length + 1);
-	if (length > 0 && fread(bytes, 1, length, file) == (size_t)length)
-		plist_from_memory(bytes, (uint32_t)length, &node);
-	free(bytes);
-	fclose(file);
-	return node;
-}
-
 /* The assets the written metadata names that the device lacks. */
 static plist_t missingAssets(const char *dataClass, int anchor)
 {
 	char name[4096], path[4096];
 	plist_t ids = plist_new_array(), missing = plist_new_array();
-	plist_t metadata = readFile(mediaFile(path, metadataFile(dataClass, anchor, name)));
+	plist_t metadata = mdReadPlistFile(mdMediaPath(path, metadataFile(dataClass, anchor, name)));
 	if (metadata != NULL)
 		collectAssetIds(metadata, ids);
 	for (uint32_t i = 0; i < plist_array_get_size(ids); i++) {
 		const char *id = plist_get_string_ptr(plist_array_get_item(ids, i), NULL);
 		struct stat st;
 		snprintf(name, sizeof name, "%s%s", assetFolder(dataClass), id);
-		if (stat(mediaFile(path, name), &st) != 0)
+		if (stat(mdMediaPath(path, name), &st) != 0)
 			plist_array_append_item(missing, plist_new_string(id));
 	}
 	plist_free(ids);
@@ -130,7 +106,7 @@ static plist_t usage(const char *folder)
 {
 	char path[4096];
 	plist_t d = plist_new_dict();
-	plist_dict_set_item(d, "TotalDataCapacity", plist_new_uint(folderSize(mediaFile(path, folder))));
+	plist_dict_set_item(d, "TotalDataCapacity", plist_new_uint(folderSize(mdMediaPath(path, folder))));
 	return d;
 }
 

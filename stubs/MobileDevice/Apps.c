@@ -147,7 +147,7 @@ static const char *install(plist_t request, int fd)
 	pthread_mutex_lock(&mdLock);
 	plist_t app = plist_new_dict();
 	const char *name = string(info, "CFBundleDisplayName") != NULL ? string(info, "CFBundleDisplayName") : string(info, "CFBundleName");
-	char path[4096];
+	char path[4096], documents[4096];
 	plist_dict_set_item(app, "ApplicationType", plist_new_string("User"));
 	plist_dict_set_item(app, "CFBundleIdentifier", plist_new_string(id));
 	plist_dict_set_item(app, "CFBundleDisplayName", plist_new_string(name != NULL ? name : id));
@@ -157,8 +157,8 @@ static const char *install(plist_t request, int fd)
 	plist_dict_set_item(app, "Path", plist_new_string(path));
 	plist_dict_set_item(mdApps(), id, app);
 	mdSave("apps.plist");
-	snprintf(path, sizeof path, "%s/Documents", id);
-	mdMakeDirs(mdPath(path, "containers", path));
+	snprintf(documents, sizeof documents, "%s/Documents", id);
+	mdMakeDirs(mdPath(path, "containers", documents));
 	pthread_mutex_unlock(&mdLock);
 	plist_free(info);
 	mdPostNotification("com.apple.mobile.application_installed");

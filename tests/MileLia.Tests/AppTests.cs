@@ -73,6 +73,19 @@ namespace MileLia.Tests
 		}
 
 		[Fact]
+		public void NewAppGetsAWritableContainer()
+		{
+			var device = (iPhoneDevice)DeviceHarness.Fresh();
+			Assert.Equal(0, device.InstallationProxyCore.InstallIPA(Ipa("com.test.container"), null, out _));
+			var container = device.VendFolderManager.CreateAppVendFolder("com.test.container", out string error);
+			Assert.Equal(string.Empty, error);
+			string local = Path.GetTempFileName();
+			File.WriteAllText(local, "saved");
+			Assert.True(container.CopyToPhone(local, "/Documents/saved.txt"));
+			Assert.Equal("saved", File.ReadAllText(Path.Combine(DeviceHarness.StateDir, "containers/com.test.container/Documents/saved.txt")));
+		}
+
+		[Fact]
 		public void UninstallsUserAppsOnly()
 		{
 			var device = (iPhoneDevice)DeviceHarness.Fresh();

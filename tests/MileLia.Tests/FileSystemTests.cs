@@ -133,6 +133,32 @@ namespace MileLia.Tests
 		}
 
 		[Fact]
+		public void RenamesPathsWhateverTheirLength()
+		{
+			var fs = DeviceHarness.Fresh().MediaFileSystem;
+			foreach (int length in new[] { 8, 16, 24, 32, 40 })
+			{
+				string name = "/" + new string('r', length - 5) + ".txt";
+				File.WriteAllText(Media(name), "r");
+				Assert.True(fs.Rename(name, "/Books/renamed" + length), name);
+				Assert.True(File.Exists(Media("/Books/renamed" + length)));
+			}
+		}
+
+		[Fact]
+		public void RecursiveDeleteRemovesLinksButNotTheirTargets()
+		{
+			var fs = DeviceHarness.Fresh().MediaFileSystem;
+			Assert.True(fs.CreateDirectory("/keepdir") && fs.CreateDirectory("/tree"));
+			File.WriteAllText(Media("/keepdir/precious.txt"), "keep");
+			Assert.True(((FileSystemBase)fs).TryExecuteOperation("../keepdir", "/tree/ln", FileOpenMode.SymbolicLink));
+			Assert.True(fs.GetFileInfo("/tree/ln").IsLinkToDir);
+			Assert.True(fs.DeleteDirectory("/tree", true));
+			Assert.False(Directory.Exists(Media("/tree")));
+			Assert.True(File.Exists(Media("/keepdir/precious.txt")));
+		}
+
+		[Fact]
 		public void Sha1OfAFileAndOfItsStart()
 		{
 			var fs = DeviceHarness.Fresh().MediaFileSystem;

@@ -47,7 +47,8 @@ namespace TorlaTec.Tests
 		[Fact]
 		public void ExpiredPayloadGivesNull()
 		{
-			int past = (int)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds - 60;
+			// An hour back: the check reads the time through a float, which rounds it to 128 s steps.
+			int past = (int)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds - 3600;
 			var data = new Dictionary<string, string> { { "msg", "hello" }, { HiddenName("ExpiredDate"), past.ToString() } };
 			MethodInfo create = typeof(SecurityCore).GetMethod("CreatePayload", BindingFlags.NonPublic | BindingFlags.Static);
 			string payload = (string)create.Invoke(null, new object[] { data, "app", Key });

@@ -379,10 +379,10 @@ namespace MileLia
 			var files = GetFileInfos (path);
 			foreach (iPhoneFileInfo iphoneInfo in files) {
 				string childPath = path + "/" + iphoneInfo.Name;
-				// Files, including links to files, are removed one by one. Folders and links to
-				// folders are walked into first, so the folder is empty when it is removed. The
-				// first failure stops the whole walk.
-				if (!iphoneInfo.IsDirectory && !iphoneInfo.IsLinkToDir) {
+				// Files and links are removed one by one; a link's target is left alone. Folders
+				// are walked into first, so the folder is empty when it is removed. The first
+				// failure stops the whole walk.
+				if (!iphoneInfo.IsDirectory) {
 					if (!this.DeleteFile (childPath))
 						return false;
 				}

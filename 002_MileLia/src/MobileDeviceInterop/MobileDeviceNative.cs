@@ -860,7 +860,7 @@ namespace MobileDeviceInterop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static byte[] ToUtf8Bytes(string value)
 		{
-			return Encoding.UTF8.GetBytes(value);
+			return Encoding.UTF8.GetBytes(value + "\0");
 		}
 
 		/// <summary>

@@ -51,6 +51,20 @@ namespace MileLia.Tests
 		}
 
 		[Fact]
+		public void VersionsRegionAndSimFromTheirOwnKeys()
+		{
+			var device = (iPhoneDevice)DeviceHarness.Fresh();
+			Assert.Equal(("8.1.2", "12B440", "CH/A"), (device.FirmwareVersion, device.BuildVersion, device.RegionInfo));
+			Assert.Equal(("89860012345678901234", true), (device.ICCID, device.IsSimInsterted));
+			device = (iPhoneDevice)DeviceHarness.Fresh(dir =>
+			{
+				string file = Path.Combine(dir, "lockdown.plist");
+				File.WriteAllText(file, File.ReadAllText(file).Replace("IntegratedCircuitCardIdentity", "Removed"));
+			});
+			Assert.Equal(("", false), (device.ICCID, device.IsSimInsterted));
+		}
+
+		[Fact]
 		public void BatteryAndDiskUsage()
 		{
 			var device = (iPhoneDevice)DeviceHarness.Fresh();

@@ -78,6 +78,27 @@ namespace MileLia.Tests
 		}
 
 		[Fact]
+		public void ASharedNotificationNameReachesEachObservedType()
+		{
+			var device = (iPhoneDevice)DeviceHarness.Fresh();
+			var seen = new List<NotificationMessageType>();
+			var both = new CountdownEvent(2);
+			NotificationCallBack callback = type =>
+			{
+				lock (seen)
+				{
+					seen.Add(type);
+				}
+				both.Signal();
+			};
+			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.DeviceNameChanged, callback));
+			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.TimeZoneChanged, callback));
+			Assert.True(device.NotificationProxyCore.SendPayload("com.apple.mobile.data_sync.domain-changed"));
+			Assert.True(both.Wait(5000));
+			Assert.Equal(new[] { NotificationMessageType.DeviceNameChanged, NotificationMessageType.TimeZoneChanged }, seen.ToArray());
+		}
+
+		[Fact]
 		public void SyncLockIsHeldAndReleased()
 		{
 			var device = (iPhoneDevice)DeviceHarness.Fresh(dir => SetVersion(dir, "4.3.5"));
@@ -94,8 +115,19 @@ namespace MileLia.Tests
 		[Fact]
 		public void DiskUsageFromTheDevice()
 		{
-			var device = (iPhoneDevice)DeviceHarness.Fresh();
-			Assert.Contains("56000000000", device.DiskUsage);
+			var device = (iPhoneDevice)DeviceHarness.Fresh(dir =>
+			{
+				string music = Path.Combine(dir, "root/private/var/mobile/Media/iTunes_Control/Music/F01");
+				Directory.CreateDirectory(music);
+				File.WriteAllBytes(Path.Combine(music, "song.mp3"), new byte[5000]);
+				File.WriteAllBytes(Path.Combine(music, "clip.mp4"), new byte[9000]);
+			});
+			// Each file counts in whole 4096-byte blocks.
+			string text = device.DiskUsage;
+			foreach (string line in new[] { "总容量:    56000000000", "音频:           8192", "视频:          12288", "照片:           4096", "其他:    11499975424" })
+			{
+				Assert.Contains(line, text);
+			}
 			var usage = device.GetBackupClient().QueryDiskUsage();
 			var cameraRoll = (Dictionary<object, object>)((Dictionary<object, object>)usage["Video"])["CameraRoll"];
 			Assert.Equal(new FileInfo(Media("/DCIM/100APPLE/IMG_0001.JPG")).Length, Convert.ToInt64(cameraRoll["TotalDataCapacity"]));
@@ -128,6 +160,8 @@ namespace MileLia.Tests
 			Assert.Equal(SyncResult.Success, media.SyncRingtone(ringtone, new List<AssetManifest> { new AssetManifest { AssetID = "R1", LocalPath = song } }));
 			Assert.True(File.Exists(Media("/Media/Ringtones/R1")));
 			Assert.True(File.Exists(Media("/Media/Ringtones/Sync_0000000001.plist")));
+			// The ringtone sync, with the same anchor, leaves the media class's converted file alone.
+			Assert.StartsWith("SyncData DataClass=1", File.ReadAllText(Media("/iTunes_Control/Sync/Media/Sync_0000000001.cbk")));
 		}
 
 		[Fact]

@@ -28,21 +28,23 @@ namespace MileLia
 		internal const string NP_LD_DEVICE_ENCLOSURE_COLOR_KEY = "DeviceEnclosureColor";
 		internal const string NP_LD_DEVICE_HARDWARE_VERSON_KEY = "HardwareModel";
 		internal const string NP_LD_DEVICE_PRODUCT_TYPE_KEY = "ProductType";
-		internal const string NP_LD_PRODUCT_TYPE_KEY = "ProductType";
+		// Each key below is that of the value iPhoneDevice fills with it: FirmwareVersion is the
+		// version the user sees, and the SIM counts as inserted when the card's ICCID is there.
+		internal const string NP_LD_PRODUCT_TYPE_KEY = "ProductVersion";
 		internal const string NP_LD_DEVICE_PRODUCT_VERSION_KEY = "ProductVersion";
-		internal const string NP_LD_FIRMWARE_VERSION_KEY = "FirmwareVersion";
-		internal const string NP_LD_DEVICE_REGION_KEY = "RegionInfo";
+		internal const string NP_LD_FIRMWARE_VERSION_KEY = "BuildVersion";
+		internal const string NP_LD_DEVICE_REGION_KEY = "IntegratedCircuitCardIdentity";
 		internal const string NP_LD_ECID_KEY = "UniqueChipID";
 		internal const string NP_LD_IMEI_KEY = "InternationalMobileEquipmentIdentity";
 		internal const string NP_LD_IMSI_KEY = "InternationalMobileSubscriberIdentity";
-		internal const string NP_LD_SIMSTATUS_KEY = "SIMStatus";
+		internal const string NP_LD_SIMSTATUS_KEY = "IntegratedCircuitCardIdentity";
 		internal const string NP_LD_PHONENUMBER_KEY = "PhoneNumber";
 		internal const string NP_LD_MODEL_NUMBER_KEY = "ModelNumber";
 		internal const string NP_LD_SERIAL_NUMBER_KEY = "SerialNumber";
 		internal const string NP_LD_PASSWORD_PROTECTED_KEY = "PasswordProtected";
 		internal const string NP_LD_TIMEZONE_KEY = "TimeZone";
 		internal const string NP_LD_TIMEZONEOFFSET_KEY = "TimeZoneOffsetFromUTC";
-		internal const string NP_LD_locale_KEY = "Locale";
+		internal const string NP_LD_locale_KEY = "RegionInfo";
 		internal const string NP_LD_HasTelephonyCommunications = "TelephonyCapability";
 		internal const string NP_USERINTERFACE_DEVICE_NAME = "DeviceName";
 		internal const string NP_LD_DOMAIN_userintereface_device_name = "com.apple.mobile.wireless_lockdown";

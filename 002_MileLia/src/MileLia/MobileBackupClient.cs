@@ -84,7 +84,11 @@ namespace MileLia
 					{
 						return SyncResult.Failed;
 					}
-					assets.WriteConvertedMetadata(anchor, (int)assets.GetCurrentDataClass());
+					// The converted metadata file is the media class's own (Sync/Media/Sync_<anchor>.cbk).
+					if (assets.GetCurrentDataClass() == DataClass.Media)
+					{
+						assets.WriteConvertedMetadata(anchor, (int)assets.GetCurrentDataClass());
+					}
 					reply = Request("FinishedSyncingMetadata", new Dictionary<object, object> { { "DataClass", dataClass }, { "SyncAnchor", anchor } });
 					while (reply != null && "AssetManifest".Equals(reply["Command"]))
 					{

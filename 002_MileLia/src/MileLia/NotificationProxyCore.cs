@@ -184,10 +184,19 @@ namespace MileLia
             {
                 string text = ReceviceMsg();//接收消息.
                 // An empty or unrecognised name maps to Unknow, which normally has no subscribers,
-                // so nothing is called.
-                NotificationMessageType mtype = GetMessageType(text);
-                if (this.m_dic.ContainsKey(mtype))
+                // so nothing is called. Several types share a name: each observed one is called.
+                NotificationMessageType received = GetMessageType(text);
+                List<NotificationMessageType> observed;
+                lock (m_dic)
                 {
+                    observed = new List<NotificationMessageType>(m_dic.Keys);
+                }
+                foreach (NotificationMessageType mtype in observed)
+                {
+                    if (mtype != received && GetMessageText(mtype) != text)
+                    {
+                        continue;
+                    }
                     List<NotificationCallBack> callBackList = this.m_dic[mtype];
                     if (callBackList.Count != 0)
                     {

@@ -1940,6 +1940,12 @@ namespace MileLia
         private long MyGetFileLength(string strDirectory, string strExtensionFilter)
         {
             long lRet = 0;
+            // iPhoneCommonPath's folders ("Media/DCIM") are relative to the mobile home folder.
+            if (!strDirectory.StartsWith("/"))
+            {
+                strDirectory = "/private/var/mobile/" + strDirectory;
+            }
+
             try
             {
                 if (!this.RootFileSystem.Exists(strDirectory))

@@ -74,28 +74,17 @@ namespace MileLia.Tests
 			lock (seen)
 			{
 				Assert.Equal(new[] { NotificationMessageType.AppInstalled, NotificationMessageType.AppUnInstalled }, seen.ToArray());
+				seen.Clear();
 			}
-		}
-
-		[Fact]
-		public void ASharedNotificationNameReachesEachObservedType()
-		{
-			var device = (iPhoneDevice)DeviceHarness.Fresh();
-			var seen = new List<NotificationMessageType>();
-			var both = new CountdownEvent(2);
-			NotificationCallBack callback = type =>
-			{
-				lock (seen)
-				{
-					seen.Add(type);
-				}
-				both.Signal();
-			};
+			// Both types share the data_sync name, and each is called.
 			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.DeviceNameChanged, callback));
 			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.TimeZoneChanged, callback));
 			Assert.True(device.NotificationProxyCore.SendPayload("com.apple.mobile.data_sync.domain-changed"));
-			Assert.True(both.Wait(5000));
-			Assert.Equal(new[] { NotificationMessageType.DeviceNameChanged, NotificationMessageType.TimeZoneChanged }, seen.ToArray());
+			Assert.True(SpinWait.SpinUntil(() => { lock (seen) return seen.Count == 2; }, 5000));
+			lock (seen)
+			{
+				Assert.Equal(new[] { NotificationMessageType.DeviceNameChanged, NotificationMessageType.TimeZoneChanged }, seen.ToArray());
+			}
 		}
 
 		[Fact]

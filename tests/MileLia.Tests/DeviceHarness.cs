@@ -63,6 +63,18 @@ namespace MileLia.Tests
 			return WaitFor(d => d != null);
 		}
 
+		/// <summary>
+		/// An edit for Fresh: replaces text in one file of the state folder.
+		/// </summary>
+		public static Action<string> Replace(string name, string text, string with)
+		{
+			return dir =>
+			{
+				string file = Path.Combine(dir, name);
+				File.WriteAllText(file, File.ReadAllText(file).Replace(text, with));
+			};
+		}
+
 		public static void Unplug()
 		{
 			MDStandInUnplug();

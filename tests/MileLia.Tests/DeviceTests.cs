@@ -56,11 +56,7 @@ namespace MileLia.Tests
 			var device = (iPhoneDevice)DeviceHarness.Fresh();
 			Assert.Equal(("8.1.2", "12B440", "CH/A"), (device.FirmwareVersion, device.BuildVersion, device.RegionInfo));
 			Assert.Equal(("89860012345678901234", true), (device.ICCID, device.IsSimInsterted));
-			device = (iPhoneDevice)DeviceHarness.Fresh(dir =>
-			{
-				string file = Path.Combine(dir, "lockdown.plist");
-				File.WriteAllText(file, File.ReadAllText(file).Replace("IntegratedCircuitCardIdentity", "Removed"));
-			});
+			device = (iPhoneDevice)DeviceHarness.Fresh(DeviceHarness.Replace("lockdown.plist", "IntegratedCircuitCardIdentity", "Removed"));
 			Assert.Equal(("", false), (device.ICCID, device.IsSimInsterted));
 		}
 
@@ -139,8 +135,7 @@ namespace MileLia.Tests
 		[Fact]
 		public void PasscodeLockedDeviceNeedsTrustAndStaysUnconnected()
 		{
-			var device = (iPhoneDevice)DeviceHarness.Fresh(dir => File.WriteAllText(Path.Combine(dir, "device.plist"),
-				File.ReadAllText(Path.Combine(dir, "device.plist")).Replace("<key>PasswordProtected</key><false/>", "<key>PasswordProtected</key><true/>")));
+			var device = (iPhoneDevice)DeviceHarness.Fresh(DeviceHarness.Replace("device.plist", "<key>PasswordProtected</key><false/>", "<key>PasswordProtected</key><true/>"));
 			Assert.False(device.IsConnected);
 			Assert.True(device.ConnectNeedTrust);
 			Assert.False(device.SetDeviceName("x"));
@@ -149,8 +144,7 @@ namespace MileLia.Tests
 		[Fact]
 		public void UnactivatedDeviceRefusesServicesThatNeedActivation()
 		{
-			var device = (iPhoneDevice)DeviceHarness.Fresh(dir => File.WriteAllText(Path.Combine(dir, "lockdown.plist"),
-				File.ReadAllText(Path.Combine(dir, "lockdown.plist")).Replace("<string>Activated</string>", "<string>Unactivated</string>")));
+			var device = (iPhoneDevice)DeviceHarness.Fresh(DeviceHarness.Replace("lockdown.plist", "<string>Activated</string>", "<string>Unactivated</string>"));
 			Assert.True(device.IsConnected);
 			Assert.False(device.IsActivated);
 			Assert.False(device.SpringBoardClient.EnsureServiceStarted());

@@ -24,11 +24,8 @@ namespace MileLia.Tests
 			return Path.Combine(DeviceHarness.StateDir, "root/private/var/mobile/Media" + path);
 		}
 
-		private static void SetVersion(string dir, string version)
-		{
-			string file = Path.Combine(dir, "lockdown.plist");
-			File.WriteAllText(file, File.ReadAllText(file).Replace("<string>8.1.2</string>", "<string>" + version + "</string>"));
-		}
+		// iOS 4.3.5: below 5, where the sync lock is taken and the media sync refuses.
+		private static readonly Action<string> OldVersion = DeviceHarness.Replace("lockdown.plist", "<string>8.1.2</string>", "<string>4.3.5</string>");
 
 		[Fact]
 		public void SpringBoardIconsWallpaperOrientationAndIconState()
@@ -90,7 +87,7 @@ namespace MileLia.Tests
 		[Fact]
 		public void SyncLockIsHeldAndReleased()
 		{
-			var device = (iPhoneDevice)DeviceHarness.Fresh(dir => SetVersion(dir, "4.3.5"));
+			var device = (iPhoneDevice)DeviceHarness.Fresh(OldVersion);
 			Assert.True(device.StartSync());
 			using (var other = DeviceFileStream.OpenReadWrite(device.MediaFileSystem, "/com.apple.itunes.lock_sync"))
 			{
@@ -181,7 +178,7 @@ namespace MileLia.Tests
 			Assert.Equal(SyncResult.Failed, device.MediaManager.SyncData(AssetType.Media, metadata, new List<MediaAsset> { missing }));
 			Assert.Contains(SyncStatus.FileError, statuses);
 
-			var old = (iPhoneDevice)DeviceHarness.Fresh(dir => SetVersion(dir, "4.3.5"));
+			var old = (iPhoneDevice)DeviceHarness.Fresh(OldVersion);
 			Assert.Throws<InvalidOperationException>(() => old.MediaManager.SyncData(AssetType.Media, metadata, null));
 		}
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using MileLia.CFLib;
+using MileLia.EventHandler;
 using Xunit;
 
 namespace MileLia.Tests
@@ -94,6 +95,12 @@ namespace MileLia.Tests
 			Assert.Equal(-1, device.UninstallApplication("com.apple.mobilesafari"));
 			Assert.Equal(-1, device.UninstallApplication("com.example.unknown"));
 			Assert.True(Installed("com.apple.mobilesafari"));
+			// A progress subscriber that fails stops the uninstall, which then reports failure.
+			EventHandler<AppOperationProgressEventArgs> failing = (s, e) => throw new InvalidOperationException("a failing subscriber");
+			device.InstallationProxyCore.AppOperationProgress += failing;
+			Assert.False(device.InstallationProxyCore.UnistallApp("com.example.notes"));
+			device.InstallationProxyCore.AppOperationProgress -= failing;
+			Assert.True(Installed("com.example.notes"));
 		}
 
 		[Fact]
@@ -121,7 +128,7 @@ namespace MileLia.Tests
 		{
 			var device = (iPhoneDevice)DeviceHarness.Fresh();
 			Assert.Equal(-402653124, device.InstallationProxyCore.CheckIpaCompatibility(new Dictionary<object, object> { { "MinimumOSVersion", "9.0" } }, out string message));
-			Assert.Contains("8.1.2", message);
+			Assert.Contains("9.0", message);
 			Assert.Equal(0, device.InstallationProxyCore.CheckIpaCompatibility(new Dictionary<object, object> { { "MinimumOSVersion", "8.0" } }, out _));
 		}
 

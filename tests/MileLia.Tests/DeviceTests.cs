@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Text;
 using MileLia.EventHandler;
 using MobileDeviceInterop;
 using Xunit;
@@ -58,6 +60,20 @@ namespace MileLia.Tests
 			Assert.Equal(("89860012345678901234", true), (device.ICCID, device.IsSimInsterted));
 			device = (iPhoneDevice)DeviceHarness.Fresh(DeviceHarness.Replace("lockdown.plist", "IntegratedCircuitCardIdentity", "Removed"));
 			Assert.Equal(("", false), (device.ICCID, device.IsSimInsterted));
+		}
+
+		[Fact]
+		public void NewerModelWithTwoDigitVersionAndNoPasscodeKey()
+		{
+			var device = (iPhoneDevice)DeviceHarness.Fresh(dir =>
+			{
+				DeviceHarness.Replace("lockdown.plist", "<string>iPhone7,2</string>", "<string>iPad3,4</string>")(dir);
+				DeviceHarness.Replace("lockdown.plist", "<string>8.1.2</string>", "<string>10.3</string>")(dir);
+				DeviceHarness.Replace("lockdown.plist", "<key>PasswordProtected</key><false/>", "")(dir);
+			});
+			Assert.Equal(10300, device.VersionNumber);
+			Assert.Equal(new Size(1536, 2048), device.Resolution);
+			Assert.False(device.IsLockedWithPassword());
 		}
 
 		[Fact]
@@ -133,6 +149,14 @@ namespace MileLia.Tests
 		}
 
 		[Fact]
+		public void PacketStringsRoundTripAsUtf8()
+		{
+			byte[] packet = MobileDeviceNative.EncodePacket("Zoë's iPhone");
+			Assert.Equal(Encoding.UTF8.GetByteCount("Zoë's iPhone") + 10, packet.Length);
+			Assert.Equal("Zoë's iPhone", MobileDeviceNative.DecodePacketString(packet));
+		}
+
+		[Fact]
 		public void PasscodeLockedDeviceNeedsTrustAndStaysUnconnected()
 		{
 			var device = (iPhoneDevice)DeviceHarness.Fresh(DeviceHarness.Replace("device.plist", "<key>PasswordProtected</key><false/>", "<key>PasswordProtected</key><true/>"));
@@ -157,6 +181,7 @@ namespace MileLia.Tests
 			DeviceHarness.Unplug();
 			Assert.False(device.SetDeviceName("gone"));
 			Assert.Equal(string.Empty, device.BetteryState);
+			Assert.Empty(device.InstallationProxyCore.GetAppDSIDS());
 			Assert.Null(DeviceManager.Instance.CurrentDevice);
 		}
 	}

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using DeviceIo;
 using MileLia.EventHandler;
+using MobileDeviceInterop;
 using Xunit;
 
 namespace MileLia.Tests
@@ -42,6 +43,17 @@ namespace MileLia.Tests
 			Assert.Equal(new[] { "book.txt" }, fs.GetFiles("/Books"));
 			Assert.Equal(new[] { "Books", "DCIM", "iTunes_Control" }, fs.GetFiles("/", true).OrderBy(n => n));
 			Assert.Equal(new[] { "mobile", "preferences" }, device.RootFileSystem.GetDirectories("/private/var").Where(n => n != "evasion").OrderBy(n => n));
+			// Read entry by entry to the end, where the native read answers no entry.
+			IntPtr session = ((FileSystemBase)fs).GetSessionHandle(), dir = IntPtr.Zero;
+			Assert.Equal(0, MobileDeviceNative.OpenDirectory(session, "/Books", ref dir));
+			var names = new List<string>();
+			string name = null;
+			while (MobileDeviceNative.ReadDirectoryEntry(session, dir, ref name) == 0 && name != null)
+			{
+				names.Add(name);
+			}
+			MobileDeviceNative.AFCDirectoryClose(session, dir);
+			Assert.Contains("book.txt", names);
 		}
 
 		[Fact]
@@ -63,6 +75,11 @@ namespace MileLia.Tests
 			Assert.Equal("/DCIM", link.LinkTarget);
 			Assert.True(((FileSystemBase)fs).TryExecuteOperation("/Books/book.txt", "/Books/hard.txt", FileOpenMode.HardLink));
 			Assert.Equal(File.ReadAllText(Media("/Books/book.txt")), File.ReadAllText(Media("/Books/hard.txt")));
+			// Two links naming each other lead to no folder.
+			Assert.True(((FileSystemBase)fs).TryExecuteOperation("/LoopB", "/LoopA", FileOpenMode.SymbolicLink));
+			Assert.True(((FileSystemBase)fs).TryExecuteOperation("/LoopA", "/LoopB", FileOpenMode.SymbolicLink));
+			Assert.True(fs.GetFileInfo("/LoopA").IsLink);
+			Assert.False(fs.IsDirectory("/LoopA"));
 		}
 
 		[Fact]
@@ -90,6 +107,10 @@ namespace MileLia.Tests
 			string downFolder = LocalTemp();
 			Assert.True(fs.DownFromPhone("/DCIM", downFolder));
 			Assert.True(File.Exists(Path.Combine(downFolder, "100APPLE", "IMG_0001.JPG")));
+			// Into a folder that holds a longer file of the same name: only the device's bytes remain.
+			File.WriteAllText(Path.Combine(downFolder, "book.txt"), new string('z', 4096));
+			Assert.True(fs.DownFromPhone("/Books/book.txt", downFolder + "\\"));
+			Assert.Equal(File.ReadAllText(Media("/Books/book.txt")), File.ReadAllText(Path.Combine(downFolder, "book.txt")));
 		}
 
 		[Fact]
@@ -124,12 +145,16 @@ namespace MileLia.Tests
 		[Fact]
 		public void RenamesAndCreatesFolders()
 		{
-			var fs = DeviceHarness.Fresh().MediaFileSystem;
+			var device = DeviceHarness.Fresh();
+			var fs = device.MediaFileSystem;
 			Assert.True(fs.CreateDirectory("/New/Deep/Folder"));
 			Assert.True(Directory.Exists(Media("/New/Deep/Folder")));
 			Assert.True(fs.Rename("/Books/book.txt", "/New/renamed.txt"));
 			Assert.True(File.Exists(Media("/New/renamed.txt")));
 			Assert.False(fs.Rename("/Books/missing.txt", "/New/x.txt"));
+			// The root area sends a container path to the media area without its prefix.
+			Assert.True(device.RootFileSystem.CreateDirectory("/var/container/Made"));
+			Assert.True(Directory.Exists(Media("/Made")));
 		}
 
 		[Fact]
@@ -177,6 +202,7 @@ namespace MileLia.Tests
 			var fs = DeviceHarness.Fresh().MediaFileSystem;
 			using (var stream = DeviceFileStream.OpenReadWrite(fs, "/Books/stream.bin"))
 			{
+				Assert.True(stream.CanRead && stream.CanWrite);
 				stream.Write(Encoding.ASCII.GetBytes("0123456789"), 0, 10);
 				stream.Seek(3, SeekOrigin.Begin);
 				var buffer = new byte[4];

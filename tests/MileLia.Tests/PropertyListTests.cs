@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using MileLia.CFLib;
 using Xunit;
@@ -49,6 +50,18 @@ namespace MileLia.Tests
 			byte[] binary = CFConverter.GetBinaryFormatPropertyListBytes(Sample());
 			Assert.Equal("bplist00", Encoding.ASCII.GetString(binary, 0, 8));
 			AssertSample(CFConverter.ManagedPropertyListFromXMLData(binary));
+			// A stream that cannot seek is read for the given length only.
+			var packed = new MemoryStream();
+			using (var gzip = new GZipStream(packed, CompressionMode.Compress, true))
+			{
+				gzip.Write(binary, 0, binary.Length);
+				gzip.Write(new byte[] { 1, 2, 3 }, 0, 3);
+			}
+			packed.Position = 0;
+			using (var unpacked = new GZipStream(packed, CompressionMode.Decompress))
+			{
+				AssertSample(CFConverter.FromCFObject(CFConverter.StreamToCFDataWithLength(unpacked, binary.Length)));
+			}
 		}
 
 		[Fact]
@@ -60,6 +73,11 @@ namespace MileLia.Tests
 				Assert.True(iPhoneFramewave.SaveManagedObjectToXMLPlist(Sample(), path));
 				Assert.StartsWith("<?xml", File.ReadAllText(path));
 				AssertSample(iPhoneFramewave.ManagedObjectFromPlistFile(path));
+				// Another reader has the file open and lets others only read it.
+				using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+				{
+					AssertSample(iPhoneFramewave.ManagedObjectFromPlistFile(path));
+				}
 				Assert.True(CFConverter.XMLPlistToBinaryFile(path));
 				Assert.Equal("bplist00", Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 8));
 				AssertSample(iPhoneFramewave.ManagedObjectFromPlistFile(path));

@@ -81,6 +81,24 @@ namespace MileLia.Tests
 			lock (seen)
 			{
 				Assert.Equal(new[] { NotificationMessageType.DeviceNameChanged, NotificationMessageType.TimeZoneChanged }, seen.ToArray());
+				seen.Clear();
+			}
+			// A callback that subscribes another while it is called, or one that throws, keeps the
+			// other callbacks and the later notifications coming.
+			NotificationCallBack subscribing = type => device.NotificationProxyCore.ObserveNotification(type, t => seen.GetHashCode());
+			NotificationCallBack throwing = type => throw new InvalidOperationException("a failing subscriber");
+			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.LanguageChanged, subscribing));
+			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.LanguageChanged, callback));
+			Assert.True(device.NotificationProxyCore.ObserveNotification(NotificationMessageType.ATCIdle, throwing));
+			arrived.Reset();
+			Assert.True(device.NotificationProxyCore.SendPayload("com.apple.language.changed"));
+			Assert.True(arrived.WaitOne(5000));
+			Assert.True(device.NotificationProxyCore.SendPayload("com.apple.atc.idle"));
+			Assert.True(device.NotificationProxyCore.SendPayload("com.apple.mobile.application_uninstalled"));
+			Assert.True(arrived.WaitOne(5000));
+			lock (seen)
+			{
+				Assert.Equal(new[] { NotificationMessageType.LanguageChanged, NotificationMessageType.AppUnInstalled }, seen.ToArray());
 			}
 		}
 
@@ -177,6 +195,13 @@ namespace MileLia.Tests
 			var missing = new MediaAsset { AssetID = "GONE", LocalPath = "/nonexistent/song.mp3" };
 			Assert.Equal(SyncResult.Failed, device.MediaManager.SyncData(AssetType.Media, metadata, new List<MediaAsset> { missing }));
 			Assert.Contains(SyncStatus.FileError, statuses);
+			// Cancelled while a file is sent: that transfer stops and the sync fails.
+			string big = Path.GetTempFileName();
+			File.WriteAllBytes(big, new byte[32 * 1024 * 1024]);
+			device.MediaManager.SyncProgress += (s, e) => e.CancelSync |= e.Status == SyncStatus.TransferringFiles;
+			metadata["Tracks"] = new object[] { new Dictionary<object, object> { { "AssetID", "BIG" } } };
+			Assert.Equal(SyncResult.Failed, device.MediaManager.SyncData(AssetType.Media, metadata, new List<MediaAsset> { new MediaAsset { AssetID = "BIG", LocalPath = big } }));
+			Assert.False(File.Exists(Media("/Media/Downloads/BIG")));
 
 			var old = (iPhoneDevice)DeviceHarness.Fresh(OldVersion);
 			Assert.Throws<InvalidOperationException>(() => old.MediaManager.SyncData(AssetType.Media, metadata, null));

@@ -27,7 +27,7 @@ namespace DeviceIo {
 
   public override bool CanRead {
    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get {
-    return openMode == AccessMode.ReadWrite || openMode == AccessMode.ReadOnly;
+    return openMode == AccessMode.ReadWrite || openMode == AccessMode.ReadOnly || openMode == AccessMode.ReadAppend;
    }
   }
 
@@ -39,13 +39,13 @@ namespace DeviceIo {
 
   public override bool CanTimeout {
    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get {
-    return true;
+    return false;
    }
   }
 
   public override bool CanWrite {
    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get {
-    return openMode == AccessMode.Write || openMode == AccessMode.WriteOnly || openMode == AccessMode.Append || openMode == AccessMode.ReadAppend;
+    return openMode == AccessMode.Write || openMode == AccessMode.WriteOnly || openMode == AccessMode.Append || openMode == AccessMode.ReadAppend || openMode == AccessMode.ReadWrite;
    }
   }
 
@@ -112,8 +112,7 @@ namespace DeviceIo {
 
   [MethodImpl(MethodImplOptions.NoInlining)]
   public override int Read(byte[] buffer, int offset, int count) {
-   // Read also accepts ReadAppend, which CanRead reports as false, and Write rejects only
-   // ReadOnly, so these checks and the Can* properties do not agree on every mode.
+   // Read accepts the modes CanRead reports, and Write rejects only ReadOnly, as CanWrite does.
    if (openMode != AccessMode.ReadWrite && openMode != AccessMode.ReadOnly && openMode != AccessMode.ReadAppend) {
     throw new InvalidOperationException(ResourceStrings.StringLookup.GetString(8536));
    }

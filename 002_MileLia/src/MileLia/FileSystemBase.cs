@@ -146,8 +146,8 @@ namespace MileLia
                 if(_Device.StartServiceSocket(ServiceName, ref afcSocket, ref lockdowndClientHandle) == 0) {
                     int connectionResult = MobileDeviceNative.AFCConnectionOpen(afcSocket, 0, ref fileHandle);
                     // The secure context is attached only in DevicesConnectionMode. If that step
-                    // fails, connectionResult is non-zero and the socket is closed below.
-                    // fileHandle may still hold the opened connection at that point.
+                    // fails, connectionResult is non-zero and the opened connection and the
+                    // socket are closed below.
                     if(connectionResult == 0 && _Device.ConnectMode == AFC2ConnectMode.DevicesConnectionMode) {
                         IntPtr serviceSocketHandle = IntPtr.Zero;
                         serviceSocketHandle = MobileDeviceNative.AMDServiceConnectionGetSecureIOContext(
@@ -157,6 +157,10 @@ namespace MileLia
                     if(connectionResult == 0) {
                         this._IsConnected = true;
                     } else {
+						if(this.fileHandle != IntPtr.Zero) {
+							MobileDeviceNative.AFCConnectionClose(this.fileHandle);
+							this.fileHandle = IntPtr.Zero;
+						}
 						MobileDeviceNative.Closesocket(afcSocket);
 						afcSocket = IntPtr.Zero;
 					}
@@ -537,7 +541,7 @@ namespace MileLia
 				try
 				{
 					
-					using(System.IO.FileStream sendStream = File.OpenWrite(destinationOnComputer)) {
+					using(System.IO.FileStream sendStream = File.Create(destinationOnComputer)) {
 						DeviceFileStream sourceStream = DeviceFileStream.Create(this, sourceOnPhone);
 						try
 						{
@@ -703,6 +707,9 @@ namespace MileLia
             AddFileInfoSize(this.GetFileInfo(path), ref totalSize);
         }
 
+        [ThreadStatic]
+        static int linkDepth;
+
         public iPhoneFileInfo GetFileInfo(string path)
         {
             iPhoneFileInfo fileInfo = new iPhoneFileInfo(path);
@@ -768,8 +775,14 @@ namespace MileLia
             // A link is marked IsLinkToDir only when its target is a different path that is itself
             // a directory. Checking that target calls GetFileInfo again, so each link costs one
             // more round trip.
-            if(fileInfo.IsLink && fileInfo.Path != fileInfo.LinkTargetAbsolutePath && IsDirectory(fileInfo.LinkTargetAbsolutePath)) {
-                fileInfo.IsLinkToDir = true;
+            // Links are followed at most 40 deep, so links that lead to each other end as no folder.
+            linkDepth++;
+            try {
+                if(fileInfo.IsLink && fileInfo.Path != fileInfo.LinkTargetAbsolutePath && linkDepth <= 40 && IsDirectory(fileInfo.LinkTargetAbsolutePath)) {
+                    fileInfo.IsLinkToDir = true;
+                }
+            } finally {
+                linkDepth--;
             }
             return fileInfo;
         }

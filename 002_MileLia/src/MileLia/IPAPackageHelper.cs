@@ -148,6 +148,7 @@ namespace MileLia
 
             int oldCodePage = ZipConstants.DefaultCodePage;
             ZipConstants.DefaultCodePage = Encoding.UTF8.CodePage;
+            bool restored = true;
             try
             {
                 try
@@ -262,9 +263,10 @@ namespace MileLia
                                     relativePath = relativePath.Replace(ResourceStrings.StringLookup.GetString(16006), ResourceStrings.StringLookup.GetString(16044));
                                 }
 
-                                // Files that already exist in the container are skipped. This
-                                // makes a resumed run continue instead of overwriting.
-                                if (appFileSystem.Exists(relativePath))
+                                // Files that already exist in the container at their full size
+                                // are skipped. This makes a resumed run continue instead of
+                                // overwriting, and copies a file that was cut short again.
+                                if (appFileSystem.Exists(relativePath) && appFileSystem.FileSize(relativePath) == pendingEntry.Size)
                                 {
                                     continue;
                                 }
@@ -277,8 +279,8 @@ namespace MileLia
                                     using (outputStream)
                                     {
                                         // Copying stops if the device disconnects. A partially
-                                        // written file is left behind and will be skipped by the
-                                        // existence check on a later run.
+                                        // written file is left behind; the restore then stops and
+                                        // fails, and a later run copies the file again.
                                         while (appFileSystem.IsConnected)
                                         {
                                             int readCount = inputStream.Read(buffer, 0, 0x40000);
@@ -327,15 +329,21 @@ namespace MileLia
                                         }
                                     }
                                 }
+
+                                if (!appFileSystem.IsConnected)
+                                {
+                                    restored = false;
+                                    break;
+                                }
                             }
                             catch (Exception)
                             {
                                 // Individual entry failures are tolerated up to ten times; the
-                                // eleventh failure stops the loop. The method still returns true,
-                                // because true only reflects that the container was opened.
+                                // eleventh failure stops the loop and the method returns false.
                                 errorCount++;
                                 if (errorCount > 10)
                                 {
+                                    restored = false;
                                     break;
                                 }
                             }
@@ -345,6 +353,7 @@ namespace MileLia
                 catch (Exception ex)
                 {
                     System.Diagnostics.Trace.WriteLine(string.Format(ResourceStrings.StringLookup.GetString(16070), ex.Message));
+                    restored = false;
                 }
             }
             finally
@@ -355,7 +364,7 @@ namespace MileLia
                 appFileSystem.Dispose();
             }
 
-            return true;
+            return restored;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -637,9 +646,10 @@ namespace MileLia
                             }
                         }
 
-                        // Success means every queued entry was dequeued. A disconnect or an
-                        // exception leaves entries behind and yields false.
-                        success = waitingForTransfers.Count == 0;
+                        // Success means every queued entry was dequeued and the device is still
+                        // there. A disconnect or an exception leaves entries behind or a file cut
+                        // short, and yields false.
+                        success = waitingForTransfers.Count == 0 && device.MediaFileSystem.IsConnected;
                     }
                 }
                 catch (Exception)
@@ -860,10 +870,11 @@ namespace MileLia
                                     }
                                 }
 
-                                if (entry.Name.EndsWith(ResourceStrings.StringLookup.GetString(15712), StringComparison.OrdinalIgnoreCase))
+                                if (info.PlistInfo == null && entry.Name.EndsWith(ResourceStrings.StringLookup.GetString(15712), StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // The extra value is the entry path up to, but not including,
-                                    // the last '/'.
+                                    // Only the first plist, the app's own, is read; nested
+                                    // bundles' plists come after it. The extra value is the entry
+                                    // path up to, but not including, the last '/'.
                                     info.SetExtraValue(entry.Name.Substring(0, entry.Name.LastIndexOf('/')));
                                     info.PlistInfo = CFConverter.ManagedPropertyListFromXMLData(ReadEntryToMemory(zipFile, entry)) as Dictionary<object, object>;
                                 }

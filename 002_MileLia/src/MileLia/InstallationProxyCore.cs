@@ -198,6 +198,10 @@ namespace MileLia
 						if (num == 0)
 						{
 							result = (CFConverter.FromCFObject(zero) as Dictionary<object, object>);
+							if (zero != IntPtr.Zero)
+							{
+								CoreFoundationNativeMethods.Release(zero);
+							}
 						}
 						MobileDeviceNative.AMDeviceStopSession(this.iDevice.GetNativeHandle());
 					}
@@ -245,7 +249,7 @@ namespace MileLia
 				"CFBundleIdentifier",
 				"PurchaserDSID"
 			});
-			if (installedAppFilterInfos.Count > 0)
+			if (installedAppFilterInfos != null && installedAppFilterInfos.Count > 0)
 			{
 				foreach (KeyValuePair<object, object> keyValuePair in installedAppFilterInfos)
 				{
@@ -870,8 +874,9 @@ namespace MileLia
 				catch (Exception ex)
 				{
 					// After an exception the connection state is unknown, so the flag is cleared
-					// to force a restart.
+					// to force a restart, and the operation counts as failed.
 					this.hasStartInstlas = false;
+					result = false;
 					Trace.WriteLine(string.Format("Error {0}", ex.Message));
 				}
 				finally
@@ -981,14 +986,16 @@ namespace MileLia
 				ApplicationOptions callback = new ApplicationOptions(this.RemoveArchiveProgressCallBackMethod);
 				try
 				{
-					int num = MobileDeviceNative.AMDeviceRemoveApplicationArchive(ServiceSocketHandle, CFConverter.ToCFObject(bundleid), IntPtr.Zero, callback, IntPtr.Zero);
+					IntPtr cfBundleId = CFConverter.ToCFObject(bundleid);
+					int num = MobileDeviceNative.AMDeviceRemoveApplicationArchive(ServiceSocketHandle, cfBundleId, IntPtr.Zero, callback, IntPtr.Zero);
+					CoreFoundationNativeMethods.Release(cfBundleId);
 					if (num == 0)
 					{
 						result = true;
 					}
 					else
 					{
-						Trace.WriteLine(string.Format("Remove archive error:", num));
+						Trace.WriteLine(string.Format("Remove archive error: {0}", num));
 					}
 				}
 				catch (Exception ex2)
@@ -1088,7 +1095,10 @@ namespace MileLia
                             appOperationProgressEventArgs2.Percentage = percentage;
                         }
                     }
-                    appOperationProgressEventArgs2.Status = AppOperationStatus.Running;
+                    if (appOperationProgressEventArgs2.Status != AppOperationStatus.Completed && appOperationProgressEventArgs2.Status != AppOperationStatus.Failed)
+                    {
+                        appOperationProgressEventArgs2.Status = AppOperationStatus.Running;
+                    }
                     appOperationProgressEventArgs2.VerboseMessage = dictionary;
                     this.OnOperationProgress(appOperationProgressEventArgs2);
                 }
@@ -1110,7 +1120,7 @@ namespace MileLia
                     Version version2 = new Version(this.iDevice.Version);
                     if (version > version2)
                     {
-                        errorMessage = string.Format("This IPA file can not be used for within the current device,require operating system {0}.", this.iDevice.Version);
+                        errorMessage = string.Format("This IPA file can not be used for within the current device,require operating system {0}.", text);
                         return -402653124;
                     }
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 using MileLia.EventHandler;
 
@@ -38,6 +39,7 @@ namespace MileLia
             m_Worker = new BackgroundWorker();
             m_Worker.WorkerSupportsCancellation = true;
             m_Worker.DoWork += m_Worker_DoWork;
+            m_Worker.RunWorkerCompleted += m_Worker_RunWorkerCompleted;
         }
 
         /// <summary>
@@ -128,7 +130,7 @@ namespace MileLia
             {
                 Dictionary<object, object> dictionary1 = base.Recevice() as Dictionary<object, object>;
                 string str = string.Empty;
-                if (dictionary1.ContainsKey("Command"))
+                if (dictionary1 != null && dictionary1.ContainsKey("Command"))
                 {
                     str = dictionary1["Command"] as string;
                     if (str == "ProxyDeath")
@@ -197,13 +199,36 @@ namespace MileLia
                     {
                         continue;
                     }
-                    List<NotificationCallBack> callBackList = this.m_dic[mtype];
+                    List<NotificationCallBack> callBackList;
+                    lock (m_dic)
+                    {
+                        callBackList = new List<NotificationCallBack>(this.m_dic[mtype]);
+                    }
                     if (callBackList.Count != 0)
                     {
                         foreach (NotificationCallBack operate in callBackList)
                         {
                             operate(mtype);
                         }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// A worker that ended on an error (an unknown command, a callback that threw) has the
+        /// error traced and is started again, so the subscriptions keep being served.
+        /// </summary>
+        private void m_Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                Trace.WriteLine(string.Format("Notification worker error {0}", e.Error.Message));
+                lock (m_dic)
+                {
+                    if (!m_Worker.IsBusy)
+                    {
+                        m_Worker.RunWorkerAsync();
                     }
                 }
             }

@@ -130,10 +130,9 @@ namespace MileLia
                         {
                             byte[] data = info[@"pngData"] as byte[];
 
-                            using (MemoryStream stream = new MemoryStream(data))
-                            {
-                                image = new Bitmap(stream);
-                            }
+                            // The stream is left open: the bitmap reads from it for as long as it
+                            // lives.
+                            image = new Bitmap(new MemoryStream(data));
                         }
                         catch (Exception)
                         {
@@ -191,10 +190,9 @@ namespace MileLia
                     {
                         byte[] data = info[@"pngData"] as byte[];
 
-                        using (MemoryStream stream = new MemoryStream(data))
-                        {
-                            image = new Bitmap(stream);
-                        }
+                        // The stream is left open: the bitmap reads from it for as long as it
+                        // lives.
+                        image = new Bitmap(new MemoryStream(data));
                     }
                     catch (Exception)
                     {
@@ -233,17 +231,17 @@ namespace MileLia
                     return true;
                 }
 
-                // Retry path: the result of the second send is ignored, the connection is closed,
-                // and false is returned even if the resend went through.
+                // Retry path: the connection is closed after the second send, and its result is
+                // returned.
                 initialized = false;
 
                 EnsureServiceStarted();
 
-                SendPropertyList(input);
+                bool resent = SendPropertyList(input);
 
                 ReleaseSpringBoardClient();
 
-                return false;
+                return resent;
             }
         }
 

@@ -215,7 +215,7 @@ namespace MileLia
             // failure, the call falls back to this area's own service.
             if (path.StartsWith("/var/container"))
             {
-                str = "/var/mobile";
+                str = "/var/container";
             }
             else if (path.StartsWith("/var/root"))
             {
@@ -245,7 +245,7 @@ namespace MileLia
             // pass to whichever area handles the copy.
             if (destinationOnPhone.StartsWith("/var/container"))
             {
-                empty = "/var/mobile";
+                empty = "/var/container";
             }
             else if (destinationOnPhone.StartsWith("/var/root"))
             {
@@ -267,8 +267,8 @@ namespace MileLia
     }
 
     /// <summary>
-    /// Keeps at most five app folders open, keyed by app identifier. All access to the map, except
-    /// enumeration, is under a lock on the map itself.
+    /// Keeps at most five app folders open, keyed by app identifier. All access to the map is
+    /// under a lock on the map itself.
     /// </summary>
     public class AppVendFolderManager : IDisposable, IEnumerable
     {
@@ -373,6 +373,7 @@ namespace MileLia
                     else
                     {
                         errorMsg = applicationFileSystem.ConnectionError;
+                        applicationFileSystem.Dispose();
                         applicationFileSystem = null;
                     }
                 }
@@ -417,9 +418,12 @@ namespace MileLia
         [MethodImpl(MethodImplOptions.NoInlining)]
         public IEnumerator GetEnumerator()
         {
-            // This enumerates KeyValuePair entries of identifier and folder without taking the
-            // lock that the other members use.
-            return this.folders.GetEnumerator();
+            // This enumerates KeyValuePair entries of identifier and folder, from a copy taken
+            // under the lock that the other members use.
+            lock (this.folders)
+            {
+                return new Dictionary<string, ApplicationFileSystem>(this.folders).GetEnumerator();
+            }
         }
     }
 }

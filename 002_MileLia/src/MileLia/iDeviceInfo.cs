@@ -69,10 +69,10 @@ namespace MileLia
                                     }
                                 }
                             }
-                            // The temp file is deleted only on this path, after the reader has
-                            // been disposed.
-                            File.Delete(tempPasswordPlistFile);
                         }
+                        // The temp file is deleted after the reader has been disposed, whether
+                        // or not the conversion worked.
+                        File.Delete(tempPasswordPlistFile);
                     }
                 }
                 catch (Exception ex)
@@ -207,12 +207,12 @@ namespace MileLia
                 {
                     resolution = new Size(640, 960);
                 }
-                else if (this.DeviceType.StartsWith("iPad2", StringComparison.OrdinalIgnoreCase) ||
-                   this.DeviceType.StartsWith("iPad3", StringComparison.OrdinalIgnoreCase))
+                else if (this.DeviceType.StartsWith("iPad2", StringComparison.OrdinalIgnoreCase))
                 {
                     resolution = new Size(768, 1024);
                 }
-                else if (this.DeviceType.StartsWith("iPad4", StringComparison.OrdinalIgnoreCase))
+                else if (this.DeviceType.StartsWith("iPad3", StringComparison.OrdinalIgnoreCase) ||
+                   this.DeviceType.StartsWith("iPad4", StringComparison.OrdinalIgnoreCase))
                 {
                     resolution = new Size(1536, 2048);
                 }
@@ -468,7 +468,7 @@ namespace MileLia
         {
             // A null file throws here.
             file = file.Trim().ToLower();
-            return file.EndsWith(".plugin") ? false : true;
+            return file.EndsWith(".plugin") ? true : false;
         }
 
     }

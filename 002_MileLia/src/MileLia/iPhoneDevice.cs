@@ -310,9 +310,9 @@ namespace MileLia
         public override int VersionNumber
         {
             // Turns the dotted version into a comparable integer. For 5.x and later the digits are
-            // padded to four, so "5.0.1" gives "5010". Lower versions are divided by ten, so
-            // "4.3.3" gives "4330", which becomes 433. An empty version gives 0. A non-numeric
-            // part throws FormatException.
+            // padded to three past the major part, so "5.0.1" gives "5010" and "10.3" gives
+            // "10300". Lower versions are divided by ten, so "4.3.3" gives "4330", which becomes
+            // 433. An empty version gives 0. A non-numeric part throws FormatException.
             get
             {
                 if (string.IsNullOrEmpty(m_ProductVersion))
@@ -320,7 +320,7 @@ namespace MileLia
                     return 0;
                 }
 
-                int versionValue = int.Parse(m_ProductVersion.Replace(".", "").PadRight(4, '0'));
+                int versionValue = int.Parse(m_ProductVersion.Replace(".", "").PadRight(m_ProductVersion.Split('.')[0].Length + 3, '0'));
                 if (versionValue < 5000)
                 {
                     return versionValue / 10;
@@ -639,7 +639,9 @@ namespace MileLia
                         {
                             try
                             {
-                                cfObject = MobileDeviceNative.AMDeviceCopyValue(m_iPhoneHandle, CFConverter.ToCFObject("com.apple.mobile.battery"), IntPtr.Zero);
+                                IntPtr cfDomain = CFConverter.ToCFObject("com.apple.mobile.battery");
+                                cfObject = MobileDeviceNative.AMDeviceCopyValue(m_iPhoneHandle, cfDomain, IntPtr.Zero);
+                                CoreFoundationNativeMethods.Release(cfDomain);
                             }
                             catch (Exception ex)
                             {
@@ -656,6 +658,7 @@ namespace MileLia
                 if (cfObject != IntPtr.Zero)
                 {
                     Dictionary<object, object> battery = CFConverter.FromCFObject(cfObject) as Dictionary<object, object>;
+                    CoreFoundationNativeMethods.Release(cfObject);
                     if (battery != null)
                     {
                         if (battery.ContainsKey("BatteryCurrentCapacity"))
@@ -1284,11 +1287,12 @@ namespace MileLia
                 {
                     identify = CFConverter.FromCFObject(MobileDeviceNative.AMDeviceCopyValue(m_iPhoneHandle, IntPtr.Zero, IntPtr.Zero)) as Dictionary<object, object>;
                     m_lTotalDataCapacity = CFTryGetValue5(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_DOMAIN), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_TotalDataCapacity));
-                    // This early return inside the session skips DisConectSSLToDevice and
-                    // HouseArrestDisconnected.
+                    // This early return inside the session stops the session and disconnects first.
                     if (identify == null)
                     {
                         m_bIsInit = false;
+                        DisConectSSLToDevice();
+                        HouseArrestDisconnected();
                         return;
                     }
 
@@ -1840,8 +1844,10 @@ namespace MileLia
             lock (sessionLock)
             {
                 // On any parse error, the fields read so far are kept, and the finally block still
-                // closes the session and connection.
-                if (JailBreak_Chk() == 0 && DeviceConnectSSLEx() == 0)
+                // closes the session and connection. A connection whose session did not start is
+                // closed too.
+                int connected = JailBreak_Chk();
+                if (connected == 0 && DeviceConnectSSLEx() == 0)
                 {
                     IntPtr intPtr = IntPtr.Zero;
                     try
@@ -1904,6 +1910,10 @@ namespace MileLia
                         DisConectSSLToDevice();
                         HouseArrestDisconnected();
                     }
+                }
+                else if (connected == 0)
+                {
+                    HouseArrestDisconnected();
                 }
             }
 
@@ -2014,7 +2024,7 @@ namespace MileLia
         /// <returns>TRUE已设置FALSE未设置</returns>
         public bool IsLockedWithPassword()
         {
-            return (bool)QueryDeviceValue("", CoreDeviceConstants.NP_LD_PASSWORD_PROTECTED_KEY);
+            return QueryDeviceValue("", CoreDeviceConstants.NP_LD_PASSWORD_PROTECTED_KEY) as bool? == true;
         }
 
         /// <summary>
@@ -2205,6 +2215,7 @@ namespace MileLia
                 iRet = DeviceConnectSSLEx();
                 if (iRet != 0)
                 {
+                    HouseArrestDisconnected();
                     return iRet;
                 }
 
@@ -2408,7 +2419,7 @@ namespace MileLia
                     }
                 }
 
-                return true;
+                return m_objSyncObject != null;
             }
         }
 
@@ -2969,7 +2980,7 @@ namespace MileLia
 
                 //安装失败时移除残余的临时目录
                 this.MediaFileSystem.DeleteDirectory(strDestPath, true);
-                if (!string.IsNullOrEmpty(errorMsg))
+                if (string.IsNullOrEmpty(errorMsg))
                 {
                     errorMsg = "!<com.apple.nptest.follow.osvicnaksndwoad>";
                 }
@@ -3130,9 +3141,8 @@ namespace MileLia
         /// <returns>应用信息.</returns>
         public Dictionary<object, object> InstalledApplications(ApplicationType type)
         {
-            // m_installproxy is the lazily created field, so this is null until
-            // InstallationProxyCore has been read once.
-            return m_installproxy.GetInstalledAppCommonUseInfos(type, false);
+            // The property creates the proxy when it does not exist yet.
+            return InstallationProxyCore.GetInstalledAppCommonUseInfos(type, false);
         }
 
         /// <summary>
@@ -3263,7 +3273,10 @@ namespace MileLia
                         }
 
                         //打开wifi功能.
-                        iRet = MobileDeviceNative.AMDeviceSetWirelessBuddyFlags(GetNativeHandle(), 2);
+                        if (iRet == 0)
+                        {
+                            iRet = MobileDeviceNative.AMDeviceSetWirelessBuddyFlags(GetNativeHandle(), 2);
+                        }
                         if (iRet == 0)
                         {
                             iRet = CFSetValue(CoreDeviceConstants.NP_LD_DOMAIN_userintereface_device_name, "EnableWifiConnections", true);

@@ -226,6 +226,7 @@ namespace MileLia
 					if (registryKey != null)
 					{
 						path = (string)registryKey.GetValue("");
+						registryKey.Close();
 					}
 					string result;
 					if (!File.Exists(path))
@@ -712,8 +713,11 @@ namespace MileLia
 			get
 			{
 				string result = ResourceStrings.StringLookup.iqZnA7f491(25046);
-				iPhoneDevice iPhoneDevice = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
-				result = iPhoneDevice.WifiMac;
+				if (this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi)
+				{
+					iPhoneDevice iPhoneDevice = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
+					result = iPhoneDevice.WifiMac;
+				}
 				return result;
 			}
 		}
@@ -1612,9 +1616,8 @@ namespace MileLia
 					if (CopyTmpFirst)
 					{
 						// Anything already at the final path is removed first, as a directory or
-						// as a file, so the rename has a free target. The results of the delete
-						// and the rename are not checked, so result stays true even if either step
-						// fails.
+						// as a file, so the rename has a free target. The temporary copy is renamed
+						// by its full path; a failed rename makes the result false.
 						if (Exists(text))
 						{
 							if (IsDirectory(text))
@@ -1626,7 +1629,7 @@ namespace MileLia
 								DeleteFile(text);
 							}
 						}
-						Rename(text2, text);
+						result = Rename(destinationOniPhone, text);
 					}
 				}
 			}
@@ -1912,7 +1915,7 @@ namespace MileLia
 			}
 			int yearDigit;
 			int week;
-			if (text.Length >= 5 && int.TryParse(text.Substring(2, 1), out yearDigit) && int.TryParse(text.Substring(3, 2), out week) && yearDigit < 7)
+			if (text != null && text.Length >= 5 && int.TryParse(text.Substring(2, 1), out yearDigit) && int.TryParse(text.Substring(3, 2), out week) && yearDigit < 7)
 			{
 				yearDigit += 10;
 			}
@@ -1988,6 +1991,7 @@ namespace MileLia
 							File.Copy(tempFileName, path, true);
 							result = true;
 						}
+						File.Delete(tempFileName);
 					}
 				}
 			}

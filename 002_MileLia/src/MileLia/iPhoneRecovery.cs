@@ -238,19 +238,18 @@ namespace MileLia
 
                 // Reads the ECID straight out of the native recovery-device structure at byte
                 // offset 0x58 as a 64-bit value, so it depends on that structure's layout; an
-                // unreadable address throws and is swallowed by the catch below, leaving ecid at
-                // 0.
+                // unreadable address throws and is caught below, leaving ecid at 0.
                 ecid = Marshal.ReadInt64(recoveryClientPtr, 0x58);
 
             }
             catch (Exception ex)
             {
-                // Errors are only logged; the method still reports success.
+                // Errors are logged and reported as failure; fields not yet read keep their
+                // constructor values ("" for strings, 0 for ecid).
                 Console.WriteLine("ConnectToPhone: " + ex.Message);
+                return false;
             }
 
-            // Always returns true, even when a call above threw; fields not yet read keep their
-            // constructor values ("" for strings, 0 for ecid).
             return true;
         }
 

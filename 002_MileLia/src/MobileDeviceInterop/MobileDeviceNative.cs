@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using CoreFoundationInterop;
 using MileLia.CFLib;
 
 namespace MobileDeviceInterop
@@ -231,17 +232,17 @@ namespace MobileDeviceInterop
 		/// There are two overloads because some callers hold the socket as a pointer and others as
 		/// an int, such as the descriptor USBMuxConnectByPort fills in.
 		/// </summary>
-		[DllImport("ws2_32.dll", EntryPoint = "closesocket", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ws2_32.dll", EntryPoint = "closesocket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 		public static extern int Closesocket(IntPtr handle);
-		[DllImport("ws2_32.dll", EntryPoint = "closesocket", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ws2_32.dll", EntryPoint = "closesocket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 		public static extern int Closesocket(int handle);
-		[DllImport("ws2_32.dll", EntryPoint = "recv", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ws2_32.dll", EntryPoint = "recv", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 		public static extern int Recv(IntPtr handle, byte[] buffer, int len, SocketFlags flags);
-		[DllImport("ws2_32.dll", EntryPoint = "htonl", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ws2_32.dll", EntryPoint = "htonl", CallingConvention = CallingConvention.StdCall)]
 		public static extern uint Htonl(int x);
-		[DllImport("ws2_32.dll", EntryPoint = "ntohl", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ws2_32.dll", EntryPoint = "ntohl", CallingConvention = CallingConvention.StdCall)]
 		public static extern uint Ntohl(uint x);
-		[DllImport("ws2_32.dll", EntryPoint = "htons", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ws2_32.dll", EntryPoint = "htons", CallingConvention = CallingConvention.StdCall)]
 		public static extern ushort Htons(ushort x);
 		[DllImport("ws2_32.dll", EntryPoint = "recv", SetLastError = true)]
 		public unsafe static extern int Recv(IntPtr s, byte* buf, int len, SocketFlags flags);
@@ -265,7 +266,8 @@ namespace MobileDeviceInterop
 
 		/// <summary>
 		/// Reads the next entry name from an open AFC directory. The native status is returned
-		/// unchanged. On any nonzero status, name is set to null and the entry pointer is not read.
+		/// unchanged. On any nonzero status, and at the end where no entry comes back, name is set to
+		/// null and the entry pointer is not read.
 		/// On success, bytes are copied up to the first zero and decoded as UTF-8. An entry whose
 		/// first byte is zero therefore gives an empty string, not null.
 		/// </summary>
@@ -275,7 +277,7 @@ namespace MobileDeviceInterop
 			int num;
 			IntPtr intPtr = IntPtr.Zero;
 			num = MobileDeviceNative.AFCDirectoryRead(conn, dir, ref intPtr);
-			if (num == 0)
+			if (num == 0 && intPtr != IntPtr.Zero)
 			{
 				ArrayList arrayList = new ArrayList();
 				int num2 = 0;
@@ -319,15 +321,17 @@ namespace MobileDeviceInterop
 		public static string CopyDeviceValueString(IntPtr device, string key)
 		{
 			IntPtr intPtr = MobileDeviceNative.AMDeviceCopyValue(device, 0U, MobileDeviceNative.MakeCFString(key));
+			string result = string.Empty;
 			if (intPtr != IntPtr.Zero)
 			{
 				byte b = Marshal.ReadByte(intPtr, 8);
 				if (b > 0)
 				{
-					return Marshal.PtrToStringAnsi(new IntPtr(intPtr.ToInt64() + 9L), (int)b);
+					result = Marshal.PtrToStringAnsi(new IntPtr(intPtr.ToInt64() + 9L), (int)b);
 				}
+				CoreFoundationNativeMethods.Release(intPtr);
 			}
-			return string.Empty;
+			return result;
 		}
 
 		/// <summary>
@@ -799,24 +803,25 @@ namespace MobileDeviceInterop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string DecodePacketString(byte[] packet)
 		{
-			return Encoding.UTF8.GetString(packet, 9, (int)packet[9]);
+			return Encoding.UTF8.GetString(packet, 9, (int)packet[8]);
 		}
 
 		/// <summary>
 		/// Layout: the length is stored in byte 8 and the UTF-8 text starts at byte 9. Bytes 4 to 6
 		/// are fixed values, and every other header byte stays zero. The buffer is 10 bytes longer
-		/// than the string, so one zero byte follows the text. Example: "abc" gives 13 bytes, with
-		/// byte 8 = 3, bytes 9 to 11 = the text and byte 12 = 0. The length is a single byte, so it
-		/// wraps for strings longer than 255 characters.
+		/// than the string's UTF-8 bytes, so one zero byte follows the text. Example: "abc" gives 13
+		/// bytes, with byte 8 = 3, bytes 9 to 11 = the text and byte 12 = 0. The length is a single
+		/// byte, so it wraps for text longer than 255 bytes.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static byte[] EncodePacket(string value)
 		{
-			byte[] array = new byte[value.Length + 10];
+			int count = Encoding.UTF8.GetByteCount(value);
+			byte[] array = new byte[count + 10];
 			array[4] = 140;
 			array[5] = 7;
 			array[6] = 1;
-			array[8] = (byte)value.Length;
+			array[8] = (byte)count;
 			Encoding.UTF8.GetBytes(value, 0, value.Length, array, 9);
 			return array;
 		}

@@ -297,6 +297,8 @@ namespace MileLia.CFLib
             }
             catch (Exception)
             {
+                CoreFoundationNativeMethods.Release(intPtr);
+                throw;
             }
             return intPtr;
         }
@@ -320,6 +322,8 @@ namespace MileLia.CFLib
             }
             catch (Exception)
             {
+                CoreFoundationNativeMethods.Release(intPtr);
+                throw;
             }
             return intPtr;
         }
@@ -404,8 +408,8 @@ namespace MileLia.CFLib
                             if (type == typeof(ushort))
                             {
                                 ushort value2 = Convert.ToUInt16(sourceType);
-                                IntPtr intPtr5 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ushort)));
-                                byte[] bytes2 = BitConverter.GetBytes(value2);
+                                IntPtr intPtr5 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
+                                byte[] bytes2 = BitConverter.GetBytes((int)value2);
                                 Marshal.Copy(bytes2, 0, intPtr5, bytes2.Length);
                                 zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 3, intPtr5);
                                 Marshal.FreeHGlobal(intPtr5);
@@ -529,6 +533,7 @@ namespace MileLia.CFLib
                 // time of 09:00 UTC.
                 IntPtr timeZone = CFConverter.CFTimeZoneCopySystem();
                 double at = CFConverter.CFGregorianDateGetAbsoluteTime(cFGregorianDate, timeZone);
+                CoreFoundationNativeMethods.Release(timeZone);
                 zero = CFConverter.CFDateCreate(CoreFoundationNativeMethods.NullHandle, at);
                 return zero;
             }
@@ -769,6 +774,7 @@ namespace MileLia.CFLib
                             double at = CFConverter.CFDateGetAbsoluteTime(cfObject);
                             IntPtr tz = CFConverter.CFTimeZoneCopySystem();
                             CFGregorianDate cFGregorianDate = CFConverter.CFAbsoluteTimeGetGregorianDate(at, tz);
+                            CoreFoundationNativeMethods.Release(tz);
                             // A year of zero or less cannot be built as a DateTime, whose years
                             // start at 1, so it is raised to 1. Month, day and the time fields are
                             // used as they come.
@@ -963,7 +969,7 @@ namespace MileLia.CFLib
             try
             {
                 // Any read or parse failure is swallowed, and the method returns null.
-                fileStream = new FileStream(fileInfo.FullName, FileMode.Open);
+                fileStream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read);
                 IntPtr intPtr = CFConverter.StreamToCFData(fileStream);
                 if (intPtr != IntPtr.Zero)
                 {
@@ -997,7 +1003,7 @@ namespace MileLia.CFLib
             FileStream fileStream = null;
             try
             {
-                fileStream = new FileStream(fileInfo.FullName, FileMode.Open);
+                fileStream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read);
                 result = CFConverter.StreamToCFData(fileStream);
             }
             catch (Exception)
@@ -1049,7 +1055,7 @@ namespace MileLia.CFLib
                     int num3;
                     do
                     {
-                        num3 = stream.Read(array, 0, num);
+                        num3 = stream.Read(array, 0, Math.Min(num, iLength - num2));
                         if (num3 <= 0)
                         {
                             break;
@@ -1099,7 +1105,12 @@ namespace MileLia.CFLib
         {
             // The path is converted to a CoreFoundation string and then to a Windows-style,
             // non-directory file URL.
-            IntPtr cfUrl = CoreFoundationNativeMethods.CreateUrlWithFileSystemPath(CoreFoundationNativeMethods.NullHandle, CFConverter.ToCFObject(szPath), CFStringEncodingKind.UrlPathStyle.WindowsPathStyle, false);
+            IntPtr cfPath = CFConverter.ToCFObject(szPath);
+            IntPtr cfUrl = CoreFoundationNativeMethods.CreateUrlWithFileSystemPath(CoreFoundationNativeMethods.NullHandle, cfPath, CFStringEncodingKind.UrlPathStyle.WindowsPathStyle, false);
+            if (cfPath != IntPtr.Zero)
+            {
+                CoreFoundationNativeMethods.Release(cfPath);
+            }
             if (cfUrl == IntPtr.Zero)
             {
                 return false;
@@ -1110,6 +1121,11 @@ namespace MileLia.CFLib
             IntPtr cfData = CoreFoundationNativeMethods.CreatePropertyListData(CoreFoundationNativeMethods.NullHandle, cfPropertyList, propertyListFormat, 0u, zero);
             if (cfData == IntPtr.Zero)
             {
+                if (cfPropertyList != IntPtr.Zero)
+                {
+                    CoreFoundationNativeMethods.Release(cfPropertyList);
+                }
+                CoreFoundationNativeMethods.Release(cfUrl);
                 return false;
             }
 
@@ -1185,6 +1201,7 @@ namespace MileLia.CFLib
                         System.IO.File.Copy(tempFileName, xmlPlistFilePath, true);
                         result = true;
                     }
+                    System.IO.File.Delete(tempFileName);
                 }
             }
             catch (Exception)
@@ -1346,6 +1363,7 @@ namespace MileLia.CFLib
             if (registryKey != null)
             {
                 string text2 = registryKey.GetValue(ResourceStrings.StringLookup.GetString(3622)) as string;
+                registryKey.Close();
                 if (text2 == null)
                 {
                     return text;
@@ -1383,6 +1401,7 @@ namespace MileLia.CFLib
                 return text;
             }
             string text2 = registryKey.GetValue(ResourceStrings.StringLookup.GetString(3804)) as string;
+            registryKey.Close();
             if (text2 == null)
             {
                 return text;

@@ -290,7 +290,7 @@ namespace MileLia.Media
 				progressArgs.CurrentTransferAssetProgress = currentAssetProgress;
 				OnSyncProgress(progressArgs);
 				permitContinue = progressArgs.CancelSync;
-				permitContinue = !Device.IsConnected;
+				permitContinue |= !Device.IsConnected;
 				_transferOptions.SetScaleFactor(currentAssetProgress);
 				_transferOptions.SetEnabled(progressArgs.CancelSync);
 				_callback(_transferOptions);

@@ -50,23 +50,17 @@ namespace MileLia.EventHandler
 	}
 }
 
-namespace GWCBbCoF55GUbOb1EY
+namespace MobileDeviceInterop
 {
 	/// <summary>
 	/// Called when a recovery-mode device comes or goes.
 	/// </summary>
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 	internal delegate void NotificationHandle(IntPtr device);
-}
 
-namespace rF4e5YfSGcjusJAXOy
-{
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 	internal delegate void ApplicationOptions(IntPtr info, IntPtr arg);
-}
 
-namespace WycCsXq76t5YwMILg8
-{
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 	internal delegate void TransferOptions(IntPtr info);
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using GWCBbCoF55GUbOb1EY;
 using MileLia.CFLib;
 using MileLia.EventHandler;
 using MobileDeviceInterop;

@@ -10,7 +10,6 @@ using MobileDeviceInterop;
 using CoreFoundationInterop;
 using DeviceIo;
 using Packaging;
-using rF4e5YfSGcjusJAXOy;
 namespace MileLia
 {
 	public partial class InstallationProxyCore : ServiceClientBase, IDisposable

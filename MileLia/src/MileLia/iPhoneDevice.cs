@@ -14,7 +14,6 @@ namespace MileLia
     using DeviceIo;
     using DeviceArchiveServices;
     using Packaging;
-    using rF4e5YfSGcjusJAXOy;
 
     /// <summary>
     /// 设备类

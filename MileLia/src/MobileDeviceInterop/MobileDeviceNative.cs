@@ -62,11 +62,11 @@ namespace MobileDeviceInterop
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AMDeviceRemoveValue(IntPtr dev, IntPtr domain, IntPtr key);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceTransferApplication(IntPtr socket, IntPtr path, IntPtr dictionary, WycCsXq76t5YwMILg8.TransferOptions callback, IntPtr unknown);
+		public static extern int AMDeviceTransferApplication(IntPtr socket, IntPtr path, IntPtr dictionary, TransferOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceInstallApplication(IntPtr socket, IntPtr path, IntPtr dictionary, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr unknown);
+		public static extern int AMDeviceInstallApplication(IntPtr socket, IntPtr path, IntPtr dictionary, ApplicationOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceSecureTransferPath(IntPtr zero, IntPtr device, IntPtr url, IntPtr options, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr cbArg);
+		public static extern int AMDeviceSecureTransferPath(IntPtr zero, IntPtr device, IntPtr url, IntPtr options, ApplicationOptions callback, IntPtr cbArg);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AMDeviceLookupApplicationArchives(IntPtr dev, IntPtr dict, ref IntPtr res);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -97,7 +97,7 @@ namespace MobileDeviceInterop
 		/// for as long as the registration is active.
 		/// </summary>
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMRestoreRegisterForDeviceNotifications(GWCBbCoF55GUbOb1EY.NotificationHandle dfu_connect_callback, GWCBbCoF55GUbOb1EY.NotificationHandle recovery_connect_callback, GWCBbCoF55GUbOb1EY.NotificationHandle dfu_disconnect_callback, GWCBbCoF55GUbOb1EY.NotificationHandle recovery_disconnect_callback, uint unknown0, IntPtr user_info);
+		public static extern int AMRestoreRegisterForDeviceNotifications(NotificationHandle dfu_connect_callback, NotificationHandle recovery_connect_callback, NotificationHandle dfu_disconnect_callback, NotificationHandle recovery_disconnect_callback, uint unknown0, IntPtr user_info);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AFCConnectionOpen(IntPtr afcsocket, uint unknown, ref IntPtr handle);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -161,15 +161,15 @@ namespace MobileDeviceInterop
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AMRecoveryModeDeviceReboot(IntPtr dev);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceArchiveApplication(IntPtr socket, IntPtr path, IntPtr dictionary, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr unknown);
+		public static extern int AMDeviceArchiveApplication(IntPtr socket, IntPtr path, IntPtr dictionary, ApplicationOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceRemoveApplicationArchive(IntPtr socket, IntPtr path, IntPtr dictionary, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr unknown);
+		public static extern int AMDeviceRemoveApplicationArchive(IntPtr socket, IntPtr path, IntPtr dictionary, ApplicationOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceRestoreApplication(IntPtr socket, IntPtr path, IntPtr dictionary, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr unknown);
+		public static extern int AMDeviceRestoreApplication(IntPtr socket, IntPtr path, IntPtr dictionary, ApplicationOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceUpgradeApplication(IntPtr socket, IntPtr path, IntPtr dictionary, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr unknown);
+		public static extern int AMDeviceUpgradeApplication(IntPtr socket, IntPtr path, IntPtr dictionary, ApplicationOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int AMDeviceTransferPath(IntPtr socket, IntPtr path, IntPtr dictionary, rF4e5YfSGcjusJAXOy.ApplicationOptions callback, IntPtr unknown);
+		public static extern int AMDeviceTransferPath(IntPtr socket, IntPtr path, IntPtr dictionary, ApplicationOptions callback, IntPtr unknown);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AMDeviceCreateHouseArrestService(IntPtr dev, IntPtr domain, IntPtr user_info, IntPtr handle);
 		[DllImport("iTunesMobileDevice.dll", CallingConvention = CallingConvention.Cdecl)]

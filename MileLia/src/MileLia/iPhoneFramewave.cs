@@ -26,7 +26,7 @@ namespace MileLia
 			// Fallback identifier used by Serial when the device reports no UUID. It is a GUID
 			// formatted with this specifier and right-padded with '0' to 40 characters. It is made
 			// once per instance, so it stays the same for the life of this object.
-			Serialnum = Guid.NewGuid().ToString(ResourceStrings.StringLookup.iqZnA7f491(9164)).PadRight(40, '0');
+			Serialnum = Guid.NewGuid().ToString(ResourceStrings.StringLookup.GetString(9164)).PadRight(40, '0');
 			DeviceManager.Instance.StatusChanged += OnStatusChanged;
 		}
 
@@ -85,59 +85,59 @@ namespace MileLia
 			{
 				return new string[]
 				{
-					ResourceStrings.StringLookup.iqZnA7f491(23372),
-					ResourceStrings.StringLookup.iqZnA7f491(23382),
-					ResourceStrings.StringLookup.iqZnA7f491(23396),
-					ResourceStrings.StringLookup.iqZnA7f491(23410),
-					ResourceStrings.StringLookup.iqZnA7f491(23420),
-					ResourceStrings.StringLookup.iqZnA7f491(23434),
-					ResourceStrings.StringLookup.iqZnA7f491(23448),
-					ResourceStrings.StringLookup.iqZnA7f491(23462),
-					ResourceStrings.StringLookup.iqZnA7f491(23476),
-					ResourceStrings.StringLookup.iqZnA7f491(23486),
-					ResourceStrings.StringLookup.iqZnA7f491(23500),
-					ResourceStrings.StringLookup.iqZnA7f491(23514),
-					ResourceStrings.StringLookup.iqZnA7f491(23528),
-					ResourceStrings.StringLookup.iqZnA7f491(23542),
-					ResourceStrings.StringLookup.iqZnA7f491(23556),
-					ResourceStrings.StringLookup.iqZnA7f491(23570),
-					ResourceStrings.StringLookup.iqZnA7f491(23580),
-					ResourceStrings.StringLookup.iqZnA7f491(23594),
-					ResourceStrings.StringLookup.iqZnA7f491(23608),
-					ResourceStrings.StringLookup.iqZnA7f491(23618),
-					ResourceStrings.StringLookup.iqZnA7f491(23632),
-					ResourceStrings.StringLookup.iqZnA7f491(23646),
-					ResourceStrings.StringLookup.iqZnA7f491(23656),
-					ResourceStrings.StringLookup.iqZnA7f491(23670),
-					ResourceStrings.StringLookup.iqZnA7f491(23684),
-					ResourceStrings.StringLookup.iqZnA7f491(23698),
-					ResourceStrings.StringLookup.iqZnA7f491(23712),
-					ResourceStrings.StringLookup.iqZnA7f491(23726),
-					ResourceStrings.StringLookup.iqZnA7f491(23736),
-					ResourceStrings.StringLookup.iqZnA7f491(23750),
-					ResourceStrings.StringLookup.iqZnA7f491(23760),
-					ResourceStrings.StringLookup.iqZnA7f491(23770),
-					ResourceStrings.StringLookup.iqZnA7f491(23784),
-					ResourceStrings.StringLookup.iqZnA7f491(23798),
-					ResourceStrings.StringLookup.iqZnA7f491(23808),
-					ResourceStrings.StringLookup.iqZnA7f491(23822),
-					ResourceStrings.StringLookup.iqZnA7f491(23836),
-					ResourceStrings.StringLookup.iqZnA7f491(23846),
-					ResourceStrings.StringLookup.iqZnA7f491(23860),
-					ResourceStrings.StringLookup.iqZnA7f491(23874),
-					ResourceStrings.StringLookup.iqZnA7f491(23884),
-					ResourceStrings.StringLookup.iqZnA7f491(23898),
-					ResourceStrings.StringLookup.iqZnA7f491(23908),
-					ResourceStrings.StringLookup.iqZnA7f491(23922),
-					ResourceStrings.StringLookup.iqZnA7f491(23932),
-					ResourceStrings.StringLookup.iqZnA7f491(23942),
-					ResourceStrings.StringLookup.iqZnA7f491(23956),
-					ResourceStrings.StringLookup.iqZnA7f491(23970),
-					ResourceStrings.StringLookup.iqZnA7f491(23980),
-					ResourceStrings.StringLookup.iqZnA7f491(23994),
-					ResourceStrings.StringLookup.iqZnA7f491(24008),
-					ResourceStrings.StringLookup.iqZnA7f491(24022),
-					ResourceStrings.StringLookup.iqZnA7f491(24036)
+					ResourceStrings.StringLookup.GetString(23372),
+					ResourceStrings.StringLookup.GetString(23382),
+					ResourceStrings.StringLookup.GetString(23396),
+					ResourceStrings.StringLookup.GetString(23410),
+					ResourceStrings.StringLookup.GetString(23420),
+					ResourceStrings.StringLookup.GetString(23434),
+					ResourceStrings.StringLookup.GetString(23448),
+					ResourceStrings.StringLookup.GetString(23462),
+					ResourceStrings.StringLookup.GetString(23476),
+					ResourceStrings.StringLookup.GetString(23486),
+					ResourceStrings.StringLookup.GetString(23500),
+					ResourceStrings.StringLookup.GetString(23514),
+					ResourceStrings.StringLookup.GetString(23528),
+					ResourceStrings.StringLookup.GetString(23542),
+					ResourceStrings.StringLookup.GetString(23556),
+					ResourceStrings.StringLookup.GetString(23570),
+					ResourceStrings.StringLookup.GetString(23580),
+					ResourceStrings.StringLookup.GetString(23594),
+					ResourceStrings.StringLookup.GetString(23608),
+					ResourceStrings.StringLookup.GetString(23618),
+					ResourceStrings.StringLookup.GetString(23632),
+					ResourceStrings.StringLookup.GetString(23646),
+					ResourceStrings.StringLookup.GetString(23656),
+					ResourceStrings.StringLookup.GetString(23670),
+					ResourceStrings.StringLookup.GetString(23684),
+					ResourceStrings.StringLookup.GetString(23698),
+					ResourceStrings.StringLookup.GetString(23712),
+					ResourceStrings.StringLookup.GetString(23726),
+					ResourceStrings.StringLookup.GetString(23736),
+					ResourceStrings.StringLookup.GetString(23750),
+					ResourceStrings.StringLookup.GetString(23760),
+					ResourceStrings.StringLookup.GetString(23770),
+					ResourceStrings.StringLookup.GetString(23784),
+					ResourceStrings.StringLookup.GetString(23798),
+					ResourceStrings.StringLookup.GetString(23808),
+					ResourceStrings.StringLookup.GetString(23822),
+					ResourceStrings.StringLookup.GetString(23836),
+					ResourceStrings.StringLookup.GetString(23846),
+					ResourceStrings.StringLookup.GetString(23860),
+					ResourceStrings.StringLookup.GetString(23874),
+					ResourceStrings.StringLookup.GetString(23884),
+					ResourceStrings.StringLookup.GetString(23898),
+					ResourceStrings.StringLookup.GetString(23908),
+					ResourceStrings.StringLookup.GetString(23922),
+					ResourceStrings.StringLookup.GetString(23932),
+					ResourceStrings.StringLookup.GetString(23942),
+					ResourceStrings.StringLookup.GetString(23956),
+					ResourceStrings.StringLookup.GetString(23970),
+					ResourceStrings.StringLookup.GetString(23980),
+					ResourceStrings.StringLookup.GetString(23994),
+					ResourceStrings.StringLookup.GetString(24008),
+					ResourceStrings.StringLookup.GetString(24022),
+					ResourceStrings.StringLookup.GetString(24036)
 				};
 			}
 		}
@@ -152,23 +152,23 @@ namespace MileLia
 			{
 				return new string[]
 				{
-					ResourceStrings.StringLookup.iqZnA7f491(24050),
-					ResourceStrings.StringLookup.iqZnA7f491(10394),
-					ResourceStrings.StringLookup.iqZnA7f491(24078),
-					ResourceStrings.StringLookup.iqZnA7f491(24098),
-					ResourceStrings.StringLookup.iqZnA7f491(10362),
-					ResourceStrings.StringLookup.iqZnA7f491(24118),
-					ResourceStrings.StringLookup.iqZnA7f491(10274),
-					ResourceStrings.StringLookup.iqZnA7f491(24138),
-					ResourceStrings.StringLookup.iqZnA7f491(24160),
-					ResourceStrings.StringLookup.iqZnA7f491(15434),
-					ResourceStrings.StringLookup.iqZnA7f491(11334),
-					ResourceStrings.StringLookup.iqZnA7f491(24180),
-					ResourceStrings.StringLookup.iqZnA7f491(24196),
-					ResourceStrings.StringLookup.iqZnA7f491(24224),
-					ResourceStrings.StringLookup.iqZnA7f491(24240),
-					ResourceStrings.StringLookup.iqZnA7f491(24256),
-					ResourceStrings.StringLookup.iqZnA7f491(15450)
+					ResourceStrings.StringLookup.GetString(24050),
+					ResourceStrings.StringLookup.GetString(10394),
+					ResourceStrings.StringLookup.GetString(24078),
+					ResourceStrings.StringLookup.GetString(24098),
+					ResourceStrings.StringLookup.GetString(10362),
+					ResourceStrings.StringLookup.GetString(24118),
+					ResourceStrings.StringLookup.GetString(10274),
+					ResourceStrings.StringLookup.GetString(24138),
+					ResourceStrings.StringLookup.GetString(24160),
+					ResourceStrings.StringLookup.GetString(15434),
+					ResourceStrings.StringLookup.GetString(11334),
+					ResourceStrings.StringLookup.GetString(24180),
+					ResourceStrings.StringLookup.GetString(24196),
+					ResourceStrings.StringLookup.GetString(24224),
+					ResourceStrings.StringLookup.GetString(24240),
+					ResourceStrings.StringLookup.GetString(24256),
+					ResourceStrings.StringLookup.GetString(15450)
 				};
 			}
 		}
@@ -219,10 +219,10 @@ namespace MileLia
 				// The default executable path is under Program Files. The registry key's default
 				// value replaces it when the key exists. A missing file gives an empty string, and
 				// so does any exception, after its message is written to the console.
-				string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ResourceStrings.StringLookup.iqZnA7f491(24272));
+				string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ResourceStrings.StringLookup.GetString(24272));
 				try
 				{
-					RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.StringLookup.iqZnA7f491(24310), false);
+					RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.StringLookup.GetString(24310), false);
 					if (registryKey != null)
 					{
 						path = (string)registryKey.GetValue("");
@@ -241,7 +241,7 @@ namespace MileLia
 				}
 				catch (Exception ex)
 				{
-					Console.WriteLine(ResourceStrings.StringLookup.iqZnA7f491(24438) + ex.Message);
+					Console.WriteLine(ResourceStrings.StringLookup.GetString(24438) + ex.Message);
 					string result = "";
 					return result;
 				}
@@ -336,7 +336,7 @@ namespace MileLia
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				string result = ResourceStrings.StringLookup.iqZnA7f491(24486);
+				string result = ResourceStrings.StringLookup.GetString(24486);
 				if (this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi)
 				{
 					iPhoneDevice iPhoneDevice = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
@@ -451,83 +451,83 @@ namespace MileLia
 				// value and the same separator string appended after it.
 				if (this.IsConnected)
 				{
-					string text = ResourceStrings.StringLookup.iqZnA7f491(24522);
-					stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24538));
+					string text = ResourceStrings.StringLookup.GetString(24522);
+					stringBuilder.Append(ResourceStrings.StringLookup.GetString(24538));
 					stringBuilder.Append(DeviceManager.Instance.CurrentDevice.DeviceTypeText);
-					stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-					stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24574));
+					stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+					stringBuilder.Append(ResourceStrings.StringLookup.GetString(24574));
 					stringBuilder.Append(DeviceManager.Instance.CurrentDevice.DeviceType);
-					stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
+					stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
 					// Recovery-mode devices skip activation, jailbreak, OS version, baseband and
 					// battery, and get only type, model and serial.
 					if (this.ConnectMode != MileLia.ConnectMode.Recovery)
 					{
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24612));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24612));
 						stringBuilder.Append(GetActivationStateText());
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24642));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24642));
 						stringBuilder.Append(GetJailbreakStateText());
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24668));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24668));
 						stringBuilder.Append(DeviceManager.Instance.CurrentDevice.Version);
 						if (DeviceManager.Instance.CurrentDevice is iPhoneDevice)
 						{
 							// Only for an iPhoneDevice is the build version appended in brackets
 							// right after the OS version, before the separator.
-							stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24706) + (DeviceManager.Instance.CurrentDevice as iPhoneDevice).BuildVersion + ResourceStrings.StringLookup.iqZnA7f491(24712));
+							stringBuilder.Append(ResourceStrings.StringLookup.GetString(24706) + (DeviceManager.Instance.CurrentDevice as iPhoneDevice).BuildVersion + ResourceStrings.StringLookup.GetString(24712));
 						}
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24718));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24718));
 						stringBuilder.Append(GetBasebandVersionText());
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24756));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24756));
 						stringBuilder.Append(GetBatteryStateText());
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
 					}
-					stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24788));
+					stringBuilder.Append(ResourceStrings.StringLookup.GetString(24788));
 					stringBuilder.Append(GetSerialNumberText());
-					stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
+					stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
 					// Colour, hardware model, region and the radio identifiers are read only for
 					// USB and iTunesWiFi, where CurrentDevice is an iPhoneDevice.
 					if (this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi)
 					{
 						iPhoneDevice iPhoneDevice = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24820));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24820));
 						stringBuilder.Append(GetDeviceColorText());
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24838));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24838));
 						stringBuilder.Append(iPhoneDevice.HardwareModel);
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24872));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24872));
 						stringBuilder.Append(GetRegionInfoText());
-						stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
+						stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
 						// Radio identifiers are shown only for device types with this prefix. The
 						// one exact type checked below gets a different IMEI label and no IMSI or
 						// ICCID lines. Any empty value is replaced by the placeholder in text.
-						if (DeviceType.StartsWith(ResourceStrings.StringLookup.iqZnA7f491(15434)))
+						if (DeviceType.StartsWith(ResourceStrings.StringLookup.GetString(15434)))
 						{
-							if (DeviceType == ResourceStrings.StringLookup.iqZnA7f491(11608))
+							if (DeviceType == ResourceStrings.StringLookup.GetString(11608))
 							{
-								stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24892));
+								stringBuilder.Append(ResourceStrings.StringLookup.GetString(24892));
 							}
 							else
 							{
-								stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24908));
+								stringBuilder.Append(ResourceStrings.StringLookup.GetString(24908));
 							}
 							stringBuilder.Append(string.IsNullOrEmpty(iPhoneDevice.IMEI) ? text : iPhoneDevice.IMEI);
-							stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-							if (DeviceType != ResourceStrings.StringLookup.iqZnA7f491(11608))
+							stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+							if (DeviceType != ResourceStrings.StringLookup.GetString(11608))
 							{
-								stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24924));
+								stringBuilder.Append(ResourceStrings.StringLookup.GetString(24924));
 								stringBuilder.Append(string.IsNullOrEmpty(iPhoneDevice.IMSI) ? text : iPhoneDevice.IMSI);
-								stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
-								stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24940));
+								stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
+								stringBuilder.Append(ResourceStrings.StringLookup.GetString(24940));
 								stringBuilder.Append(string.IsNullOrEmpty(iPhoneDevice.ICCID) ? text : iPhoneDevice.ICCID);
-								stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
+								stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
 							}
-							stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24958));
+							stringBuilder.Append(ResourceStrings.StringLookup.GetString(24958));
 							stringBuilder.Append(string.IsNullOrEmpty(iPhoneDevice.PhoneNumber) ? text : iPhoneDevice.PhoneNumber);
-							stringBuilder.Append(ResourceStrings.StringLookup.iqZnA7f491(24566));
+							stringBuilder.Append(ResourceStrings.StringLookup.GetString(24566));
 						}
 					}
 				}
@@ -577,21 +577,21 @@ namespace MileLia
 				// The prefix tests ignore case and are checked in order, so the first match wins.
 				// When no device is connected, the result is forced to the same value as the first
 				// branch, whatever the type.
-				if (deviceType.StartsWith(ResourceStrings.StringLookup.iqZnA7f491(10256), StringComparison.OrdinalIgnoreCase) || deviceType.StartsWith(ResourceStrings.StringLookup.iqZnA7f491(10274), StringComparison.OrdinalIgnoreCase) || deviceType.StartsWith(ResourceStrings.StringLookup.iqZnA7f491(10292), StringComparison.OrdinalIgnoreCase))
+				if (deviceType.StartsWith(ResourceStrings.StringLookup.GetString(10256), StringComparison.OrdinalIgnoreCase) || deviceType.StartsWith(ResourceStrings.StringLookup.GetString(10274), StringComparison.OrdinalIgnoreCase) || deviceType.StartsWith(ResourceStrings.StringLookup.GetString(10292), StringComparison.OrdinalIgnoreCase))
 				{
-					result = ResourceStrings.StringLookup.iqZnA7f491(25006);
+					result = ResourceStrings.StringLookup.GetString(25006);
 				}
-				else if (deviceType.StartsWith(ResourceStrings.StringLookup.iqZnA7f491(11334), StringComparison.OrdinalIgnoreCase))
+				else if (deviceType.StartsWith(ResourceStrings.StringLookup.GetString(11334), StringComparison.OrdinalIgnoreCase))
 				{
-					result = ResourceStrings.StringLookup.iqZnA7f491(24988);
+					result = ResourceStrings.StringLookup.GetString(24988);
 				}
 				else
 				{
-					result = ResourceStrings.StringLookup.iqZnA7f491(25000);
+					result = ResourceStrings.StringLookup.GetString(25000);
 				}
 				if (!IsConnected)
 				{
-					result = ResourceStrings.StringLookup.iqZnA7f491(25006);
+					result = ResourceStrings.StringLookup.GetString(25006);
 				}
 				return result;
 			}
@@ -608,7 +608,7 @@ namespace MileLia
 			{
 				// The default type string is used when there is no current device. Callers such as
 				// MapDeviceTypeToWebPsys call StartsWith on the result, so it must not be null.
-				string result = ResourceStrings.StringLookup.iqZnA7f491(25012);
+				string result = ResourceStrings.StringLookup.GetString(25012);
 				if (DeviceManager.Instance.CurrentDevice != null)
 				{
 					result = DeviceManager.Instance.CurrentDevice.DeviceType;
@@ -626,7 +626,7 @@ namespace MileLia
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				string result = ResourceStrings.StringLookup.iqZnA7f491(15434);
+				string result = ResourceStrings.StringLookup.GetString(15434);
 				if (DeviceManager.Instance.CurrentDevice != null)
 				{
 					result = DeviceManager.Instance.CurrentDevice.DeviceModelName;
@@ -678,7 +678,7 @@ namespace MileLia
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				string result = ResourceStrings.StringLookup.iqZnA7f491(25046);
+				string result = ResourceStrings.StringLookup.GetString(25046);
 				if (this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi)
 				{
 					result = (DeviceManager.Instance.CurrentDevice as iPhoneDevice).RegionInfo;
@@ -695,7 +695,7 @@ namespace MileLia
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				string result = ResourceStrings.StringLookup.iqZnA7f491(25046);
+				string result = ResourceStrings.StringLookup.GetString(25046);
 				if (this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi)
 				{
 					result = (DeviceManager.Instance.CurrentDevice as iPhoneDevice).BluetoothMAC;
@@ -712,7 +712,7 @@ namespace MileLia
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				string result = ResourceStrings.StringLookup.iqZnA7f491(25046);
+				string result = ResourceStrings.StringLookup.GetString(25046);
 				if (this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi)
 				{
 					iPhoneDevice iPhoneDevice = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
@@ -1352,7 +1352,7 @@ namespace MileLia
 			string[] directories = GetDirectories(path);
 			foreach (string text in directories)
 			{
-				num += GetFilesCount(path.TrimEnd('/') + ResourceStrings.StringLookup.iqZnA7f491(88) + text);
+				num += GetFilesCount(path.TrimEnd('/') + ResourceStrings.StringLookup.GetString(88) + text);
 			}
 			return num;
 		}
@@ -1588,7 +1588,7 @@ namespace MileLia
 					// suffix, so an existing file at the real destination stays untouched until
 					// the transfer has succeeded. The suffix is added before the connection check,
 					// but on an early return it has no effect.
-					destinationOniPhone += Guid.NewGuid().ToString(ResourceStrings.StringLookup.iqZnA7f491(9164));
+					destinationOniPhone += Guid.NewGuid().ToString(ResourceStrings.StringLookup.GetString(9164));
 				}
 				if (DeviceManager.Instance.CurrentDevice == null || !DeviceManager.Instance.CurrentDevice.IsConnected)
 				{
@@ -1600,9 +1600,9 @@ namespace MileLia
 				// file system, with the prefix removed so the path is relative to that root. In
 				// every other case, including a prefixed path on another mode, the unchanged path
 				// goes to the root file system.
-				if ((this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi) && destinationOniPhone.StartsWith(ResourceStrings.StringLookup.iqZnA7f491(836)))
+				if ((this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi) && destinationOniPhone.StartsWith(ResourceStrings.StringLookup.GetString(836)))
 				{
-					text2 = destinationOniPhone.Replace(ResourceStrings.StringLookup.iqZnA7f491(892), "");
+					text2 = destinationOniPhone.Replace(ResourceStrings.StringLookup.GetString(892), "");
 					result = DeviceManager.Instance.CurrentDevice.MediaFileSystem.CopyToPhone(sourceOnComputer, text2, progressCallback, completedCallback, ref FileList);
 				}
 				else
@@ -1761,7 +1761,7 @@ namespace MileLia
 				{
 					// The download mirrors the upload: with CopyTmpFirst it lands at a suffixed
 					// local path first and replaces destinationOnComputer only on success.
-					destinationOnComputer += ResourceStrings.StringLookup.iqZnA7f491(4010);
+					destinationOnComputer += ResourceStrings.StringLookup.GetString(4010);
 				}
 				if (DeviceManager.Instance.CurrentDevice == null || !DeviceManager.Instance.CurrentDevice.IsConnected)
 				{
@@ -1815,9 +1815,9 @@ namespace MileLia
 		{
 			if (!DeviceManager.Instance.CurrentDevice.IsActivated)
 			{
-				return ResourceStrings.StringLookup.iqZnA7f491(25056);
+				return ResourceStrings.StringLookup.GetString(25056);
 			}
-			return ResourceStrings.StringLookup.iqZnA7f491(25088);
+			return ResourceStrings.StringLookup.GetString(25088);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -1833,7 +1833,7 @@ namespace MileLia
 			}
 			if (string.IsNullOrEmpty(text))
 			{
-				text = ResourceStrings.StringLookup.iqZnA7f491(24522);
+				text = ResourceStrings.StringLookup.GetString(24522);
 			}
 			return text;
 		}
@@ -1850,13 +1850,13 @@ namespace MileLia
 			case ConnectMode.WIFI:
 				if (!DeviceManager.Instance.CurrentDevice.IsJailbreaked)
 				{
-					return ResourceStrings.StringLookup.iqZnA7f491(25110);
+					return ResourceStrings.StringLookup.GetString(25110);
 				}
-				return ResourceStrings.StringLookup.iqZnA7f491(25142);
+				return ResourceStrings.StringLookup.GetString(25142);
 			case ConnectMode.Recovery:
-				return ResourceStrings.StringLookup.iqZnA7f491(24522);
+				return ResourceStrings.StringLookup.GetString(24522);
 			default:
-				return ResourceStrings.StringLookup.iqZnA7f491(24522);
+				return ResourceStrings.StringLookup.GetString(24522);
 			}
 		}
 
@@ -1870,7 +1870,7 @@ namespace MileLia
 			}
 			if (string.IsNullOrEmpty(text))
 			{
-				text = ResourceStrings.StringLookup.iqZnA7f491(24522);
+				text = ResourceStrings.StringLookup.GetString(24522);
 			}
 			return text;
 		}
@@ -1885,7 +1885,7 @@ namespace MileLia
 			}
 			if (string.IsNullOrEmpty(text))
 			{
-				text = ResourceStrings.StringLookup.iqZnA7f491(25168);
+				text = ResourceStrings.StringLookup.GetString(25168);
 			}
 			return text;
 		}
@@ -1900,7 +1900,7 @@ namespace MileLia
 			}
 			if (string.IsNullOrEmpty(text))
 			{
-				text = ResourceStrings.StringLookup.iqZnA7f491(24522);
+				text = ResourceStrings.StringLookup.GetString(24522);
 			}
 			return text;
 		}
@@ -1921,7 +1921,7 @@ namespace MileLia
 			}
 			if (string.IsNullOrEmpty(text))
 			{
-				text = ResourceStrings.StringLookup.iqZnA7f491(24522);
+				text = ResourceStrings.StringLookup.GetString(24522);
 			}
 			return text;
 		}
@@ -1972,7 +1972,7 @@ namespace MileLia
 				byte[] array = new byte[8];
 				fileStream.Read(array, 0, array.Length);
 				fileStream.Seek(0L, SeekOrigin.Begin);
-				if (Encoding.Default.GetString(array) != ResourceStrings.StringLookup.iqZnA7f491(25182))
+				if (Encoding.Default.GetString(array) != ResourceStrings.StringLookup.GetString(25182))
 				{
 					result = true;
 				}

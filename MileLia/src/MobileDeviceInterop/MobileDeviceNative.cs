@@ -341,8 +341,8 @@ namespace MobileDeviceInterop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool IsLibraryAvailable()
 		{
-			IntPtr intPtr = CFConverter.LoadLibrary(ResourceStrings.StringLookup.iqZnA7f491(4232));
-			return !(intPtr == IntPtr.Zero) && CFConverter.GetProcAddress(intPtr, ResourceStrings.StringLookup.iqZnA7f491(32318)) != IntPtr.Zero;
+			IntPtr intPtr = CFConverter.LoadLibrary(ResourceStrings.StringLookup.GetString(4232));
+			return !(intPtr == IntPtr.Zero) && CFConverter.GetProcAddress(intPtr, ResourceStrings.StringLookup.GetString(32318)) != IntPtr.Zero;
 		}
 
 		/// <summary>
@@ -367,7 +367,7 @@ namespace MobileDeviceInterop
 			}
 			catch (Exception ex)
 			{
-				Trace.WriteLine(ResourceStrings.StringLookup.iqZnA7f491(32370) + ex);
+				Trace.WriteLine(ResourceStrings.StringLookup.GetString(32370) + ex);
 			}
 			return text;
 		}
@@ -381,7 +381,7 @@ namespace MobileDeviceInterop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string GetErrorMessage(int code)
 		{
-			string text = ResourceStrings.StringLookup.iqZnA7f491(32426);
+			string text = ResourceStrings.StringLookup.GetString(32426);
 			if (code > 0)
 			{
 				return text;
@@ -394,397 +394,397 @@ namespace MobileDeviceInterop
 			switch (code)
 			{
 			case -402653183:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32522);
+				text = ResourceStrings.StringLookup.GetString(32522);
 				break;
 			case -402653182:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32562);
+				text = ResourceStrings.StringLookup.GetString(32562);
 				break;
 			case -402653181:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32602);
+				text = ResourceStrings.StringLookup.GetString(32602);
 				break;
 			case -402653180:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32646);
+				text = ResourceStrings.StringLookup.GetString(32646);
 				break;
 			case -402653179:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32676);
+				text = ResourceStrings.StringLookup.GetString(32676);
 				break;
 			case -402653178:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32708);
+				text = ResourceStrings.StringLookup.GetString(32708);
 				break;
 			case -402653177:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32756);
+				text = ResourceStrings.StringLookup.GetString(32756);
 				break;
 			case -402653176:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32808);
+				text = ResourceStrings.StringLookup.GetString(32808);
 				break;
 			case -402653175:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32846);
+				text = ResourceStrings.StringLookup.GetString(32846);
 				break;
 			case -402653174:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32890);
+				text = ResourceStrings.StringLookup.GetString(32890);
 				break;
 			case -402653173:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32932);
+				text = ResourceStrings.StringLookup.GetString(32932);
 				break;
 			case -402653172:
-				text = ResourceStrings.StringLookup.iqZnA7f491(32978);
+				text = ResourceStrings.StringLookup.GetString(32978);
 				break;
 			case -402653171:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33014);
+				text = ResourceStrings.StringLookup.GetString(33014);
 				break;
 			case -402653170:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33050);
+				text = ResourceStrings.StringLookup.GetString(33050);
 				break;
 			case -402653169:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33078);
+				text = ResourceStrings.StringLookup.GetString(33078);
 				break;
 			case -402653168:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33122);
+				text = ResourceStrings.StringLookup.GetString(33122);
 				break;
 			case -402653167:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33164);
+				text = ResourceStrings.StringLookup.GetString(33164);
 				break;
 			case -402653166:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33194);
+				text = ResourceStrings.StringLookup.GetString(33194);
 				break;
 			case -402653165:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33228);
+				text = ResourceStrings.StringLookup.GetString(33228);
 				break;
 			case -402653164:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33280);
+				text = ResourceStrings.StringLookup.GetString(33280);
 				break;
 			case -402653163:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33322);
+				text = ResourceStrings.StringLookup.GetString(33322);
 				break;
 			case -402653162:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33368);
+				text = ResourceStrings.StringLookup.GetString(33368);
 				break;
 			case -402653161:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33416);
+				text = ResourceStrings.StringLookup.GetString(33416);
 				break;
 			case -402653160:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33464);
+				text = ResourceStrings.StringLookup.GetString(33464);
 				break;
 			case -402653159:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33518);
+				text = ResourceStrings.StringLookup.GetString(33518);
 				break;
 			case -402653158:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33568);
+				text = ResourceStrings.StringLookup.GetString(33568);
 				break;
 			case -402653157:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33624);
+				text = ResourceStrings.StringLookup.GetString(33624);
 				break;
 			case -402653156:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33672);
+				text = ResourceStrings.StringLookup.GetString(33672);
 				break;
 			case -402653155:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33720);
+				text = ResourceStrings.StringLookup.GetString(33720);
 				break;
 			case -402653154:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33768);
+				text = ResourceStrings.StringLookup.GetString(33768);
 				break;
 			case -402653153:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33820);
+				text = ResourceStrings.StringLookup.GetString(33820);
 				break;
 			case -402653152:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33874);
+				text = ResourceStrings.StringLookup.GetString(33874);
 				break;
 			case -402653151:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33928);
+				text = ResourceStrings.StringLookup.GetString(33928);
 				break;
 			case -402653150:
-				text = ResourceStrings.StringLookup.iqZnA7f491(33978);
+				text = ResourceStrings.StringLookup.GetString(33978);
 				break;
 			case -402653149:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34028);
+				text = ResourceStrings.StringLookup.GetString(34028);
 				break;
 			case -402653148:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34078);
+				text = ResourceStrings.StringLookup.GetString(34078);
 				break;
 			case -402653147:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34128);
+				text = ResourceStrings.StringLookup.GetString(34128);
 				break;
 			case -402653146:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34184);
+				text = ResourceStrings.StringLookup.GetString(34184);
 				break;
 			case -402653145:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34252);
+				text = ResourceStrings.StringLookup.GetString(34252);
 				break;
 			case -402653144:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34320);
+				text = ResourceStrings.StringLookup.GetString(34320);
 				break;
 			case -402653143:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34362);
+				text = ResourceStrings.StringLookup.GetString(34362);
 				break;
 			case -402653142:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34412);
+				text = ResourceStrings.StringLookup.GetString(34412);
 				break;
 			case -402653141:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34448);
+				text = ResourceStrings.StringLookup.GetString(34448);
 				break;
 			case -402653140:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34490);
+				text = ResourceStrings.StringLookup.GetString(34490);
 				break;
 			case -402653139:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34556);
+				text = ResourceStrings.StringLookup.GetString(34556);
 				break;
 			case -402653138:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34600);
+				text = ResourceStrings.StringLookup.GetString(34600);
 				break;
 			case -402653137:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34650);
+				text = ResourceStrings.StringLookup.GetString(34650);
 				break;
 			case -402653136:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34700);
+				text = ResourceStrings.StringLookup.GetString(34700);
 				break;
 			case -402653135:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34754);
+				text = ResourceStrings.StringLookup.GetString(34754);
 				break;
 			case -402653134:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34800);
+				text = ResourceStrings.StringLookup.GetString(34800);
 				break;
 			case -402653133:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34846);
+				text = ResourceStrings.StringLookup.GetString(34846);
 				break;
 			case -402653132:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34900);
+				text = ResourceStrings.StringLookup.GetString(34900);
 				break;
 			case -402653131:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34948);
+				text = ResourceStrings.StringLookup.GetString(34948);
 				break;
 			case -402653130:
-				text = ResourceStrings.StringLookup.iqZnA7f491(34976);
+				text = ResourceStrings.StringLookup.GetString(34976);
 				break;
 			case -402653129:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35052);
+				text = ResourceStrings.StringLookup.GetString(35052);
 				break;
 			case -402653128:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35116);
+				text = ResourceStrings.StringLookup.GetString(35116);
 				break;
 			case -402653127:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35194);
+				text = ResourceStrings.StringLookup.GetString(35194);
 				break;
 			case -402653126:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35264);
+				text = ResourceStrings.StringLookup.GetString(35264);
 				break;
 			case -402653125:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35344);
+				text = ResourceStrings.StringLookup.GetString(35344);
 				break;
 			case -402653124:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35414);
+				text = ResourceStrings.StringLookup.GetString(35414);
 				break;
 			case -402653123:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35484);
+				text = ResourceStrings.StringLookup.GetString(35484);
 				break;
 			case -402653122:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35552);
+				text = ResourceStrings.StringLookup.GetString(35552);
 				break;
 			case -402653121:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35646);
+				text = ResourceStrings.StringLookup.GetString(35646);
 				break;
 			case -402653120:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35734);
+				text = ResourceStrings.StringLookup.GetString(35734);
 				break;
 			case -402653119:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35812);
+				text = ResourceStrings.StringLookup.GetString(35812);
 				break;
 			case -402653118:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35880);
+				text = ResourceStrings.StringLookup.GetString(35880);
 				break;
 			case -402653117:
-				text = ResourceStrings.StringLookup.iqZnA7f491(35940);
+				text = ResourceStrings.StringLookup.GetString(35940);
 				break;
 			case -402653116:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36006);
+				text = ResourceStrings.StringLookup.GetString(36006);
 				break;
 			case -402653115:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36084);
+				text = ResourceStrings.StringLookup.GetString(36084);
 				break;
 			case -402653114:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36116);
+				text = ResourceStrings.StringLookup.GetString(36116);
 				break;
 			case -402653113:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36184);
+				text = ResourceStrings.StringLookup.GetString(36184);
 				break;
 			case -402653112:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36246);
+				text = ResourceStrings.StringLookup.GetString(36246);
 				break;
 			case -402653111:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36312);
+				text = ResourceStrings.StringLookup.GetString(36312);
 				break;
 			case -402653110:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36376);
+				text = ResourceStrings.StringLookup.GetString(36376);
 				break;
 			case -402653109:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36436);
+				text = ResourceStrings.StringLookup.GetString(36436);
 				break;
 			case -402653108:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36504);
+				text = ResourceStrings.StringLookup.GetString(36504);
 				break;
 			case -402653107:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36572);
+				text = ResourceStrings.StringLookup.GetString(36572);
 				break;
 			case -402653106:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36628);
+				text = ResourceStrings.StringLookup.GetString(36628);
 				break;
 			case -402653105:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36682);
+				text = ResourceStrings.StringLookup.GetString(36682);
 				break;
 			case -402653104:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36740);
+				text = ResourceStrings.StringLookup.GetString(36740);
 				break;
 			case -402653103:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36808);
+				text = ResourceStrings.StringLookup.GetString(36808);
 				break;
 			case -402653102:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36876);
+				text = ResourceStrings.StringLookup.GetString(36876);
 				break;
 			case -402653101:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36932);
+				text = ResourceStrings.StringLookup.GetString(36932);
 				break;
 			case -402653100:
-				text = ResourceStrings.StringLookup.iqZnA7f491(36994);
+				text = ResourceStrings.StringLookup.GetString(36994);
 				break;
 			case -402653099:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37060);
+				text = ResourceStrings.StringLookup.GetString(37060);
 				break;
 			case -402653098:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37138);
+				text = ResourceStrings.StringLookup.GetString(37138);
 				break;
 			case -402653097:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37198);
+				text = ResourceStrings.StringLookup.GetString(37198);
 				break;
 			case -402653096:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37246);
+				text = ResourceStrings.StringLookup.GetString(37246);
 				break;
 			case -402653095:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37320);
+				text = ResourceStrings.StringLookup.GetString(37320);
 				break;
 			case -402653094:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37396);
+				text = ResourceStrings.StringLookup.GetString(37396);
 				break;
 			case -402653093:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37448);
+				text = ResourceStrings.StringLookup.GetString(37448);
 				break;
 			case -402653092:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37494);
+				text = ResourceStrings.StringLookup.GetString(37494);
 				break;
 			case -402653091:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37550);
+				text = ResourceStrings.StringLookup.GetString(37550);
 				break;
 			case -402653090:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37606);
+				text = ResourceStrings.StringLookup.GetString(37606);
 				break;
 			case -402653089:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37664);
+				text = ResourceStrings.StringLookup.GetString(37664);
 				break;
 			case -402653088:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37732);
+				text = ResourceStrings.StringLookup.GetString(37732);
 				break;
 			case -402653087:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37794);
+				text = ResourceStrings.StringLookup.GetString(37794);
 				break;
 			case -402653086:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37858);
+				text = ResourceStrings.StringLookup.GetString(37858);
 				break;
 			case -402653085:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37914);
+				text = ResourceStrings.StringLookup.GetString(37914);
 				break;
 			case -402653084:
-				text = ResourceStrings.StringLookup.iqZnA7f491(37970);
+				text = ResourceStrings.StringLookup.GetString(37970);
 				break;
 			case -402653083:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38020);
+				text = ResourceStrings.StringLookup.GetString(38020);
 				break;
 			case -402653082:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38062);
+				text = ResourceStrings.StringLookup.GetString(38062);
 				break;
 			case -402653081:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38112);
+				text = ResourceStrings.StringLookup.GetString(38112);
 				break;
 			case -402653080:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38156);
+				text = ResourceStrings.StringLookup.GetString(38156);
 				break;
 			case -402653079:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38218);
+				text = ResourceStrings.StringLookup.GetString(38218);
 				break;
 			case -402653078:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38276);
+				text = ResourceStrings.StringLookup.GetString(38276);
 				break;
 			case -402653077:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38322);
+				text = ResourceStrings.StringLookup.GetString(38322);
 				break;
 			case -402653076:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38364);
+				text = ResourceStrings.StringLookup.GetString(38364);
 				break;
 			case -402653075:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38416);
+				text = ResourceStrings.StringLookup.GetString(38416);
 				break;
 			case -402653074:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38506);
+				text = ResourceStrings.StringLookup.GetString(38506);
 				break;
 			case -402653073:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38598);
+				text = ResourceStrings.StringLookup.GetString(38598);
 				break;
 			case -402653072:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38678);
+				text = ResourceStrings.StringLookup.GetString(38678);
 				break;
 			case -402653071:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38758);
+				text = ResourceStrings.StringLookup.GetString(38758);
 				break;
 			case -402653070:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38842);
+				text = ResourceStrings.StringLookup.GetString(38842);
 				break;
 			case -402653069:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38918);
+				text = ResourceStrings.StringLookup.GetString(38918);
 				break;
 			case -402653068:
-				text = ResourceStrings.StringLookup.iqZnA7f491(38996);
+				text = ResourceStrings.StringLookup.GetString(38996);
 				break;
 			case -402653067:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39076);
+				text = ResourceStrings.StringLookup.GetString(39076);
 				break;
 			case -402653066:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39158);
+				text = ResourceStrings.StringLookup.GetString(39158);
 				break;
 			case -402653065:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39238);
+				text = ResourceStrings.StringLookup.GetString(39238);
 				break;
 			case -402653064:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39326);
+				text = ResourceStrings.StringLookup.GetString(39326);
 				break;
 			case -402653063:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39398);
+				text = ResourceStrings.StringLookup.GetString(39398);
 				break;
 			case -402653062:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39486);
+				text = ResourceStrings.StringLookup.GetString(39486);
 				break;
 			case -402653061:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39580);
+				text = ResourceStrings.StringLookup.GetString(39580);
 				break;
 			case -402653060:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39674);
+				text = ResourceStrings.StringLookup.GetString(39674);
 				break;
 			case -402653059:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39760);
+				text = ResourceStrings.StringLookup.GetString(39760);
 				break;
 			case -402653058:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39806);
+				text = ResourceStrings.StringLookup.GetString(39806);
 				break;
 			case -402653057:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39860);
+				text = ResourceStrings.StringLookup.GetString(39860);
 				break;
 			case -402653056:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39916);
+				text = ResourceStrings.StringLookup.GetString(39916);
 				break;
 			case -402653055:
-				text = ResourceStrings.StringLookup.iqZnA7f491(39976);
+				text = ResourceStrings.StringLookup.GetString(39976);
 				break;
 			case -402653054:
-				text = ResourceStrings.StringLookup.iqZnA7f491(40022);
+				text = ResourceStrings.StringLookup.GetString(40022);
 				break;
 			case -402653053:
-				text = ResourceStrings.StringLookup.iqZnA7f491(40078);
+				text = ResourceStrings.StringLookup.GetString(40078);
 				break;
 			}
 			return text;

@@ -46,7 +46,7 @@ namespace Packaging
       {
         // No null or ContainsKey check here, unlike Name: a missing key throws
         // KeyNotFoundException and a null value throws NullReferenceException.
-        return this.GetProperties()[ResourceStrings.StringLookup.iqZnA7f491(13480)].ToString();
+        return this.GetProperties()[ResourceStrings.StringLookup.GetString(13480)].ToString();
       }
     }
 
@@ -56,19 +56,19 @@ namespace Packaging
       get
       {
         // Default display name, returned when properties is null or holds neither key below.
-        string e = ResourceStrings.StringLookup.iqZnA7f491(15666);
+        string e = ResourceStrings.StringLookup.GetString(15666);
         if (this.GetProperties() != null)
         {
           // The first key takes precedence over the second when both are present.
-          if (this.GetProperties().ContainsKey(ResourceStrings.StringLookup.iqZnA7f491(13612)))
+          if (this.GetProperties().ContainsKey(ResourceStrings.StringLookup.GetString(13612)))
           {
             // The "as string" cast yields null when the stored value is not a string, so Name can
             // return null even though the key exists.
-            e = (this.GetProperties()[ResourceStrings.StringLookup.iqZnA7f491(13612)] as string);
+            e = (this.GetProperties()[ResourceStrings.StringLookup.GetString(13612)] as string);
           }
-          else if (this.GetProperties().ContainsKey(ResourceStrings.StringLookup.iqZnA7f491(13694)))
+          else if (this.GetProperties().ContainsKey(ResourceStrings.StringLookup.GetString(13694)))
           {
-            e = (this.GetProperties()[ResourceStrings.StringLookup.iqZnA7f491(13694)] as string);
+            e = (this.GetProperties()[ResourceStrings.StringLookup.GetString(13694)] as string);
           }
         }
         return e;

@@ -216,30 +216,30 @@ namespace MileLia
 		bool DoCopySteam(System.IO.FileStream readStream,DeviceFileStream sendStream,DataTransferDelegate progressHandler)
 		{
 			bool Cancel = false;
-			int M = Environment.TickCount;
-			long M3 = readStream.Length;
-			long Size2 = 0;
-			long Size3 = 0;
+			int lastReportTick = Environment.TickCount;
+			long totalSize = readStream.Length;
+			long currentSize = 0;
+			long transferredBytes = 0;
 
 			byte[] buffer = new byte[0x100000];
 			// The loop stops as soon as IsConnected is false, which may happen part-way through a
 			// file.
 			while (this.IsConnected) {
 				int readbytes = readStream.Read (buffer, 0, buffer.Length);
-				Size2 += readbytes;
-				Size3 += readbytes;
+				currentSize += readbytes;
+				transferredBytes += readbytes;
 				if (readbytes > 0) {
 					// Progress is reported only after at least one tick has passed, so a chunk
 					// read within the same tick carries its bytes into the next report through
-					// Size3.
-					if (Environment.TickCount - M >= 1 && progressHandler != null) {
+					// transferredBytes.
+					if (Environment.TickCount - lastReportTick >= 1 && progressHandler != null) {
 						// Speed is bytes per second since the last report, with one added to the
 						// elapsed milliseconds so the division is never by zero. For example,
 						// 1,048,576 bytes in 499 ms gives 1048576*1000/500 = 2,097,152.
-						int FileSystemSpeed11 = (int)(Size3 * 1000 / (Environment.TickCount - M + 1));
-						progressHandler (M3, Size2, FileSystemSpeed11, readStream.Name, ref Cancel);
-						M = Environment.TickCount;
-						Size3 = 0;
+						int speed = (int)(transferredBytes * 1000 / (Environment.TickCount - lastReportTick + 1));
+						progressHandler (totalSize, currentSize, speed, readStream.Name, ref Cancel);
+						lastReportTick = Environment.TickCount;
+						transferredBytes = 0;
 						// On cancel the partly written file on the phone is deleted before the
 						// loop ends, and the chunk just read is not written.
 						if (Cancel) {
@@ -459,7 +459,7 @@ namespace MileLia
         {
             byte[] buffer = new byte[1048576];
             bool Cancel = false;
-            int Dangqian = Environment.TickCount;
+            int lastReportTick = Environment.TickCount;
             long totalSize = this.FileSize(sourceStream.Name);
             long currentSize = 0;
             long transferredBytes = 0;
@@ -473,10 +473,10 @@ namespace MileLia
                 // This mirrors the upload loop, but a cancelled download leaves the partial local
                 // file in place. Here readbytes is checked before it is counted, so empty reads
                 // never add to the totals.
-                if(Environment.TickCount - Dangqian >= 1 && progressHandler != null) {
-                    int speed = (int)(transferredBytes * 1000 / (Environment.TickCount - Dangqian + 1));
+                if(Environment.TickCount - lastReportTick >= 1 && progressHandler != null) {
+                    int speed = (int)(transferredBytes * 1000 / (Environment.TickCount - lastReportTick + 1));
                     progressHandler(totalSize, currentSize,  speed,destStream.Name,ref Cancel);
-                    Dangqian = Environment.TickCount;
+                    lastReportTick = Environment.TickCount;
                     transferredBytes = 0;
                     if(Cancel)
                         break;
@@ -587,16 +587,16 @@ namespace MileLia
 			if(FileList!=null)
 				FileList.Add(destinationOnComputer);
 				
-			string Staring = destinationOnComputer+@"\";
+			string destinationFolder = destinationOnComputer+@"\";
             foreach(string item in this.GetFiles(sourceOnPhone)) {
                     // The phone path is joined with a single '/' whatever trailing slashes the
                     // source had. Each child is sent to the local folder with a trailing backslash
                     // so it keeps its own name.
-                    this.DownFromPhone(sourceOnPhone.TrimEnd(new char[]{'/'}) + "/" + item, Staring, progressCallback, completedCallback, ref FileList);
+                    this.DownFromPhone(sourceOnPhone.TrimEnd(new char[]{'/'}) + "/" + item, destinationFolder, progressCallback, completedCallback, ref FileList);
             }
 			
             foreach(string item in this.GetDirectories(sourceOnPhone)) {
-                    this.DownFromPhone(sourceOnPhone.TrimEnd(new char[]{'/'}) + "/" + item,Staring, progressCallback, completedCallback, ref FileList);
+                    this.DownFromPhone(sourceOnPhone.TrimEnd(new char[]{'/'}) + "/" + item,destinationFolder, progressCallback, completedCallback, ref FileList);
             }
             return true;
 

@@ -35,36 +35,36 @@ namespace MileLia
                 {
                     // The temp name carries a fresh Guid, so two reads of this property never
                     // write to the same local file.
-                    string passwordPlistPath = CommonPath.CheckPathByVersion(CommonPath.CustomInfoPListPath);
-                    string tempPasswordPlistFile = Path.Combine(DeviceManager.MireLixTempPath, "CustomInfoPreference_" + Guid.NewGuid().ToString("N"));
+                    string customInfoPlistPath = CommonPath.CheckPathByVersion(CommonPath.CustomInfoPListPath);
+                    string tempCustomInfoPlistFile = Path.Combine(DeviceManager.MireLixTempPath, "CustomInfoPreference_" + Guid.NewGuid().ToString("N"));
                     // IsConnected is checked first, so a disconnected device skips the download
                     // and the result stays "en_US".
-                    if (IsConnected && this.RootFileSystem.DownFromPhone(passwordPlistPath, tempPasswordPlistFile))
+                    if (IsConnected && this.RootFileSystem.DownFromPhone(customInfoPlistPath, tempCustomInfoPlistFile))
                     {
                         // The text search below runs only when this call returns true.
-                        if (iPhoneFramewave.BinaryPlistChanage(tempPasswordPlistFile))
+                        if (iPhoneFramewave.BinaryPlistChanage(tempCustomInfoPlistFile))
                         {
                             string plistContent = string.Empty;
-                            using (StreamReader m_StramReader = new StreamReader(tempPasswordPlistFile))
+                            using (StreamReader reader = new StreamReader(tempCustomInfoPlistFile))
                             {
-                                plistContent = m_StramReader.ReadToEnd();
+                                plistContent = reader.ReadToEnd();
                                 // A match at index 0 counts as not found, because the tests use >
                                 // 0 rather than >= 0.
-                                int TaskLibidStart = plistContent.IndexOf("<key>ValueMap</key>");
-                                if (TaskLibidStart > 0)
+                                int valueStart = plistContent.IndexOf("<key>ValueMap</key>");
+                                if (valueStart > 0)
                                 {
                                     // The first string element after the ValueMap key is taken as
                                     // the language code, for example "zh_CN".
-                                    TaskLibidStart = plistContent.IndexOf("<string>", TaskLibidStart);
-                                    if (TaskLibidStart > 0)
+                                    valueStart = plistContent.IndexOf("<string>", valueStart);
+                                    if (valueStart > 0)
                                     {
-                                        TaskLibidStart += "<string>".Length;
-                                        int TaskLibidEnd = plistContent.IndexOf("</string>", TaskLibidStart);
+                                        valueStart += "<string>".Length;
+                                        int valueEnd = plistContent.IndexOf("</string>", valueStart);
                                         // An empty or unclosed element leaves the "en_US" default
                                         // in place.
-                                        if (TaskLibidEnd > TaskLibidStart)
+                                        if (valueEnd > valueStart)
                                         {
-                                            cultureinfo = plistContent.Substring(TaskLibidStart, TaskLibidEnd - TaskLibidStart).Trim();
+                                            cultureinfo = plistContent.Substring(valueStart, valueEnd - valueStart).Trim();
                                         }
                                     }
                                 }
@@ -72,7 +72,7 @@ namespace MileLia
                         }
                         // The temp file is deleted after the reader has been disposed, whether
                         // or not the conversion worked.
-                        File.Delete(tempPasswordPlistFile);
+                        File.Delete(tempCustomInfoPlistFile);
                     }
                 }
                 catch (Exception ex)

@@ -1285,7 +1285,7 @@ namespace MileLia
                 if (DeviceConnectSSLEx() == 0)
                 {
                     identify = CFConverter.FromCFObject(MobileDeviceNative.AMDeviceCopyValue(m_iPhoneHandle, IntPtr.Zero, IntPtr.Zero)) as Dictionary<object, object>;
-                    m_lTotalDataCapacity = CFTryGetValue5(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_DOMAIN), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_TotalDataCapacity));
+                    m_lTotalDataCapacity = CFTryGetNumberValue(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_DOMAIN), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_TotalDataCapacity));
                     // This early return inside the session stops the session and disconnects first.
                     if (identify == null)
                     {
@@ -1304,7 +1304,7 @@ namespace MileLia
 
                     if (this.VersionNumber >= 6000)
                     {
-                        m_EnclosureColor = CFTryGetValue3(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_ENCLOSURE_COLOR_KEY));
+                        m_EnclosureColor = CFTryGetStringValue(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_ENCLOSURE_COLOR_KEY));
                     }
 
                     // These values are fetched by single key only when they are absent from the
@@ -1330,11 +1330,11 @@ namespace MileLia
 
                     if (!identify.ContainsKey(CoreDeviceConstants.NP_LD_BPSN_KEY) && !identify.ContainsKey(CoreDeviceConstants.NP_LD_BASEBAND_CERT_ID_KEY))
                     {
-                        m_BasebandGoldCertId = CFTryGetValue5(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_BASEBAND_CERT_ID_KEY));
+                        m_BasebandGoldCertId = CFTryGetNumberValue(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_BASEBAND_CERT_ID_KEY));
                     }
 
-                    m_bWirelessEnabled = CFTryGetValue4(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DOMAIN_userintereface_device_name), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_WIRELESS_ENABLED_KEY));
-                    m_bProhibitAppInstall = CFTryGetValue4(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DOMAIN_shell_store_restriction), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_SERVICE_SHELL_STORE_INSTALL));
+                    m_bWirelessEnabled = CFTryGetBooleanValue(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DOMAIN_userintereface_device_name), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_WIRELESS_ENABLED_KEY));
+                    m_bProhibitAppInstall = CFTryGetBooleanValue(CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DOMAIN_shell_store_restriction), CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_SERVICE_SHELL_STORE_INSTALL));
 
                     DisConectSSLToDevice();
                 }
@@ -1613,7 +1613,7 @@ namespace MileLia
         /// <param name="objCFHandle">CF句柄.</param>
         /// <param name="cfNodeName">节点名称.</param>
         /// <returns>节点值.</returns>
-        private IList<object> CFTryGetValue2(IntPtr objCFHandle, IntPtr cfNodeName)
+        private IList<object> CFTryGetArrayValue(IntPtr objCFHandle, IntPtr cfNodeName)
         {
             return ControlInvoke(objCFHandle, cfNodeName, ConvertArrayValue) as IList<object>;
         }
@@ -1624,7 +1624,7 @@ namespace MileLia
         /// <param name="objCFHandle">CF句柄.</param>
         /// <param name="cfNodeName">节点名称.</param>
         /// <returns>节点值.</returns>
-        private string CFTryGetValue3(IntPtr objCFHandle, IntPtr cfNodeName)
+        private string CFTryGetStringValue(IntPtr objCFHandle, IntPtr cfNodeName)
         {
             return ControlInvoke(objCFHandle, cfNodeName, ConvertStringValue) as string;
         }
@@ -1635,7 +1635,7 @@ namespace MileLia
         /// <param name="objCFHandle">CF句柄.</param>
         /// <param name="cfNodeName">节点名称.</param>
         /// <returns>节点值.</returns>
-        private bool CFTryGetValue4(IntPtr objCFHandle, IntPtr cfNodeName)
+        private bool CFTryGetBooleanValue(IntPtr objCFHandle, IntPtr cfNodeName)
         {
             bool bRet = false;
             object objReturn = ControlInvoke(objCFHandle, cfNodeName, ConvertBooleanValue);
@@ -1653,7 +1653,7 @@ namespace MileLia
         /// <param name="objCFHandle">CF句柄.</param>
         /// <param name="cfNodeName">节点名称.</param>
         /// <returns>节点值.</returns>
-        private long CFTryGetValue5(IntPtr objCFHandle, IntPtr cfNodeName)
+        private long CFTryGetNumberValue(IntPtr objCFHandle, IntPtr cfNodeName)
         {
             long lRet = 0;
             object objReturn = ControlInvoke(objCFHandle, cfNodeName, ConvertNumberValue);
@@ -1978,9 +1978,9 @@ namespace MileLia
                             // Each file is rounded up to a whole 4096-byte block. For example,
                             // 5000 bytes has remainder 904, so 3192 is added, giving 8192. Exactly
                             // 4096 adds nothing.
-                            long lMolden = (4096 - (fileInfo.Size % 4096));
-                            lMolden = (lMolden == 4096) ? 0 : lMolden;
-                            lRet = lRet + fileInfo.Size + lMolden;
+                            long blockPadding = (4096 - (fileInfo.Size % 4096));
+                            blockPadding = (blockPadding == 4096) ? 0 : blockPadding;
+                            lRet = lRet + fileInfo.Size + blockPadding;
                         }
                     }
                 }
@@ -2060,7 +2060,7 @@ namespace MileLia
 
             if (m_iPhoneConnectMode == ConnectMode.USB)
             {
-                m_DeviceName = CFTryGetValue3(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_USERINTERFACE_DEVICE_NAME));
+                m_DeviceName = CFTryGetStringValue(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_USERINTERFACE_DEVICE_NAME));
             }
 
             if (!IsLockedWithPasswordChk())
@@ -2068,7 +2068,7 @@ namespace MileLia
                 int iPairRet = PairDevice();
                 if (iPairRet == -402653158)
                 {
-                    string strVersion = CFTryGetValue3(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_PRODUCT_VERSION_KEY));
+                    string strVersion = CFTryGetStringValue(IntPtr.Zero, CFConverter.ToCFObject(CoreDeviceConstants.NP_LD_DEVICE_PRODUCT_VERSION_KEY));
                     try
                     {
                         if (!string.IsNullOrEmpty(strVersion))
@@ -3249,7 +3249,7 @@ namespace MileLia
                     iRet = DeviceConnectSSLEx();
                     if (iRet == 0)
                     {
-                        IList<object> lstArray = CFTryGetValue2(CFConverter.ToCFObject("com.apple.mobile.wireless_lockdown"), CFConverter.ToCFObject("WirelessHosts"));
+                        IList<object> lstArray = CFTryGetArrayValue(CFConverter.ToCFObject("com.apple.mobile.wireless_lockdown"), CFConverter.ToCFObject("WirelessHosts"));
                         if (lstArray == null)
                         {
                             lstArray = new List<object>();
@@ -3326,7 +3326,7 @@ namespace MileLia
                     iRet = DeviceConnectSSLEx();
                     if (iRet == 0)
                     {
-                        IList<object> lstArray = CFTryGetValue2(CFConverter.ToCFObject("com.apple.mobile.wireless_lockdown"), CFConverter.ToCFObject("WirelessHosts"));
+                        IList<object> lstArray = CFTryGetArrayValue(CFConverter.ToCFObject("com.apple.mobile.wireless_lockdown"), CFConverter.ToCFObject("WirelessHosts"));
                         if (lstArray != null)
                         {
                             if (disableAllPc)

@@ -209,60 +209,60 @@ namespace MileLia
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool CreateDirectory(string path)
         {
-            string str = "";
+            string prefix = "";
             // Paths under these two prefixes are tried through the media area first, with the
             // matched prefix text removed. If no prefix matches, or the media area reports
             // failure, the call falls back to this area's own service.
             if (path.StartsWith("/var/container"))
             {
-                str = "/var/container";
+                prefix = "/var/container";
             }
             else if (path.StartsWith("/var/root"))
             {
-                str = "/var/root";
+                prefix = "/var/root";
             }
-            bool flag = false;
-            if (!string.IsNullOrEmpty(str))
+            bool mediaCreated = false;
+            if (!string.IsNullOrEmpty(prefix))
             {
                 // Replace removes every occurrence of the prefix text, not only the leading one.
                 // For example "/var/root/docs" becomes "/docs".
-                string path2 = path.Replace(str, "");
-                if (this.mediaFileSystem.CreateDirectory(path2))
+                string mediaPath = path.Replace(prefix, "");
+                if (this.mediaFileSystem.CreateDirectory(mediaPath))
                 {
-                    flag = true;
+                    mediaCreated = true;
                 }
             }
             // Returns true when either the media area or the base call succeeds. The base call
             // runs only if the media call did not succeed.
-            return flag || base.CreateDirectory(path);
+            return mediaCreated || base.CreateDirectory(path);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool CopyToPhone(string sourceOnComputer, string destinationOnPhone, DataTransferDelegate progressCallback, DataTransferCompletedDelegate completedCallback, ref List<string> fileList)
         {
-            string empty = string.Empty;
+            string prefix = string.Empty;
             // This uses the same prefix routing as CreateDirectory. The file list and callbacks
             // pass to whichever area handles the copy.
             if (destinationOnPhone.StartsWith("/var/container"))
             {
-                empty = "/var/container";
+                prefix = "/var/container";
             }
             else if (destinationOnPhone.StartsWith("/var/root"))
             {
-                empty = "/var/root";
+                prefix = "/var/root";
             }
-            bool flag = false;
-            if (!string.IsNullOrEmpty(empty))
+            bool mediaCopied = false;
+            if (!string.IsNullOrEmpty(prefix))
             {
-                string destination = destinationOnPhone.Replace(empty, "");
+                string destination = destinationOnPhone.Replace(prefix, "");
                 if (this.mediaFileSystem.CopyToPhone(sourceOnComputer, destination, progressCallback, completedCallback, ref fileList))
                 {
-                    flag = true;
+                    mediaCopied = true;
                 }
             }
             // If the media copy fails, the base copy runs with the unchanged destination.
             // Callbacks may then fire from both attempts.
-            return flag || base.CopyToPhone(sourceOnComputer, destinationOnPhone, progressCallback, completedCallback, ref fileList);
+            return mediaCopied || base.CopyToPhone(sourceOnComputer, destinationOnPhone, progressCallback, completedCallback, ref fileList);
         }
     }
 

@@ -24,7 +24,7 @@ namespace TorlaTec.Http
 				httpWebRequest.KeepAlive = false;
 				httpWebRequest.Proxy = null;
 				httpWebRequest.Timeout = 20000;
-				httpWebRequest.ContentLength = (long)Encoding.UTF8.GetByteCount(body);
+				httpWebRequest.ContentLength = Encoding.UTF8.GetByteCount(body);
 				byte[] bytes = Encoding.UTF8.GetBytes(body);
 				Stream stream = null;
 				Stream stream2 = null;
@@ -41,8 +41,7 @@ namespace TorlaTec.Http
 							stream2 = responseStream;
 							StreamReader streamReader = new StreamReader(stream2);
 							text = streamReader.ReadToEnd();
-							bool flag = !string.IsNullOrEmpty(text);
-							if (flag)
+							if (!string.IsNullOrEmpty(text))
 							{
 								break;
 							}
@@ -54,14 +53,12 @@ namespace TorlaTec.Http
 				}
 				finally
 				{
-					bool flag2 = stream != null;
-					if (flag2)
+					if (stream != null)
 					{
 						stream.Close();
 						stream.Dispose();
 					}
-					bool flag3 = stream2 != null;
-					if (flag3)
+					if (stream2 != null)
 					{
 						stream2.Close();
 						stream2.Dispose();
@@ -84,10 +81,8 @@ namespace TorlaTec.Http
 				{
 					try
 					{
-						string text2 = webClient.DownloadString(new Uri(new Uri(ServerUrl), url));
-						text = text2;
-						bool flag = !string.IsNullOrEmpty(text2);
-						if (flag)
+						text = webClient.DownloadString(new Uri(new Uri(ServerUrl), url));
+						if (!string.IsNullOrEmpty(text))
 						{
 							break;
 						}

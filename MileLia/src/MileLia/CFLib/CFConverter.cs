@@ -764,8 +764,7 @@ namespace MileLia.CFLib
                         // CoreFoundation booleans are shared singletons, so the value is found by
                         // comparing the pointer with the loaded true constant rather than by
                         // reading the object.
-                        bool flag = CFConverter.kCFBooleanTrue == cfObject;
-                        result = flag;
+                        result = CFConverter.kCFBooleanTrue == cfObject;
                     }
                     else
                     {

@@ -844,9 +844,9 @@ namespace MileLia
         public string[] GetDirectories(string path)
         {
             ArrayList list = new ArrayList();
-            List<iPhoneFileInfo> list2 = this.GetFileInfoList(path, ListFilter.OnlyDirectories);
-            if(list2 != null)
-                foreach(iPhoneFileInfo iphoneInfo in list2) {
+            List<iPhoneFileInfo> fileInfos = this.GetFileInfoList(path, ListFilter.OnlyDirectories);
+            if(fileInfos != null)
+                foreach(iPhoneFileInfo iphoneInfo in fileInfos) {
                     list.Add(iphoneInfo.Name);
                 }
             return list.ToArray(typeof(string)) as string[];
@@ -860,9 +860,9 @@ namespace MileLia
         public string[] GetFiles(string path, bool bIncludeDirs)
         {
             ArrayList list = new ArrayList();
-            List<iPhoneFileInfo> list2 = this.GetFileInfoList(path, bIncludeDirs ? ListFilter.All : ListFilter.OnlyFiles);
-            if(list2 != null)
-                foreach(iPhoneFileInfo iphoneInfo in list2) {
+            List<iPhoneFileInfo> fileInfos = this.GetFileInfoList(path, bIncludeDirs ? ListFilter.All : ListFilter.OnlyFiles);
+            if(fileInfos != null)
+                foreach(iPhoneFileInfo iphoneInfo in fileInfos) {
                     list.Add(iphoneInfo.Name);
                 }
             return list.ToArray(typeof(string)) as string[];

@@ -346,9 +346,9 @@ namespace MileLia
                 }
                 if (list.Count > 0)
                 {
-                    foreach (ApplicationFileSystem current2 in list)
+                    foreach (ApplicationFileSystem disposedFolder in list)
                     {
-                        this.folders.Remove(current2.Identifier);
+                        this.folders.Remove(disposedFolder.Identifier);
                     }
                 }
                 // An open folder for the same identifier is returned as it is, with no new

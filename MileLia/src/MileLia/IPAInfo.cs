@@ -258,10 +258,9 @@ namespace MileLia
 				object[] array = this.PlistInfo[ResourceStrings.StringLookup.GetString(13904)] as object[];
 				if (array != null)
 				{
-					object[] array2 = array;
-					for (int i = 0; i < array2.Length; i++)
+					for (int i = 0; i < array.Length; i++)
 					{
-						object obj = array2[i];
+						object obj = array[i];
 						// Every element is converted with ToString in array order, and duplicates
 						// are kept; a null element throws NullReferenceException.
 						list.Add(obj.ToString());

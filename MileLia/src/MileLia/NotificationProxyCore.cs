@@ -128,12 +128,12 @@ namespace MileLia
             StartService();
             if (SendPropertyList(dictionary))
             {
-                Dictionary<object, object> dictionary1 = base.Recevice() as Dictionary<object, object>;
-                string str = string.Empty;
-                if (dictionary1 != null && dictionary1.ContainsKey("Command"))
+                Dictionary<object, object> reply = base.Recevice() as Dictionary<object, object>;
+                string command = string.Empty;
+                if (reply != null && reply.ContainsKey("Command"))
                 {
-                    str = dictionary1["Command"] as string;
-                    if (str == "ProxyDeath")
+                    command = reply["Command"] as string;
+                    if (command == "ProxyDeath")
                     {
                         result = true;
                         this.mflag = false;

@@ -1571,8 +1571,8 @@ namespace MileLia
 		{
 			bool result = false;
 			// Keeps the caller's final destination, because destinationOniPhone may be given a
-			// temporary suffix below and text2 may have its prefix stripped.
-			string text = destinationOniPhone;
+			// temporary suffix below and devicePath may have its prefix stripped.
+			string finalDestination = destinationOniPhone;
 			try
 			{
 				// Recovery mode is refused before anything else. Any exception, including one from
@@ -1595,19 +1595,19 @@ namespace MileLia
 					result = false;
 					return result;
 				}
-				string text2 = destinationOniPhone;
+				string devicePath = destinationOniPhone;
 				// On USB and iTunesWiFi, destinations starting with this prefix go to the media
 				// file system, with the prefix removed so the path is relative to that root. In
 				// every other case, including a prefixed path on another mode, the unchanged path
 				// goes to the root file system.
 				if ((this.ConnectMode == MileLia.ConnectMode.USB || this.ConnectMode == MileLia.ConnectMode.iTunesWiFi) && destinationOniPhone.StartsWith(ResourceStrings.StringLookup.GetString(836)))
 				{
-					text2 = destinationOniPhone.Replace(ResourceStrings.StringLookup.GetString(892), "");
-					result = DeviceManager.Instance.CurrentDevice.MediaFileSystem.CopyToPhone(sourceOnComputer, text2, progressCallback, completedCallback, ref FileList);
+					devicePath = destinationOniPhone.Replace(ResourceStrings.StringLookup.GetString(892), "");
+					result = DeviceManager.Instance.CurrentDevice.MediaFileSystem.CopyToPhone(sourceOnComputer, devicePath, progressCallback, completedCallback, ref FileList);
 				}
 				else
 				{
-					result = DeviceManager.Instance.CurrentDevice.RootFileSystem.CopyToPhone(sourceOnComputer, text2, progressCallback, completedCallback, ref FileList);
+					result = DeviceManager.Instance.CurrentDevice.RootFileSystem.CopyToPhone(sourceOnComputer, devicePath, progressCallback, completedCallback, ref FileList);
 				}
 				// The swap into place happens only after a successful transfer. On failure the
 				// temporary copy is left where it is and the original destination is not touched.
@@ -1618,18 +1618,18 @@ namespace MileLia
 						// Anything already at the final path is removed first, as a directory or
 						// as a file, so the rename has a free target. The temporary copy is renamed
 						// by its full path; a failed rename makes the result false.
-						if (Exists(text))
+						if (Exists(finalDestination))
 						{
-							if (IsDirectory(text))
+							if (IsDirectory(finalDestination))
 							{
-								DeleteDirectory(text);
+								DeleteDirectory(finalDestination);
 							}
 							else
 							{
-								DeleteFile(text);
+								DeleteFile(finalDestination);
 							}
 						}
-						result = Rename(destinationOniPhone, text);
+						result = Rename(destinationOniPhone, finalDestination);
 					}
 				}
 			}

@@ -275,21 +275,21 @@ namespace MobileDeviceInterop
 		public static int ReadDirectoryEntry(IntPtr conn, IntPtr dir, ref string name)
 		{
 			int num;
-			IntPtr intPtr = IntPtr.Zero;
-			num = MobileDeviceNative.AFCDirectoryRead(conn, dir, ref intPtr);
-			if (num == 0 && intPtr != IntPtr.Zero)
+			IntPtr entry = IntPtr.Zero;
+			num = MobileDeviceNative.AFCDirectoryRead(conn, dir, ref entry);
+			if (num == 0 && entry != IntPtr.Zero)
 			{
 				ArrayList arrayList = new ArrayList();
-				int num2 = 0;
+				int offset = 0;
 				for (;;)
 				{
-					byte b = Marshal.ReadByte(intPtr, num2);
+					byte b = Marshal.ReadByte(entry, offset);
 					if (b == 0)
 					{
 						break;
 					}
 					arrayList.Add(b);
-					num2++;
+					offset++;
 				}
 				name = Encoding.UTF8.GetString((byte[])arrayList.ToArray(typeof(byte)));
 			}

@@ -563,7 +563,7 @@ namespace MileLia
 		{
 			errorMessage = string.Empty;
 			((FileSystemBase)this.iDevice.MediaFileSystem).Reconnect();
-			IntPtr intPtr = CFConverter.ToCFString(packageInfo.GetFileName());
+			IntPtr intPtr = CFConverter.ToCFUrl(packageInfo.GetFileName());
 			IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate(installIPAProgressCallBack);
 			int num = MobileDeviceNative.AMDeviceSecureTransferPath(this.iDevice.AFCHandle, this.iDevice.GetNativeHandle(), intPtr, IntPtr.Zero, new ApplicationOptions(this.SecureTransferProgressCallback), functionPointerForDelegate);
 			if (intPtr != IntPtr.Zero)

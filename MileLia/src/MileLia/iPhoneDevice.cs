@@ -2944,7 +2944,7 @@ namespace MileLia
             ((FileSystemBase)MediaFileSystem).Reconnect();
 
             //开始安装
-            IntPtr pathIntPtr = CFConverter.ToCFString(strPath);
+            IntPtr pathIntPtr = CFConverter.ToCFUrl(strPath);
             int iReturn = MobileDeviceNative.AMDeviceSecureTransferPath(
                                                                 AFCHandle,
                                                                 m_iPhoneHandle,

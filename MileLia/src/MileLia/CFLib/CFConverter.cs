@@ -355,89 +355,89 @@ namespace MileLia.CFLib
         {
             // A null argument throws here. The callers check for null first.
             Type type = sourceType.GetType();
-            IntPtr zero = IntPtr.Zero;
-            int size;
+            IntPtr cfNumber = IntPtr.Zero;
+            int numberType;
             if (type == typeof(short))
             {
-                short num = Convert.ToInt16(sourceType);
-                IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(short)));
-                Marshal.WriteInt16(intPtr, num);
-                // The size value is CoreFoundation's number type code: 2 is SInt16, 3 is SInt32, 4
+                short value = Convert.ToInt16(sourceType);
+                IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(short)));
+                Marshal.WriteInt16(buffer, value);
+                // numberType is CoreFoundation's number type code: 2 is SInt16, 3 is SInt32, 4
                 // is SInt64, 5 is Float32 and 6 is Float64.
-                size = 2;
-                zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, size, intPtr);
+                numberType = 2;
+                cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, numberType, buffer);
                 // CFNumberCreate copies the value, so the native buffer can be freed at once.
-                Marshal.FreeHGlobal(intPtr);
+                Marshal.FreeHGlobal(buffer);
             }
             else
             {
                 if (type == typeof(int))
                 {
-                    int num2 = Convert.ToInt32(sourceType);
-                    IntPtr intPtr2 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
-                    Marshal.WriteInt32(intPtr2, num2);
-                    size = 3;
-                    zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, size, intPtr2);
-                    Marshal.FreeHGlobal(intPtr2);
+                    int value = Convert.ToInt32(sourceType);
+                    IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
+                    Marshal.WriteInt32(buffer, value);
+                    numberType = 3;
+                    cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, numberType, buffer);
+                    Marshal.FreeHGlobal(buffer);
                 }
                 else
                 {
                     if (type == typeof(long))
                     {
-                        long num3 = Convert.ToInt64(sourceType);
-                        IntPtr intPtr3 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
-                        Marshal.WriteInt64(intPtr3, num3);
-                        size = 4;
-                        zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, size, intPtr3);
-                        Marshal.FreeHGlobal(intPtr3);
+                        long value = Convert.ToInt64(sourceType);
+                        IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
+                        Marshal.WriteInt64(buffer, value);
+                        numberType = 4;
+                        cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, numberType, buffer);
+                        Marshal.FreeHGlobal(buffer);
                     }
                     else
                     {
                         if (type == typeof(ulong))
                         {
                             ulong value = Convert.ToUInt64(sourceType);
-                            IntPtr intPtr4 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ulong)));
+                            IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ulong)));
                             byte[] bytes = BitConverter.GetBytes(value);
-                            Marshal.Copy(bytes, 0, intPtr4, bytes.Length);
-                            zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 4, intPtr4);
-                            CFConverter.CFNumberGetType(zero);
-                            Marshal.FreeHGlobal(intPtr4);
+                            Marshal.Copy(bytes, 0, buffer, bytes.Length);
+                            cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 4, buffer);
+                            CFConverter.CFNumberGetType(cfNumber);
+                            Marshal.FreeHGlobal(buffer);
                         }
                         else
                         {
                             if (type == typeof(ushort))
                             {
-                                ushort value2 = Convert.ToUInt16(sourceType);
-                                IntPtr intPtr5 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
-                                byte[] bytes2 = BitConverter.GetBytes((int)value2);
-                                Marshal.Copy(bytes2, 0, intPtr5, bytes2.Length);
-                                zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 3, intPtr5);
-                                Marshal.FreeHGlobal(intPtr5);
+                                ushort value = Convert.ToUInt16(sourceType);
+                                IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
+                                byte[] bytes = BitConverter.GetBytes((int)value);
+                                Marshal.Copy(bytes, 0, buffer, bytes.Length);
+                                cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 3, buffer);
+                                Marshal.FreeHGlobal(buffer);
                             }
                             else
                             {
                                 if (type == typeof(uint))
                                 {
-                                    uint value3 = Convert.ToUInt32(sourceType);
-                                    IntPtr intPtr6 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
+                                    uint value = Convert.ToUInt32(sourceType);
+                                    IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
                                     // The uint is widened to a signed 64-bit value, so every uint
                                     // fits. For example, 4000000000 is stored as SInt64.
-                                    byte[] bytes3 = BitConverter.GetBytes((long)value3);
-                                    Marshal.Copy(bytes3, 0, intPtr6, bytes3.Length);
-                                    zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 4, intPtr6);
-                                    Marshal.FreeHGlobal(intPtr6);
+                                    byte[] bytes = BitConverter.GetBytes((long)value);
+                                    Marshal.Copy(bytes, 0, buffer, bytes.Length);
+                                    cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, 4, buffer);
+                                    Marshal.FreeHGlobal(buffer);
                                 }
                                 else
                                 {
                                     if (type == typeof(float))
                                     {
-                                        float value4 = Convert.ToSingle(sourceType);
-                                        IntPtr intPtr7 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(float)));
-                                        byte[] bytes4 = BitConverter.GetBytes(value4);
-                                        Marshal.Copy(bytes4, 0, intPtr7, bytes4.Length);
-                                        size = 5;
-                                        zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, size, intPtr7);
-                                        Marshal.FreeHGlobal(intPtr7);
+                                        float value = Convert.ToSingle(sourceType);
+                                        IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(float)));
+                                        byte[] bytes = BitConverter.GetBytes(value);
+                                        Marshal.Copy(bytes, 0, buffer, bytes.Length);
+                                        numberType = 5;
+                                        cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, numberType, buffer);
+                                        Marshal.FreeHGlobal(buffer);
                                     }
                                     else
                                     {
@@ -445,13 +445,13 @@ namespace MileLia.CFLib
                                         {
                                             throw new NotSupportedException();
                                         }
-                                        double value5 = Convert.ToDouble(sourceType);
-                                        IntPtr intPtr8 = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(double)));
-                                        byte[] bytes5 = BitConverter.GetBytes(value5);
-                                        Marshal.Copy(bytes5, 0, intPtr8, bytes5.Length);
-                                        size = 6;
-                                        zero = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, size, intPtr8);
-                                        Marshal.FreeHGlobal(intPtr8);
+                                        double value = Convert.ToDouble(sourceType);
+                                        IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(double)));
+                                        byte[] bytes = BitConverter.GetBytes(value);
+                                        Marshal.Copy(bytes, 0, buffer, bytes.Length);
+                                        numberType = 6;
+                                        cfNumber = CFConverter.CFNumberCreate(CoreFoundationNativeMethods.NullHandle, numberType, buffer);
+                                        Marshal.FreeHGlobal(buffer);
                                     }
                                 }
                             }
@@ -459,19 +459,19 @@ namespace MileLia.CFLib
                     }
                 }
             }
-            return zero;
+            return cfNumber;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static IntPtr ToCFString(string source)
+        internal static IntPtr ToCFUrl(string source)
         {
             // The characters are made into a temporary CoreFoundation string, which is released
             // once the URL has been created from it.
-            IntPtr intPtr = CoreFoundationNativeMethods.CreateStringWithCharacters(IntPtr.Zero, source, source.Length);
-            IntPtr result = CoreFoundationNativeMethods.CreateUrlWithFileSystemPath(IntPtr.Zero, intPtr, CFStringEncodingKind.UrlPathStyle.WindowsPathStyle, false);
-            if (intPtr != IntPtr.Zero)
+            IntPtr cfPath = CoreFoundationNativeMethods.CreateStringWithCharacters(IntPtr.Zero, source, source.Length);
+            IntPtr result = CoreFoundationNativeMethods.CreateUrlWithFileSystemPath(IntPtr.Zero, cfPath, CFStringEncodingKind.UrlPathStyle.WindowsPathStyle, false);
+            if (cfPath != IntPtr.Zero)
             {
-                CoreFoundationNativeMethods.Release(intPtr);
+                CoreFoundationNativeMethods.Release(cfPath);
             }
             return result;
         }
@@ -485,37 +485,37 @@ namespace MileLia.CFLib
             {
                 return IntPtr.Zero;
             }
-            IntPtr zero = IntPtr.Zero;
+            IntPtr cfObject = IntPtr.Zero;
             Type type = source.GetType();
             if (type == typeof(string))
             {
-                string source2 = (string)source;
+                string text = (string)source;
                 try
                 {
-                    zero = CoreFoundationNativeMethods.CreateStringWithCharacters(IntPtr.Zero, source2, source2.Length);
+                    cfObject = CoreFoundationNativeMethods.CreateStringWithCharacters(IntPtr.Zero, text, text.Length);
                 }
                 catch (Exception)
                 {
                 }
-                return zero;
+                return cfObject;
             }
             // Only these numeric types are routed to ToCFNumber. short, ushort, uint and other
             // types fall through to the InvalidCastException below.
             if (type == typeof(int) || type == typeof(long) || type == typeof(float) || type == typeof(double) || type == typeof(ulong))
             {
-                zero = CFConverter.ToCFNumber(source);
-                return zero;
+                cfObject = CFConverter.ToCFNumber(source);
+                return cfObject;
             }
             if (type == typeof(bool))
             {
                 if ((bool)source)
                 {
                     // The shared boolean constants are returned as they are and are not retained.
-                    zero = CFConverter.kCFBooleanTrue;
-                    return zero;
+                    cfObject = CFConverter.kCFBooleanTrue;
+                    return cfObject;
                 }
-                zero = CFConverter.kCFBooleanFalse;
-                return zero;
+                cfObject = CFConverter.kCFBooleanFalse;
+                return cfObject;
             }
             if (type == typeof(DateTime))
             {
@@ -534,55 +534,55 @@ namespace MileLia.CFLib
                 IntPtr timeZone = CFConverter.CFTimeZoneCopySystem();
                 double at = CFConverter.CFGregorianDateGetAbsoluteTime(cFGregorianDate, timeZone);
                 CoreFoundationNativeMethods.Release(timeZone);
-                zero = CFConverter.CFDateCreate(CoreFoundationNativeMethods.NullHandle, at);
-                return zero;
+                cfObject = CFConverter.CFDateCreate(CoreFoundationNativeMethods.NullHandle, at);
+                return cfObject;
             }
             if (type == typeof(byte[]))
             {
                 byte[] buffer = (byte[])source;
                 try
                 {
-                    zero = CFConverter.CFDataCreate(IntPtr.Zero, buffer, buffer.Length);
+                    cfObject = CFConverter.CFDataCreate(IntPtr.Zero, buffer, buffer.Length);
                 }
                 catch (Exception)
                 {
                 }
-                return zero;
+                return cfObject;
             }
             // Both arrays and lists of objects become CoreFoundation arrays. The element types are
             // checked one by one in ToCFObject.
             if (type == typeof(object[]))
             {
                 IList<object> sourceArray = (IList<object>)source;
-                zero = CFConverter.ToCFArray(sourceArray);
-                return zero;
+                cfObject = CFConverter.ToCFArray(sourceArray);
+                return cfObject;
             }
 
             if (type == typeof(List<object>))
             {
                 IList<object> sourceArray = (IList<object>)source;
-                zero = CFConverter.ToCFArray(sourceArray);
-                return zero;
+                cfObject = CFConverter.ToCFArray(sourceArray);
+                return cfObject;
             }
 
             if (type == typeof(Dictionary<object, object>))
             {
                 Dictionary<object, object> sourceDict = (Dictionary<object, object>)source;
-                zero = CFConverter.ToCFDictionary(sourceDict);
-                return zero;
+                cfObject = CFConverter.ToCFDictionary(sourceDict);
+                return cfObject;
             }
 
             if (type == typeof(List<Dictionary<object, object>>))
             {
                 IList<Dictionary<object, object>> sourceArray = (IList<Dictionary<object, object>>)source;
-                zero = CFConverter.ToCFArrayOfDictionaries(sourceArray);
-                return zero;
+                cfObject = CFConverter.ToCFArrayOfDictionaries(sourceArray);
+                return cfObject;
             }
             if (type == typeof(Dictionary<object, object>[]))
             {
                 IList<Dictionary<object, object>> sourceArray = (IList<Dictionary<object, object>>)source;
-                zero = CFConverter.ToCFArrayOfDictionaries(sourceArray);
-                return zero;
+                cfObject = CFConverter.ToCFArrayOfDictionaries(sourceArray);
+                return cfObject;
             }
             // Any other managed type cannot be put in a property list and throws, with the type
             // named in the message.
@@ -624,31 +624,31 @@ namespace MileLia.CFLib
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object FromCFDictionary(IntPtr cfArray)
+        internal static object FromCFDictionary(IntPtr cfDictionary)
         {
-            if (cfArray == IntPtr.Zero)
+            if (cfDictionary == IntPtr.Zero)
             {
                 return null;
             }
             Dictionary<object, object> dictionary = new Dictionary<object, object>();
-            int num = CFConverter.CFDictionaryGetCount(cfArray);
-            if (num != 0)
+            int count = CFConverter.CFDictionaryGetCount(cfDictionary);
+            if (count != 0)
             {
-                if (num < 1)
+                if (count < 1)
                 {
                     return dictionary;
                 }
-                IntPtr[] array = new IntPtr[num];
-                IntPtr[] array2 = new IntPtr[num];
-                // Keys and values come back in matching order, so index i pairs the key in array
-                // with the value in array2.
-                CFConverter.CFDictionaryGetKeysAndValues(cfArray, array, array2);
-                for (int i = 0; i < num; i++)
+                IntPtr[] keyHandles = new IntPtr[count];
+                IntPtr[] valueHandles = new IntPtr[count];
+                // Keys and values come back in matching order, so index i pairs the key in
+                // keyHandles with the value in valueHandles.
+                CFConverter.CFDictionaryGetKeysAndValues(cfDictionary, keyHandles, valueHandles);
+                for (int i = 0; i < count; i++)
                 {
-                    IntPtr intPtr = array[i];
-                    IntPtr intPtr2 = array2[i];
-                    object key = CFConverter.FromCFObject(intPtr);
-                    object value = CFConverter.FromCFObject(intPtr2);
+                    IntPtr keyHandle = keyHandles[i];
+                    IntPtr valueHandle = valueHandles[i];
+                    object key = CFConverter.FromCFObject(keyHandle);
+                    object value = CFConverter.FromCFObject(valueHandle);
                     // Dictionary.Add throws if two native keys convert to equal managed keys, or
                     // if a key converts to null.
                     dictionary.Add(key, value);
@@ -665,12 +665,12 @@ namespace MileLia.CFLib
             {
                 return null;
             }
-            int num = CFConverter.CFNumberGetType(pCFNumber);
+            int numberType = CFConverter.CFNumberGetType(pCFNumber);
             // Every CoreFoundation number type is reduced to one of four managed types: Int32,
             // Int64, Single or Double. Value type 9 is requested for the small integers, 4
             // (SInt64) for 64-bit integers, 12 (Float) for the float types and 13 (Double) for the
             // double types, and CoreFoundation converts to the requested type.
-            switch (num)
+            switch (numberType)
             {
                 case 1:
                 case 2:
@@ -682,23 +682,23 @@ namespace MileLia.CFLib
                 case 14:
                 case 15:
                     {
-                        byte[] array = new byte[4];
+                        byte[] buffer = new byte[4];
                         // CFNumberGetValue returns zero when the value does not fit the requested
                         // type exactly. The result then stays null and is returned, and no
                         // exception is thrown.
-                        if (CFConverter.CFNumberGetValue(pCFNumber, 9, array) != 0)
+                        if (CFConverter.CFNumberGetValue(pCFNumber, 9, buffer) != 0)
                         {
-                            result = BitConverter.ToInt32(array, 0);
+                            result = BitConverter.ToInt32(buffer, 0);
                         }
                         return result;
                     }
                 case 4:
                 case 11:
                     {
-                        byte[] array2 = new byte[8];
-                        if (CFConverter.CFNumberGetValue(pCFNumber, 4, array2) != 0)
+                        byte[] buffer = new byte[8];
+                        if (CFConverter.CFNumberGetValue(pCFNumber, 4, buffer) != 0)
                         {
-                            result = BitConverter.ToInt64(array2, 0);
+                            result = BitConverter.ToInt64(buffer, 0);
                         }
                         return result;
                     }
@@ -706,27 +706,27 @@ namespace MileLia.CFLib
                 case 12:
                 case 16:
                     {
-                        byte[] array3 = new byte[8];
-                        if (CFConverter.CFNumberGetValue(pCFNumber, 12, array3) != 0)
+                        byte[] buffer = new byte[8];
+                        if (CFConverter.CFNumberGetValue(pCFNumber, 12, buffer) != 0)
                         {
-                            result = BitConverter.ToSingle(array3, 0);
+                            result = BitConverter.ToSingle(buffer, 0);
                         }
                         return result;
                     }
                 case 6:
                 case 13:
                     {
-                        byte[] array4 = new byte[8];
-                        if (CFConverter.CFNumberGetValue(pCFNumber, 13, array4) != 0)
+                        byte[] buffer = new byte[8];
+                        if (CFConverter.CFNumberGetValue(pCFNumber, 13, buffer) != 0)
                         {
-                            result = BitConverter.ToDouble(array4, 0);
+                            result = BitConverter.ToDouble(buffer, 0);
                         }
                         return result;
                     }
             }
             // A number type outside the cases above throws with the type code in the message.
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendFormat(ResourceStrings.StringLookup.GetString(2954), num);
+            stringBuilder.AppendFormat(ResourceStrings.StringLookup.GetString(2954), numberType);
             throw new Exception(stringBuilder.ToString());
         }
 
@@ -738,28 +738,28 @@ namespace MileLia.CFLib
             {
                 return null;
             }
-            int num = CFConverter.CFGetTypeID(cfObject);
-            if (num == (int)CFConverter.CFStringGetTypeID())
+            int typeId = CFConverter.CFGetTypeID(cfObject);
+            if (typeId == (int)CFConverter.CFStringGetTypeID())
             {
-                int num2 = CFConverter.CFStringGetLength(cfObject);
-                byte[] array = new byte[(num2 + 1) * 2];
-                TextRange range = new TextRange(0, num2);
+                int length = CFConverter.CFStringGetLength(cfObject);
+                byte[] buffer = new byte[(length + 1) * 2];
+                TextRange range = new TextRange(0, length);
                 // The string is copied out as UTF-16 (encoding 256 is CoreFoundation's Unicode
                 // encoding), with 63, an ASCII question mark, as the loss byte and no byte-order
-                // mark. The buffer has room for one spare character, but only num2 * 2 bytes are
+                // mark. The buffer has room for one spare character, but only length * 2 bytes are
                 // written and decoded, so a 5-character string reads 10 bytes.
-                CFConverter.CFStringGetBytes(cfObject, range, 256u, 63, 0, array, num2 * 2, IntPtr.Zero);
-                result = Encoding.Unicode.GetString(array, 0, num2 * 2);
+                CFConverter.CFStringGetBytes(cfObject, range, 256u, 63, 0, buffer, length * 2, IntPtr.Zero);
+                result = Encoding.Unicode.GetString(buffer, 0, length * 2);
             }
             else
             {
-                if (num == (int)CFConverter.CFNumberGetTypeID())
+                if (typeId == (int)CFConverter.CFNumberGetTypeID())
                 {
                     result = CFConverter.FromCFNumber(cfObject);
                 }
                 else
                 {
-                    if (num == (int)CFConverter.CFBooleanGetTypeID())
+                    if (typeId == (int)CFConverter.CFBooleanGetTypeID())
                     {
                         // CoreFoundation booleans are shared singletons, so the value is found by
                         // comparing the pointer with the loaded true constant rather than by
@@ -768,7 +768,7 @@ namespace MileLia.CFLib
                     }
                     else
                     {
-                        if (num == (int)CFConverter.CFDateGetTypeID())
+                        if (typeId == (int)CFConverter.CFDateGetTypeID())
                         {
                             double at = CFConverter.CFDateGetAbsoluteTime(cfObject);
                             IntPtr tz = CFConverter.CFTimeZoneCopySystem();
@@ -787,19 +787,19 @@ namespace MileLia.CFLib
                         }
                         else
                         {
-                            if (num == (int)CFConverter.CFDataGetTypeID())
+                            if (typeId == (int)CFConverter.CFDataGetTypeID())
                             {
                                 try
                                 {
-                                    int num3 = CFConverter.CFDataGetLength(cfObject);
-                                    byte[] array2 = new byte[num3];
+                                    int length = CFConverter.CFDataGetLength(cfObject);
+                                    byte[] data = new byte[length];
                                     // An empty data object gives an empty array and is not read.
-                                    if (num3 > 0)
+                                    if (length > 0)
                                     {
                                         IntPtr source = CFConverter.CFDataGetBytePtr(cfObject);
-                                        Marshal.Copy(source, array2, 0, num3);
+                                        Marshal.Copy(source, data, 0, length);
                                     }
-                                    result = array2;
+                                    result = data;
                                 }
                                 catch (Exception ex)
                                 {
@@ -808,13 +808,13 @@ namespace MileLia.CFLib
                             }
                             else
                             {
-                                if (num == (int)CFConverter.CFArrayGetTypeID())
+                                if (typeId == (int)CFConverter.CFArrayGetTypeID())
                                 {
                                     result = CFConverter.FromCFArray(cfObject);
                                 }
                                 else
                                 {
-                                    if (num == (int)CFConverter.CFDictionaryGetTypeID())
+                                    if (typeId == (int)CFConverter.CFDictionaryGetTypeID())
                                     {
                                         result = CFConverter.FromCFDictionary(cfObject);
                                     }
@@ -822,7 +822,7 @@ namespace MileLia.CFLib
                                     {
                                         // CFNull, and any type not handled above such as sets or
                                         // trees, gives null.
-                                        if (num == (int)CFConverter.CFNullGetTypeID())
+                                        if (typeId == (int)CFConverter.CFNullGetTypeID())
                                         {
                                             return null;
                                         }
@@ -1041,51 +1041,51 @@ namespace MileLia.CFLib
                 IntPtr result = IntPtr.Zero;
                 try
                 {
-                    IntPtr intPtr = CFConverter.CFDataCreateMutable(IntPtr.Zero, iLength);
-                    int num = 4096;
-                    byte[] array = new byte[num];
-                    // num2 counts the bytes read so far. For a seekable stream the loop stops once
-                    // it reaches the stream length; otherwise it stops at iLength or at the end of
-                    // the stream.
-                    int num2 = 0;
+                    IntPtr cfData = CFConverter.CFDataCreateMutable(IntPtr.Zero, iLength);
+                    int chunkSize = 4096;
+                    byte[] buffer = new byte[chunkSize];
+                    // totalRead counts the bytes read so far. For a seekable stream the loop stops
+                    // once it reaches the stream length; otherwise it stops at iLength or at the
+                    // end of the stream.
+                    int totalRead = 0;
                     // The native staging buffer is the same size as the managed read buffer, 4096
                     // bytes, so each chunk fits it.
-                    IntPtr intPtr2 = Marshal.AllocHGlobal(4096);
-                    int num3;
+                    IntPtr nativeBuffer = Marshal.AllocHGlobal(chunkSize);
+                    int readCount;
                     do
                     {
-                        num3 = stream.Read(array, 0, Math.Min(num, iLength - num2));
-                        if (num3 <= 0)
+                        readCount = stream.Read(buffer, 0, Math.Min(chunkSize, iLength - totalRead));
+                        if (readCount <= 0)
                         {
                             break;
                         }
-                        Marshal.Copy(array, 0, intPtr2, num3);
-                        CFConverter.CFDataAppendBytes(intPtr, intPtr2, num3);
-                        num2 += num3;
+                        Marshal.Copy(buffer, 0, nativeBuffer, readCount);
+                        CFConverter.CFDataAppendBytes(cfData, nativeBuffer, readCount);
+                        totalRead += readCount;
                     }
-                    while (num2 < iLength);
-                    Marshal.FreeHGlobal(intPtr2);
-                    IntPtr zero = IntPtr.Zero;
+                    while (totalRead < iLength);
+                    Marshal.FreeHGlobal(nativeBuffer);
+                    IntPtr error = IntPtr.Zero;
                     // The format is passed by reference and is overwritten with the format
                     // detected while parsing, so XML and binary input are both accepted whatever
                     // its starting value.
                     CFPropertyListFormat format = CFPropertyListFormat.KCfPropertyListBinaryFormatV10;
-                    IntPtr intPtr3 = CoreFoundationNativeMethods.CreatePropertyListWithData(CoreFoundationNativeMethods.NullHandle, intPtr, CFPropertyListMutabilityOptions.KCfPropertyListImmutable, ref format, ref zero);
+                    IntPtr propertyList = CoreFoundationNativeMethods.CreatePropertyListWithData(CoreFoundationNativeMethods.NullHandle, cfData, CFPropertyListMutabilityOptions.KCfPropertyListImmutable, ref format, ref error);
                     // The parsed property list does not depend on the raw data object, which is
                     // released here in every case.
-                    CoreFoundationNativeMethods.Release(intPtr);
-                    if (intPtr3 != IntPtr.Zero)
+                    CoreFoundationNativeMethods.Release(cfData);
+                    if (propertyList != IntPtr.Zero)
                     {
                         // On success the caller owns the returned property list and must release
                         // it.
-                        result = intPtr3;
+                        result = propertyList;
                     }
                     else
                     {
-                        CFConverter.FromCFObject(zero);
-                        if (zero != IntPtr.Zero)
+                        CFConverter.FromCFObject(error);
+                        if (error != IntPtr.Zero)
                         {
-                            CoreFoundationNativeMethods.Release(zero);
+                            CoreFoundationNativeMethods.Release(error);
                         }
                     }
                 }
@@ -1351,35 +1351,35 @@ namespace MileLia.CFLib
         {
             // The environment variable, combined with a subfolder, gives a base path. The registry
             // value is appended to it when both exist.
-            string text = Environment.GetEnvironmentVariable(ResourceStrings.StringLookup.GetString(3462));
-            if (text != null)
+            string basePath = Environment.GetEnvironmentVariable(ResourceStrings.StringLookup.GetString(3462));
+            if (basePath != null)
             {
-                text = Path.Combine(text, ResourceStrings.StringLookup.GetString(3518));
+                basePath = Path.Combine(basePath, ResourceStrings.StringLookup.GetString(3518));
             }
             // Without the registry key, the common application data path is used, but only when
             // the environment variable was missing.
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.StringLookup.GetString(3528));
             if (registryKey != null)
             {
-                string text2 = registryKey.GetValue(ResourceStrings.StringLookup.GetString(3622)) as string;
+                string registryValue = registryKey.GetValue(ResourceStrings.StringLookup.GetString(3622)) as string;
                 registryKey.Close();
-                if (text2 == null)
+                if (registryValue == null)
                 {
-                    return text;
+                    return basePath;
                 }
-                if (text != null)
+                if (basePath != null)
                 {
-                    return text + ResourceStrings.StringLookup.GetString(3646) + text2;
+                    return basePath + ResourceStrings.StringLookup.GetString(3646) + registryValue;
                 }
-                return text2;
+                return registryValue;
             }
             else
             {
-                if (text == null)
+                if (basePath == null)
                 {
-                    text = CFConverter.ObtainCommonApplicationDataPath();
+                    basePath = CFConverter.ObtainCommonApplicationDataPath();
                 }
-                return text;
+                return basePath;
             }
         }
 
@@ -1389,29 +1389,29 @@ namespace MileLia.CFLib
             // This follows the same pattern as the support folder, with its own variable, key and
             // value: the environment base comes first and the registry value is appended when
             // present.
-            string text = Environment.GetEnvironmentVariable(ResourceStrings.StringLookup.GetString(3652));
-            if (text != null)
+            string basePath = Environment.GetEnvironmentVariable(ResourceStrings.StringLookup.GetString(3652));
+            if (basePath != null)
             {
-                text = Path.Combine(text, ResourceStrings.StringLookup.GetString(3518));
+                basePath = Path.Combine(basePath, ResourceStrings.StringLookup.GetString(3518));
             }
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ResourceStrings.StringLookup.GetString(3692));
             if (registryKey == null)
             {
-                return text;
+                return basePath;
             }
-            string text2 = registryKey.GetValue(ResourceStrings.StringLookup.GetString(3804)) as string;
+            string registryValue = registryKey.GetValue(ResourceStrings.StringLookup.GetString(3804)) as string;
             registryKey.Close();
-            if (text2 == null)
+            if (registryValue == null)
             {
-                return text;
+                return basePath;
             }
             // Only the directory of the registered value is kept.
-            text2 = Path.GetDirectoryName(text2);
-            if (text != null)
+            registryValue = Path.GetDirectoryName(registryValue);
+            if (basePath != null)
             {
-                return text + ResourceStrings.StringLookup.GetString(3646) + text2;
+                return basePath + ResourceStrings.StringLookup.GetString(3646) + registryValue;
             }
-            return text2;
+            return registryValue;
         }
 
 

@@ -30,32 +30,32 @@ namespace MileLia
 		{
 			add
 			{
-				EventHandler<AppOperationProgressEventArgs> eventHandler = this.appOperationProgress;
-				EventHandler<AppOperationProgressEventArgs> eventHandler2;
+				EventHandler<AppOperationProgressEventArgs> current = this.appOperationProgress;
+				EventHandler<AppOperationProgressEventArgs> original;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<AppOperationProgressEventArgs> value2 = (EventHandler<AppOperationProgressEventArgs>)Delegate.Combine(eventHandler2, value);
+					original = current;
+					EventHandler<AppOperationProgressEventArgs> updated = (EventHandler<AppOperationProgressEventArgs>)Delegate.Combine(original, value);
 					// Lock-free subscribe. If another thread changed the delegate between the read
 					// and the swap, CompareExchange returns the newer value and the combine is
 					// retried on it, so neither subscription is lost.
-					eventHandler = Interlocked.CompareExchange<EventHandler<AppOperationProgressEventArgs>>(ref this.appOperationProgress, value2, eventHandler2);
+					current = Interlocked.CompareExchange<EventHandler<AppOperationProgressEventArgs>>(ref this.appOperationProgress, updated, original);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != original);
 			}
 			remove
 			{
-				EventHandler<AppOperationProgressEventArgs> eventHandler = this.appOperationProgress;
-				EventHandler<AppOperationProgressEventArgs> eventHandler2;
+				EventHandler<AppOperationProgressEventArgs> current = this.appOperationProgress;
+				EventHandler<AppOperationProgressEventArgs> original;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<AppOperationProgressEventArgs> value2 = (EventHandler<AppOperationProgressEventArgs>)Delegate.Remove(eventHandler2, value);
+					original = current;
+					EventHandler<AppOperationProgressEventArgs> updated = (EventHandler<AppOperationProgressEventArgs>)Delegate.Remove(original, value);
 					// Same retry loop as add, using Delegate.Remove. Removing a handler that is
 					// not subscribed leaves the delegate unchanged.
-					eventHandler = Interlocked.CompareExchange<EventHandler<AppOperationProgressEventArgs>>(ref this.appOperationProgress, value2, eventHandler2);
+					current = Interlocked.CompareExchange<EventHandler<AppOperationProgressEventArgs>>(ref this.appOperationProgress, updated, original);
 				}
-				while (eventHandler != eventHandler2);
+				while (current != original);
 			}
 		}
 
@@ -63,24 +63,23 @@ namespace MileLia
 		{
 			get
 			{
-				Dictionary<object, object> dictionary = null;
+				Dictionary<object, object> reply = null;
 				this.StartInstlasService();
-				Dictionary<object, object> dictionary2 = new Dictionary<object, object>();
-				dictionary2.Add(CommonNodeKey.Command, OperationCommandDictionary.Lookup);
-				Dictionary<object, object> dictionary3;
-				if (this.SendPropertyList(dictionary2))
+				Dictionary<object, object> request = new Dictionary<object, object>();
+				request.Add(CommonNodeKey.Command, OperationCommandDictionary.Lookup);
+				if (this.SendPropertyList(request))
 				{
 					// A failed send or a non-dictionary reply yields null here, and the property
 					// then returns null.
-					dictionary = (this.ReceiveMessage() as Dictionary<object, object>);
+					reply = (this.ReceiveMessage() as Dictionary<object, object>);
 				}
-				dictionary3 = null;
-				if (dictionary != null && dictionary.ContainsKey(ReplyDictionaryKey.LookupResult))
+				Dictionary<object, object> lookupResult = null;
+				if (reply != null && reply.ContainsKey(ReplyDictionaryKey.LookupResult))
 				{
-					dictionary3 = (dictionary[ReplyDictionaryKey.LookupResult] as Dictionary<object, object>);
+					lookupResult = (reply[ReplyDictionaryKey.LookupResult] as Dictionary<object, object>);
 				}
 				this.CloseInstlasService();
-				return dictionary3;
+				return lookupResult;
 			}
 		}
 
@@ -152,13 +151,13 @@ namespace MileLia
 
         private bool SendInstorUnInstallMessage(string appBundle, string command, Dictionary<object, object> clientOptionsDict)
 		{
-			IntPtr zero = IntPtr.Zero;
-			IntPtr zero2 = IntPtr.Zero;
-			this.iDevice.StartServiceSocket("com.apple.itunes.lockdown.request_developer_mode_status", ref zero, ref zero2);
-			MobileDeviceNative.AMDeviceTransferApplication(zero, CFConverter.ToCFObject(appBundle), IntPtr.Zero, null, IntPtr.Zero);
-			if (zero != IntPtr.Zero)
+			IntPtr serviceSocket = IntPtr.Zero;
+			IntPtr serviceConnection = IntPtr.Zero;
+			this.iDevice.StartServiceSocket("com.apple.itunes.lockdown.request_developer_mode_status", ref serviceSocket, ref serviceConnection);
+			MobileDeviceNative.AMDeviceTransferApplication(serviceSocket, CFConverter.ToCFObject(appBundle), IntPtr.Zero, null, IntPtr.Zero);
+			if (serviceSocket != IntPtr.Zero)
 			{
-				MobileDeviceNative.Closesocket(zero);
+				MobileDeviceNative.Closesocket(serviceSocket);
 			}
 			Dictionary<object, object> dictionary = new Dictionary<object, object>();
 			dictionary.Add(CommonNodeKey.Command, command);
@@ -167,8 +166,8 @@ namespace MileLia
 			{
 				dictionary.Add(string.Empty, clientOptionsDict);
 			}
-			string empty = string.Empty;
-			return this.SendMessageWithFeedBackLoop(string.Format("Starting {0}...", command), (command == OperationCommandDictionary.Install) ? AppOperationStep.Install : AppOperationStep.Upgrade, dictionary, out empty);
+			string error = string.Empty;
+			return this.SendMessageWithFeedBackLoop(string.Format("Starting {0}...", command), (command == OperationCommandDictionary.Install) ? AppOperationStep.Install : AppOperationStep.Upgrade, dictionary, out error);
 		}
 
 		public bool UnistallApp(string bundleid)
@@ -250,14 +249,14 @@ namespace MileLia
 			});
 			if (installedAppFilterInfos != null && installedAppFilterInfos.Count > 0)
 			{
-				foreach (KeyValuePair<object, object> keyValuePair in installedAppFilterInfos)
+				foreach (KeyValuePair<object, object> app in installedAppFilterInfos)
 				{
-					foreach (KeyValuePair<object, object> keyValuePair2 in (keyValuePair.Value as Dictionary<object, object>))
+					foreach (KeyValuePair<object, object> attribute in (app.Value as Dictionary<object, object>))
 					{
 						// Each purchaser DSID is kept once, in first-seen order.
-						if (keyValuePair2.Key.ToString() == "PurchaserDSID" && !list.Contains(keyValuePair2.Value.ToString()))
+						if (attribute.Key.ToString() == "PurchaserDSID" && !list.Contains(attribute.Value.ToString()))
 						{
-							list.Add(keyValuePair2.Value.ToString());
+							list.Add(attribute.Value.ToString());
 						}
 					}
 				}
@@ -317,13 +316,12 @@ namespace MileLia
 		{
 			List<string> list = new List<string>();
 			list.Add("CFBundleIdentifier");
-			List<string> list2 = list;
 			if (this.iDevice.VersionNumber >= 400)
 			{
-				list2.Add("StaticDiskUsage");
-				list2.Add("DynamicDiskUsage");
+				list.Add("StaticDiskUsage");
+				list.Add("DynamicDiskUsage");
 			}
-			return this.GetInstalledAppFilterInfos(appType, null, list2);
+			return this.GetInstalledAppFilterInfos(appType, null, list);
 		}
 
 		public Dictionary<object, object> GetInstalledAppFilterInfos(ApplicationType appType, List<string> containAttributes, List<string> returnAttributes)
@@ -352,21 +350,21 @@ namespace MileLia
 			{
 				// The lists are copied into object arrays for conversion into CoreFoundation
 				// values.
-				object[] array = new object[containAttributes.Count];
+				object[] containArray = new object[containAttributes.Count];
 				for (int i = 0; i < containAttributes.Count; i++)
 				{
-					array[i] = containAttributes[i];
+					containArray[i] = containAttributes[i];
 				}
-				dictionary.Add(OperationCommandDictionary.MetaOptions, array);
+				dictionary.Add(OperationCommandDictionary.MetaOptions, containArray);
 			}
 			if (returnAttributes != null)
 			{
-				object[] array2 = new object[returnAttributes.Count];
+				object[] returnArray = new object[returnAttributes.Count];
 				for (int j = 0; j < returnAttributes.Count; j++)
 				{
-					array2[j] = returnAttributes[j];
+					returnArray[j] = returnAttributes[j];
 				}
-				dictionary.Add(OperationCommandDictionary.ReturnAttributes, array2);
+				dictionary.Add(OperationCommandDictionary.ReturnAttributes, returnArray);
 			}
 			return this.SendLookupApplicationsMessage(dictionary);
 		}
@@ -597,43 +595,43 @@ namespace MileLia
                 this.iDevice.MediaFileSystem.CreateDirectory(remoteDirectory);
             }
             int bufferLength = 1048576;
-            byte[] buffer = new byte[1048576];
+            byte[] buffer = new byte[bufferLength];
             AppOperationProgressEventArgs appOperationProgressEventArgs = new AppOperationProgressEventArgs();
             appOperationProgressEventArgs.Status = AppOperationStatus.Running;
             appOperationProgressEventArgs.CurrentOperationStep = AppOperationStep.Transfer;
-            double num = 0.0;
-            double num2 = 0.0;
-            int num3;
+            double transferred = 0.0;
+            double lastReported = 0.0;
+            int result;
             try
             {
-                using (Stream stream = File.OpenRead(packageInfo.GetFileName()))
+                using (Stream localStream = File.OpenRead(packageInfo.GetFileName()))
                 {
-                    using (Stream stream2 = DeviceFileStream.OpenWrite(this.iDevice.MediaFileSystem, remotePath))
+                    using (Stream deviceStream = DeviceFileStream.OpenWrite(this.iDevice.MediaFileSystem, remotePath))
                     {
                         // The copy loop also ends when the media file system reports it is
                         // disconnected, not only at end of file.
                         while (this.iDevice.MediaFileSystem.IsConnected)
                         {
-                            int num4 = stream.Read(buffer, 0, bufferLength);
-                            if (num4 <= 0)
+                            int readCount = localStream.Read(buffer, 0, bufferLength);
+                            if (readCount <= 0)
                             {
                                 break;
                             }
-                            stream2.Write(buffer, 0, num4);
-                            num += (double)num4;
+                            deviceStream.Write(buffer, 0, readCount);
+                            transferred += readCount;
                             // The fraction is computed against the local file length passed in. A
                             // report fires only when it has grown by at least 0.01 since the last
                             // one. For example, with a 500 MB package and 1 MiB chunks, a report
                             // comes about every 5 chunks.
-                            double num5 = num / packageLength;
-                            if (num5 - num2 >= 0.01)
+                            double fraction = transferred / packageLength;
+                            if (fraction - lastReported >= 0.01)
                             {
-                                num2 = num5;
+                                lastReported = fraction;
                                 if (installIPAProgressCallBack != null)
                                 {
                                     if (appOperationProgressEventArgs.Percentage <= 100)
                                     {
-                                        appOperationProgressEventArgs.Percentage = (int)(num5 * 100.0);
+                                        appOperationProgressEventArgs.Percentage = (int)(fraction * 100.0);
                                     }
                                     installIPAProgressCallBack(appOperationProgressEventArgs);
                                 }
@@ -641,15 +639,15 @@ namespace MileLia
                         }
                     }
                 }
-                num3 = this.HandleIPAPackage(remotePath, packageInfo, installIPAProgressCallBack, out errorMessage);
+                result = this.HandleIPAPackage(remotePath, packageInfo, installIPAProgressCallBack, out errorMessage);
             }
             catch (Exception)
             {
                 // Any exception during copy or install removes the uploaded file and reports -1.
                 this.iDevice.MediaFileSystem.DeleteFile(remotePath);
-                num3 = -1;
+                result = -1;
             }
-            return num3;
+            return result;
         }
 
         /// <summary>
@@ -719,8 +717,8 @@ namespace MileLia
 			        }
                 }
             };
-			string empty2 = string.Empty;
-			return this.SendMessageWithFeedBackLoop(string.Format("Starting Archive of {0}...", appBundle), AppOperationStep.Archive, clientOptions, out empty2);
+			string error = string.Empty;
+			return this.SendMessageWithFeedBackLoop(string.Format("Starting Archive of {0}...", appBundle), AppOperationStep.Archive, clientOptions, out error);
 		}
 
         private bool RestoreApp(string appBundle)
@@ -736,30 +734,30 @@ namespace MileLia
 					appBundle
 				}
 			};
-			string empty;
-			return this.SendMessageWithFeedBackLoop(string.Format("Starting Restore of {0}...", appBundle), AppOperationStep.RemoveArchive, clientOptions, out empty);
+			string error;
+			return this.SendMessageWithFeedBackLoop(string.Format("Starting Restore of {0}...", appBundle), AppOperationStep.RemoveArchive, clientOptions, out error);
 		}
 
         private Dictionary<object, object> BuildIntialOperationDictionary(Dictionary<object, object> clientOptions)
 		{
-			Dictionary<object, object> dictionary = new Dictionary<object, object>();
-			dictionary.Add(CommonNodeKey.Command, OperationCommandDictionary.CheckCapabilitiesMatch);
+			Dictionary<object, object> request = new Dictionary<object, object>();
+			request.Add(CommonNodeKey.Command, OperationCommandDictionary.CheckCapabilitiesMatch);
 			if (clientOptions != null)
 			{
-				dictionary.Add(OperationCommandDictionary.ClientOptions, clientOptions);
+				request.Add(OperationCommandDictionary.ClientOptions, clientOptions);
 			}
 			this.StartInstlasService();
-			Dictionary<object, object> dictionary2 = new Dictionary<object, object>();
-			if (this.SendPropertyList(dictionary))
+			Dictionary<object, object> capabilities = new Dictionary<object, object>();
+			if (this.SendPropertyList(request))
 			{
-				bool flag = false;
+				bool continuing = false;
 				// Replies are read until an Error, a Complete status, a null reply, or a reply
 				// without a Continue status before any Continue has been seen. Once Continue is
 				// seen the loop keeps reading.
 				do
 				{
-					Dictionary<object, object> dictionary3 = this.ReceiveMessage() as Dictionary<object, object>;
-					if (dictionary3 == null)
+					Dictionary<object, object> reply = this.ReceiveMessage() as Dictionary<object, object>;
+					if (reply == null)
 					{
 						// A null reply marks the service as stopped so that the next call restarts
 						// it.
@@ -767,43 +765,43 @@ namespace MileLia
 						this.CloseService();
 						break;
 					}
-					if (dictionary3.ContainsKey("Error"))
+					if (reply.ContainsKey("Error"))
 					{
 						break;
 					}
-					if (dictionary3.ContainsKey(ReplyDictionaryKey.CapabilitiesSize))
+					if (reply.ContainsKey(ReplyDictionaryKey.CapabilitiesSize))
 					{
-						ulong num = 0uL;
-						if (ulong.TryParse(dictionary3[ReplyDictionaryKey.CapabilitiesSize].ToString(), out num) && num > 0uL && dictionary3.ContainsKey(ReplyDictionaryKey.CapabilitiesList))
+						ulong capabilitiesSize = 0uL;
+						if (ulong.TryParse(reply[ReplyDictionaryKey.CapabilitiesSize].ToString(), out capabilitiesSize) && capabilitiesSize > 0uL && reply.ContainsKey(ReplyDictionaryKey.CapabilitiesList))
 						{
-							foreach (Dictionary<object, object> dictionary4 in dictionary3[ReplyDictionaryKey.CapabilitiesList] as object[])
+							foreach (Dictionary<object, object> capability in reply[ReplyDictionaryKey.CapabilitiesList] as object[])
 							{
-								if (dictionary4.ContainsKey("CFBundleIdentifier"))
+								if (capability.ContainsKey("CFBundleIdentifier"))
 								{
 									// Entries are keyed by bundle identifier, and a second entry
 									// with the same identifier throws from Dictionary.Add. Entries
 									// without an identifier are skipped.
-									dictionary2.Add(dictionary4["CFBundleIdentifier"], dictionary4);
+									capabilities.Add(capability["CFBundleIdentifier"], capability);
 								}
 							}
 						}
 					}
-					if (dictionary3.ContainsKey(ReplyDictionaryKey.Status))
+					if (reply.ContainsKey(ReplyDictionaryKey.Status))
 					{
-						if (dictionary3[ReplyDictionaryKey.Status].ToString() == "Continue")
+						if (reply[ReplyDictionaryKey.Status].ToString() == "Continue")
 						{
-							flag = true;
+							continuing = true;
 						}
-						else if (dictionary3[ReplyDictionaryKey.Status].ToString() == ReplyDictionaryKey.Complete)
+						else if (reply[ReplyDictionaryKey.Status].ToString() == ReplyDictionaryKey.Complete)
 						{
 							break;
 						}
 					}
 				}
-				while (flag);
+				while (continuing);
 			}
 			this.CloseInstlasService();
-			return dictionary2;
+			return capabilities;
 		}
 
         private bool SendMessageWithFeedBackLoop(string message, AppOperationStep step, Dictionary<object, object> msgDict, out string error)
@@ -817,12 +815,11 @@ namespace MileLia
 				try
 				{
 					result = this.StartInstlasService();
-					AppOperationProgressEventArgs appOperationProgressEventArgs = new AppOperationProgressEventArgs();
-					appOperationProgressEventArgs.Message = message;
-					appOperationProgressEventArgs.CurrentOperationStep = step;
-					appOperationProgressEventArgs.Status = AppOperationStatus.Start;
-					appOperationProgressEventArgs.VerboseMessage = msgDict;
-					AppOperationProgressEventArgs args = appOperationProgressEventArgs;
+					AppOperationProgressEventArgs args = new AppOperationProgressEventArgs();
+					args.Message = message;
+					args.CurrentOperationStep = step;
+					args.Status = AppOperationStatus.Start;
+					args.VerboseMessage = msgDict;
 					// A Start event is always raised, even when the service could not be started.
 					this.OnOperationProgress(args);
 					if (result)
@@ -1011,8 +1008,8 @@ namespace MileLia
 
         private Dictionary<object, object> SendLookupApplicationsMessage(Dictionary<object, object> clientOptions)
 		{
-			IntPtr intPtr = IntPtr.Zero;
-			IntPtr intPtr2 = CFConverter.ToCFObject(clientOptions);
+			IntPtr cfReply = IntPtr.Zero;
+			IntPtr cfOptions = CFConverter.ToCFObject(clientOptions);
 			Dictionary<object, object> result = null;
 			lock (iPhoneDevice.sessionLock)
 			{
@@ -1020,10 +1017,10 @@ namespace MileLia
 				{
 					if (MobileDeviceNative.AMDeviceStartSession(this.iDevice.GetNativeHandle()) == 0)
 					{
-						int num = MobileDeviceNative.AMDeviceLookupApplications(this.iDevice.GetNativeHandle(), intPtr2, ref intPtr);
+						int num = MobileDeviceNative.AMDeviceLookupApplications(this.iDevice.GetNativeHandle(), cfOptions, ref cfReply);
 						if (num == 0)
 						{
-							result = (Dictionary<object, object>)CFConverter.FromCFObject(intPtr);
+							result = (Dictionary<object, object>)CFConverter.FromCFObject(cfReply);
 						}
 						MobileDeviceNative.AMDeviceStopSession(this.iDevice.GetNativeHandle());
 					}
@@ -1032,15 +1029,15 @@ namespace MileLia
 			}
 			// Both CoreFoundation objects are released after the lock is left. A null result from
 			// the lookup leaves the reply pointer at zero, and it is then skipped.
-			if (intPtr2 != IntPtr.Zero)
+			if (cfOptions != IntPtr.Zero)
 			{
-				CoreFoundationNativeMethods.Release(intPtr2);
-				intPtr2 = IntPtr.Zero;
+				CoreFoundationNativeMethods.Release(cfOptions);
+				cfOptions = IntPtr.Zero;
 			}
-			if (intPtr != IntPtr.Zero)
+			if (cfReply != IntPtr.Zero)
 			{
-				CoreFoundationNativeMethods.Release(intPtr);
-				intPtr = IntPtr.Zero;
+				CoreFoundationNativeMethods.Release(cfReply);
+				cfReply = IntPtr.Zero;
 			}
 			return result;
 		}
@@ -1067,39 +1064,38 @@ namespace MileLia
                 Dictionary<object, object> dictionary = (Dictionary<object, object>)CFConverter.FromCFObject(info);
                 if (dictionary != null)
                 {
-                    AppOperationProgressEventArgs appOperationProgressEventArgs = new AppOperationProgressEventArgs();
-                    appOperationProgressEventArgs.CurrentOperationStep = step;
-                    AppOperationProgressEventArgs appOperationProgressEventArgs2 = appOperationProgressEventArgs;
+                    AppOperationProgressEventArgs args = new AppOperationProgressEventArgs();
+                    args.CurrentOperationStep = step;
                     // When a reply has both Error and Status, the Status text overwrites the error
                     // message.
                     if (dictionary.ContainsKey("Error"))
                     {
-                        appOperationProgressEventArgs2.Message = dictionary["Error"].ToString();
-                        appOperationProgressEventArgs2.Status = AppOperationStatus.Failed;
+                        args.Message = dictionary["Error"].ToString();
+                        args.Status = AppOperationStatus.Failed;
                     }
                     if (dictionary.ContainsKey(ReplyDictionaryKey.Status) && dictionary[ReplyDictionaryKey.Status].ToString().Contains(ReplyDictionaryKey.Complete))
                     {
-                        appOperationProgressEventArgs2.Percentage = 100;
-                        appOperationProgressEventArgs2.Status = AppOperationStatus.Completed;
+                        args.Percentage = 100;
+                        args.Status = AppOperationStatus.Completed;
                     }
                     if (dictionary.ContainsKey(ReplyDictionaryKey.Status))
                     {
-                        appOperationProgressEventArgs2.Message = dictionary[ReplyDictionaryKey.Status].ToString();
+                        args.Message = dictionary[ReplyDictionaryKey.Status].ToString();
                     }
                     if (dictionary.ContainsKey("PercentComplete"))
                     {
                         int percentage = 0;
                         if (int.TryParse(dictionary["PercentComplete"].ToString(), out percentage))
                         {
-                            appOperationProgressEventArgs2.Percentage = percentage;
+                            args.Percentage = percentage;
                         }
                     }
-                    if (appOperationProgressEventArgs2.Status != AppOperationStatus.Completed && appOperationProgressEventArgs2.Status != AppOperationStatus.Failed)
+                    if (args.Status != AppOperationStatus.Completed && args.Status != AppOperationStatus.Failed)
                     {
-                        appOperationProgressEventArgs2.Status = AppOperationStatus.Running;
+                        args.Status = AppOperationStatus.Running;
                     }
-                    appOperationProgressEventArgs2.VerboseMessage = dictionary;
-                    this.OnOperationProgress(appOperationProgressEventArgs2);
+                    args.VerboseMessage = dictionary;
+                    this.OnOperationProgress(args);
                 }
             }
         }
@@ -1112,14 +1108,14 @@ namespace MileLia
             {
                 if (ipaInfos.ContainsKey("MinimumOSVersion"))
                 {
-                    string text = ipaInfos["MinimumOSVersion"] as string;
+                    string minimumOSVersion = ipaInfos["MinimumOSVersion"] as string;
                     // A malformed version string throws here and is swallowed by the catch below,
                     // so the package is then treated as compatible.
-                    Version version = new Version(text);
-                    Version version2 = new Version(this.iDevice.Version);
-                    if (version > version2)
+                    Version minimumVersion = new Version(minimumOSVersion);
+                    Version deviceVersion = new Version(this.iDevice.Version);
+                    if (minimumVersion > deviceVersion)
                     {
-                        errorMessage = string.Format("This IPA file can not be used for within the current device,require operating system {0}.", text);
+                        errorMessage = string.Format("This IPA file can not be used for within the current device,require operating system {0}.", minimumOSVersion);
                         return -402653124;
                     }
                 }
@@ -1129,13 +1125,13 @@ namespace MileLia
                     if (list == null)
                     {
                         list = new List<object>();
-                        int? num = ipaInfos["SupportedDevices"] as int?;
+                        int? family = ipaInfos["SupportedDevices"] as int?;
                         // The value is added when it is a nonzero int, and also when it is not an
                         // int at all; in that case a null is added. Only an int equal to 0 leaves
                         // the list empty.
-                        if (num.GetValueOrDefault() != 0 || !num.HasValue)
+                        if (family.GetValueOrDefault() != 0 || !family.HasValue)
                         {
-                            list.Add((int?)num);
+                            list.Add(family);
                         }
                     }
                     // The hardware check only applies to iPhone and iPod devices. It fails when
@@ -1143,35 +1139,35 @@ namespace MileLia
                     // message, and other codes are skipped.
                     if (!list.Contains(1) && (this.iDevice.DeviceType.Contains("iPhone") || this.iDevice.DeviceType.Contains("iPod")))
                     {
-                        string text2 = string.Empty;
-                        foreach (int num2 in list)
+                        string families = string.Empty;
+                        foreach (int family in list)
                         {
-                            switch (num2)
+                            switch (family)
                             {
                             case 1:
-                                if (!string.IsNullOrEmpty(text2))
+                                if (!string.IsNullOrEmpty(families))
                                 {
-                                    text2 += ',';
+                                    families += ',';
                                 }
-                                text2 += "iPhone";
+                                families += "iPhone";
                                 break;
                             case 2:
-                                if (!string.IsNullOrEmpty(text2))
+                                if (!string.IsNullOrEmpty(families))
                                 {
-                                    text2 += ',';
+                                    families += ',';
                                 }
-                                text2 += "iPad";
+                                families += "iPad";
                                 break;
                             case 3:
-                                if (!string.IsNullOrEmpty(text2))
+                                if (!string.IsNullOrEmpty(families))
                                 {
-                                    text2 += ',';
+                                    families += ',';
                                 }
-                                text2 += "iPod";
+                                families += "iPod";
                                 break;
                             }
                         }
-                        errorMessage = string.Format("This IPA file can not be used for within the current {1},require hardware {0}.", text2, this.iDevice.DeviceTypeText);
+                        errorMessage = string.Format("This IPA file can not be used for within the current {1},require hardware {0}.", families, this.iDevice.DeviceTypeText);
                         return -402653056;
                     }
                 }

@@ -618,16 +618,16 @@ namespace MileLia
                     MemoryStream result = new MemoryStream((int)fileInfo.Size);
                     using(DeviceFileStream fileStream = DeviceFileStream.Create(this, pathOnDevice)) {
                         int bufferSize = 65536;
-                        byte[] array = new byte[65536];
+                        byte[] buffer = new byte[bufferSize];
                         // If the connection drops, the loop stops and the partly filled stream is
                         // still returned.
                         while(this.IsConnected) {
                             int count = 0;
-                            count = fileStream.Read(array, 0, bufferSize);
+                            count = fileStream.Read(buffer, 0, bufferSize);
                             if(count <= 0) {
                                 break;
                             }
-                            result.Write(array, 0, count);
+                            result.Write(buffer, 0, count);
                         }
                     }
                     return result;
@@ -870,29 +870,29 @@ namespace MileLia
 
         public bool HasDirectories(string path, params string[] filters)
         {
-            bool flag = false;
+            bool found = false;
             if(!this.Exists(path))
-                return flag;
+                return found;
 
             List<iPhoneFileInfo> list = this.GetFileInfoList(path, ListFilter.All);
             if(list != null) {
                 foreach(iPhoneFileInfo iphoneInfo in list) {
                     if(iphoneInfo.IsLinkToDir || iphoneInfo.IsDirectory) {
-                        flag = true;
+                        found = true;
                         for(int j = 0; j < filters.Length; j++) {
                             // A folder whose trimmed name matches a filter, ignoring case, is not
                             // counted. The search continues until a folder that matches no filter
                             // is found.
                             if(filters[j] != null && iphoneInfo.Name.Trim().ToLower() == filters[j].Trim().ToLower()) {
-                                flag = false;
+                                found = false;
                             }
                         }
-                        if(flag)
+                        if(found)
                             break;
                     }
                 }
             }
-            return flag;
+            return found;
         }
 
         public bool IsDirectory(System.String path)

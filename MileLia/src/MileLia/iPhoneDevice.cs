@@ -3584,21 +3584,21 @@ namespace MileLia
             return null;
         }
 
-        private static object ConvertDictionaryValue(IntPtr intPtr)
+        private static object ConvertDictionaryValue(IntPtr cfValue)
         {
-            if (intPtr != IntPtr.Zero && CFConverter.CFGetTypeID(intPtr) == (long)(ulong)CFConverter.CFDictionaryGetTypeID())
+            if (cfValue != IntPtr.Zero && CFConverter.CFGetTypeID(cfValue) == CFConverter.CFDictionaryGetTypeID())
             {
-                return CFConverter.FromCFObject(intPtr);
+                return CFConverter.FromCFObject(cfValue);
             }
 
             return null;
         }
 
-        private static object ConvertArrayValue(IntPtr intPtr)
+        private static object ConvertArrayValue(IntPtr cfValue)
         {
-            if (intPtr != IntPtr.Zero && CFConverter.CFGetTypeID(intPtr) == (long)(ulong)CFConverter.CFArrayGetTypeID())
+            if (cfValue != IntPtr.Zero && CFConverter.CFGetTypeID(cfValue) == CFConverter.CFArrayGetTypeID())
             {
-                object[] inputArray = CFConverter.FromCFObject(intPtr) as object[];
+                object[] inputArray = CFConverter.FromCFObject(cfValue) as object[];
                 if (inputArray != null)
                 {
                     IList<object> list = new List<object>();
@@ -3614,31 +3614,31 @@ namespace MileLia
             return null;
         }
 
-        private static object ConvertStringValue(IntPtr intPtr)
+        private static object ConvertStringValue(IntPtr cfValue)
         {
-            if (intPtr != IntPtr.Zero && CFConverter.CFGetTypeID(intPtr) == (long)(ulong)CFConverter.CFStringGetTypeID())
+            if (cfValue != IntPtr.Zero && CFConverter.CFGetTypeID(cfValue) == CFConverter.CFStringGetTypeID())
             {
-                return CFConverter.FromCFObject(intPtr);
+                return CFConverter.FromCFObject(cfValue);
             }
 
             return null;
         }
 
-        private static object ConvertBooleanValue(IntPtr intPtr)
+        private static object ConvertBooleanValue(IntPtr cfValue)
         {
-            if (intPtr != IntPtr.Zero && CFConverter.CFGetTypeID(intPtr) == (long)(ulong)CFConverter.CFBooleanGetTypeID())
+            if (cfValue != IntPtr.Zero && CFConverter.CFGetTypeID(cfValue) == CFConverter.CFBooleanGetTypeID())
             {
-                return CFConverter.FromCFObject(intPtr);
+                return CFConverter.FromCFObject(cfValue);
             }
 
             return null;
         }
 
-        private static object ConvertNumberValue(IntPtr intPtr)
+        private static object ConvertNumberValue(IntPtr cfValue)
         {
-            if (intPtr != IntPtr.Zero && CFConverter.CFGetTypeID(intPtr) == (long)(ulong)CFConverter.CFNumberGetTypeID())
+            if (cfValue != IntPtr.Zero && CFConverter.CFGetTypeID(cfValue) == CFConverter.CFNumberGetTypeID())
             {
-                return CFConverter.FromCFObject(intPtr);
+                return CFConverter.FromCFObject(cfValue);
             }
 
             return null;

@@ -1348,13 +1348,13 @@ namespace MileLia
 			// top plus two subdirectories holding 2 and 4 files gives 9. Because GetFiles and
 			// GetDirectories return empty arrays on error, unreadable branches count as 0 rather
 			// than throwing.
-			int num = GetFiles(path).Length;
+			int count = GetFiles(path).Length;
 			string[] directories = GetDirectories(path);
-			foreach (string text in directories)
+			foreach (string directory in directories)
 			{
-				num += GetFilesCount(path.TrimEnd('/') + ResourceStrings.StringLookup.GetString(88) + text);
+				count += GetFilesCount(path.TrimEnd('/') + ResourceStrings.StringLookup.GetString(88) + directory);
 			}
-			return num;
+			return count;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -1416,11 +1416,11 @@ namespace MileLia
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int StartService(string service, ref IntPtr serviceSocket)
 		{
-			iPhoneDevice obj = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
-			IntPtr zero = IntPtr.Zero;
-			// The third reference argument of StartServiceSocket gets a local zero. Anything
-			// written back through it is discarded; only the socket reaches the caller.
-			return obj.StartServiceSocket(service, ref serviceSocket, ref zero);
+			iPhoneDevice device = DeviceManager.Instance.CurrentDevice as iPhoneDevice;
+			IntPtr serviceConnection = IntPtr.Zero;
+			// The service connection, StartServiceSocket's third reference argument, is a local.
+			// Anything written back through it is discarded; only the socket reaches the caller.
+			return device.StartServiceSocket(service, ref serviceSocket, ref serviceConnection);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -1969,24 +1969,24 @@ namespace MileLia
 				// with a different header is left as it is and counted as success. A matching file
 				// is converted to XML through a temporary file that then overwrites the original.
 				fileStream = File.Open(path, FileMode.Open, FileAccess.Read);
-				byte[] array = new byte[8];
-				fileStream.Read(array, 0, array.Length);
+				byte[] header = new byte[8];
+				fileStream.Read(header, 0, header.Length);
 				fileStream.Seek(0L, SeekOrigin.Begin);
-				if (Encoding.Default.GetString(array) != ResourceStrings.StringLookup.GetString(25182))
+				if (Encoding.Default.GetString(header) != ResourceStrings.StringLookup.GetString(25182))
 				{
 					result = true;
 				}
 				else
 				{
-					IntPtr intPtr = CFConverter.StreamToCFData(fileStream);
-					if (intPtr != IntPtr.Zero)
+					IntPtr cfData = CFConverter.StreamToCFData(fileStream);
+					if (cfData != IntPtr.Zero)
 					{
 						// The stream is closed before File.Copy overwrites the same path, because
 						// the open read handle would block the overwrite. The later Close in
 						// finally runs a second time on an already closed stream.
 						fileStream.Close();
 						string tempFileName = Path.GetTempFileName();
-						if (CFConverter.WriteCFPropertyListToFile(intPtr, tempFileName, CFPropertyListFormat.KCfPropertyListXmlFormatV10))
+						if (CFConverter.WriteCFPropertyListToFile(cfData, tempFileName, CFPropertyListFormat.KCfPropertyListXmlFormatV10))
 						{
 							File.Copy(tempFileName, path, true);
 							result = true;

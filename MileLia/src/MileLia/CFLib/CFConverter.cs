@@ -782,7 +782,7 @@ namespace MileLia.CFLib
                                 cFGregorianDate.year = 1;
                             }
                             // Fractional seconds are dropped, so 12.75 seconds becomes 12.
-                            DateTime value = new DateTime(cFGregorianDate.year, (int)cFGregorianDate.month, (int)cFGregorianDate.day, (int)cFGregorianDate.hour, (int)cFGregorianDate.minute, (int)System.Math.Floor((double)cFGregorianDate.second));
+                            DateTime value = new DateTime(cFGregorianDate.year, cFGregorianDate.month, cFGregorianDate.day, cFGregorianDate.hour, cFGregorianDate.minute, (int)System.Math.Floor(cFGregorianDate.second));
                             result = value;
                         }
                         else

@@ -290,9 +290,9 @@ namespace MileLia
         /// 0x2008922 and 0x3008922 both give PRODUCT_TYPE_12242. Unknown codes fall through to the
         /// decimal form of the number, so 0x8960 gives "35168".
         /// </summary>
-        private string PhoneType(int num)
+        private string PhoneType(int productId)
         {
-            switch (num)
+            switch (productId)
             {
                 case 0x8720: return "PRODUCT_TYPE_12130";
                 case 0x8920: return "PRODUCT_TYPE_11490";
@@ -331,7 +331,7 @@ namespace MileLia
                 case 0x12223100:
                 case 0x12803100: return "PRODUCT_TYPE_11446";
                 case 0x12801100: return "PRODUCT_TYPE_11400";
-                default: return num.ToString();
+                default: return productId.ToString();
             }
         }
     }

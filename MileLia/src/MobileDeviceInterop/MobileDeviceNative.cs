@@ -320,16 +320,16 @@ namespace MobileDeviceInterop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string CopyDeviceValueString(IntPtr device, string key)
 		{
-			IntPtr intPtr = MobileDeviceNative.AMDeviceCopyValue(device, 0U, MobileDeviceNative.MakeCFString(key));
+			IntPtr value = MobileDeviceNative.AMDeviceCopyValue(device, 0U, MobileDeviceNative.MakeCFString(key));
 			string result = string.Empty;
-			if (intPtr != IntPtr.Zero)
+			if (value != IntPtr.Zero)
 			{
-				byte b = Marshal.ReadByte(intPtr, 8);
-				if (b > 0)
+				byte length = Marshal.ReadByte(value, 8);
+				if (length > 0)
 				{
-					result = Marshal.PtrToStringAnsi(new IntPtr(intPtr.ToInt64() + 9L), (int)b);
+					result = Marshal.PtrToStringAnsi(new IntPtr(value.ToInt64() + 9L), length);
 				}
-				CoreFoundationNativeMethods.Release(intPtr);
+				CoreFoundationNativeMethods.Release(value);
 			}
 			return result;
 		}
@@ -341,8 +341,8 @@ namespace MobileDeviceInterop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool IsLibraryAvailable()
 		{
-			IntPtr intPtr = CFConverter.LoadLibrary(ResourceStrings.StringLookup.GetString(4232));
-			return !(intPtr == IntPtr.Zero) && CFConverter.GetProcAddress(intPtr, ResourceStrings.StringLookup.GetString(32318)) != IntPtr.Zero;
+			IntPtr library = CFConverter.LoadLibrary(ResourceStrings.StringLookup.GetString(4232));
+			return library != IntPtr.Zero && CFConverter.GetProcAddress(library, ResourceStrings.StringLookup.GetString(32318)) != IntPtr.Zero;
 		}
 
 		/// <summary>
@@ -357,12 +357,12 @@ namespace MobileDeviceInterop
 			string text = string.Empty;
 			try
 			{
-				IntPtr intPtr = MobileDeviceNative.AMDCopyErrorText(code);
-				if (intPtr != IntPtr.Zero)
+				IntPtr errorText = MobileDeviceNative.AMDCopyErrorText(code);
+				if (errorText != IntPtr.Zero)
 				{
-					text = (CFConverter.FromCFObject(intPtr) as string);
-					CoreFoundationInterop.CoreFoundationNativeMethods.Release(intPtr);
-					intPtr = IntPtr.Zero;
+					text = (CFConverter.FromCFObject(errorText) as string);
+					CoreFoundationNativeMethods.Release(errorText);
+					errorText = IntPtr.Zero;
 				}
 			}
 			catch (Exception ex)
